@@ -29,20 +29,15 @@ public static class CredentialStore
     /// reads it first.
     /// </summary>
     public static ICredentialStore Default { get; } = new CredentialVault(
-        new RenamedCredentialBlobs(new WindowsCredentialBlobs(TargetPrefix), new WindowsCredentialBlobs(LegacyTargetPrefix)));
-}
+        new RenamedCredentialBlobs(Blobs(TargetPrefix), Blobs(LegacyTargetPrefix)));
 
-/// <summary>
-/// Stores and retrieves the Unicode bytes of one Windows credential. Tests can
-/// provide an in-memory implementation without touching the user's vault.
-/// </summary>
-internal interface ICredentialBlobs
-{
-    byte[]? Read(string name);
-
-    void Write(string name, byte[] blob);
-
-    void Delete(string name);
+    /// <summary>
+    /// The Windows Credential Manager exists only on Windows; elsewhere the keys are kept in files
+    /// under the profile folder.
+    /// </summary>
+    private static ICredentialBlobs Blobs(string prefix) => OperatingSystem.IsWindows()
+        ? new WindowsCredentialBlobs(prefix)
+        : new FileCredentialBlobs(Path.Combine(Dallavel.Core.Storage.DataFolders.ProfileRoot, "credentials"), prefix);
 }
 
 /// <summary>
