@@ -4,8 +4,6 @@ using System.Threading.Channels;
 using Dallavel.Core;
 using Dallavel.Core.Logic;
 using Dallavel.Core.Models;
-using Dallavel.Transcription.Local;
-using OpenccNetLib;
 namespace Dallavel.Transcription;
 
 public sealed class LiveWhisperSession : IAsyncDisposable
@@ -19,7 +17,7 @@ public sealed class LiveWhisperSession : IAsyncDisposable
     /// When full, the oldest chunks are dropped. The reader detects the resulting gap from chunk
     /// start positions.
     /// </summary>
-    readonly Channel<Chunk> _queue = Channel.CreateBounded<Chunk>(
+    readonly Channel<Chunk> _queue = System.Threading.Channels.Channel.CreateBounded<Chunk>(
         new BoundedChannelOptions(1000) { SingleReader = true, FullMode = BoundedChannelFullMode.DropOldest });
     readonly CancellationTokenSource _stop = new();
     Task? _task;

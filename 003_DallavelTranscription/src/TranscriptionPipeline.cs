@@ -155,5 +155,5 @@ public sealed class TranscriptionPipeline
     public static bool HasManualEdits(TranscriptDocument? doc)
         => doc?.Entries.Any(e => e.Modified) == true;
 
-    public enum AutomaticCommit { Replaced, NothingRecognized, EditedByHand }
+    public enum AutomaticCommit { Replaced, NothingRecognized, EditedByHand, KeptLiveBecauseNoSpeech = NothingRecognized }
 }
