@@ -98,7 +98,7 @@ public static class AnalysisPrompt
             "不要寒暄。");
 
     /// Summary's lengths: the full minutes or the shorter brief layout.
-    public enum Detail { Full, Brief }
+    public enum Detail { Full, Brief, Thorough = Full, Standard = Brief }
 
     /// Who said a transcript line: the microphone is the user, the other side is the remote parties,
     /// a numbered speaker on that side gets its number, and a side nobody named is just the bare label.

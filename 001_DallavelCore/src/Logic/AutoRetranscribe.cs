@@ -80,5 +80,5 @@ public static class AutoRetranscribe
     }
 
     /// Why a meeting produced no subtitles, for the page to say.
-    public enum Reason { SwitchedOff, NoModel, EditedByHand, TooShort }
+    public enum Reason { SwitchedOff, NoModel, EditedByHand, TooShort, UnreadableAudio }
 }

@@ -25,7 +25,7 @@ public static class DownloadSources
     /// What went wrong with a source. Separated because they have different causes and
     /// different remedies, and lumping them together is what left people staring at a network
     /// error when they had run out of room.
-    public enum Failure { Cancelled, NoSpace, Other }
+    public enum Failure { Cancelled, NoSpace, Other, DiskFull = NoSpace, Network = Other }
 
     /// Only an ordinary failure is retried against the other host.
     public static bool TriesNext(Failure failure) => failure == Failure.Other;

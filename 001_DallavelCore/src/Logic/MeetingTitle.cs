@@ -17,6 +17,7 @@ namespace Dallavel.Core.Logic
         {
             Calendar,
             Ai,
+            Cloud = Ai,
         }
 
         /// <summary>The stable wire value of a source.</summary>

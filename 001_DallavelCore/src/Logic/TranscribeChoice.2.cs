@@ -2,25 +2,6 @@
 
 namespace Dallavel.Core.Logic;
 
-/// One model offered on the Start screen.
-public sealed record TranscribeChoice(
-    string Id,
-    TranscribeChoice.EngineKind Engine,
-    string Title,
-    string Trait,
-    long Bytes,
-    bool Downloaded,
-    bool Recommended,
-    bool SlowHere
-)
-{
-    public enum EngineKind
-    {
-        Qwen,
-        Whisper,
-    }
-}
-
 public static class TranscribeChoices
 {
     public sealed record Offer(
