@@ -135,7 +135,7 @@ public sealed class LibraryService : IDisposable
             if (sidecar.State != SidecarState.Corrupted) seen[audio] = sidecar;
             items.Add(new LibraryItem(audio, folder, LibraryItem.TitleOf(sidecar.UserName, sidecar.AutoTitle, audio),
                 RecordingSessionService.StartTimeOf(audio), info.Length, sidecar.State)
-            { UserName = sidecar.UserName, AutoTitle = sidecar.AutoTitle });
+            { UserName = sidecar.UserName, AutoTitle = sidecar.AutoTitle, HasNotes = sidecar.HasNotes });
         }
         catch (IOException)
         {
@@ -148,7 +148,7 @@ public sealed class LibraryService : IDisposable
     {
         var metaInfo = new FileInfo(TranscriptStore.JsonPathFor(audio));
         if (!metaInfo.Exists)
-            return new Sidecar(0, default, SidecarState.Missing, null, null);
+            return new Sidecar(0, default, SidecarState.Missing, null, null, false);
         // The cache is reused only if both length and last write time match; a change to either
         // forces a re-read.
         if (_sidecars.TryGetValue(audio, out var cached)
@@ -159,7 +159,8 @@ public sealed class LibraryService : IDisposable
         // A display name equal to the file stem counts as no user name.
         if (userName == Path.GetFileNameWithoutExtension(audio)) userName = null;
         var autoTitle = string.IsNullOrWhiteSpace(result.Document?.AutoTitle) ? null : result.Document!.AutoTitle!.Trim();
-        return new Sidecar(metaInfo.Length, metaInfo.LastWriteTimeUtc, result.State, userName, autoTitle);
+        return new Sidecar(metaInfo.Length, metaInfo.LastWriteTimeUtc, result.State, userName, autoTitle,
+            !string.IsNullOrWhiteSpace(result.Document?.Notes));
     }
 
     // 缺失或损坏时回退默认顺序
@@ -183,5 +184,5 @@ public sealed class LibraryService : IDisposable
         _debounce = null;
     }
 
-    private sealed record Sidecar(long Length, DateTime WriteUtc, SidecarState State, string? UserName, string? AutoTitle);
+    private sealed record Sidecar(long Length, DateTime WriteUtc, SidecarState State, string? UserName, string? AutoTitle, bool HasNotes);
 }

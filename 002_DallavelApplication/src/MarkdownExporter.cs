@@ -70,8 +70,8 @@ public static class MarkdownExporter
     private static string SpeakerName(TranscriptEntry e, TranscriptDocument doc,
         IReadOnlyDictionary<string, string>? channelNames)
     {
-        // Key is the lowercased channel plus "#speaker", e.g. Microphone with speaker "2" gives
-        // "microphone#2"; with no speaker, just "microphone".
+        // Key is the lowercased channel plus "#speaker", e.g. Mic with speaker "2" gives
+        // "mic#2"; with no speaker, just "mic".
         var binding = e.Channel.ToString().ToLowerInvariant() + (e.Speaker == null ? "" : "#" + e.Speaker);
         // Names stored in the document win over caller-supplied channel names.
         if (doc.SpeakerNames?.TryGetValue(binding, out var name) == true) return name;

@@ -29,11 +29,11 @@ public sealed class RecordingSessionService : IDisposable
     public RecordingState State => _backend.State;
 
     /// <summary>
-    /// Starting, Finalizing and Paused count as recording, so Start refuses while the backend is
-    /// still spinning up or writing out the file.
+    /// Starting, Reconnecting, Finalizing and Paused count as recording, so Start refuses while the
+    /// backend is still spinning up, waiting for a lost device or writing out the file.
     /// </summary>
     public bool IsRecording => _backend.State.Phase is RecordingPhase.Recording
-        or RecordingPhase.Starting or RecordingPhase.Finalizing
+        or RecordingPhase.Starting or RecordingPhase.Reconnecting or RecordingPhase.Finalizing
         or RecordingPhase.Paused;
 
     private readonly IRecordingBackend _backend;

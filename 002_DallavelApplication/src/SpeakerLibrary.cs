@@ -1,5 +1,4 @@
 using Dallavel.Application.Contracts;
-using Dallavel.Core.Data;
 using Dallavel.Core.Logic;
 using Dallavel.Transcription;
 

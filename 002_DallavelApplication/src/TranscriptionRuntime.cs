@@ -13,6 +13,8 @@ public enum ModelState
     Partial,
     InProgress,
     Installed,
+    Downloading = InProgress,
+    Downloaded = Installed,
 }
 
 /// <summary>

@@ -339,7 +339,7 @@ public sealed class WhisperModelManager
                     SourcesOf(file, mirrorFirst));
                 await _downloader.DownloadAsync(target,
                     done => Progress?.Invoke(model, before + done, spec.Bytes), cts.Token,
-                    validate: (path, ct) => ValidateAsync(path, file, ct));
+                    verify: (path, ct) => ValidateAsync(path, file, ct));
                 // Records size and write time so List and VerifyAsync treat the file as verified
                 // without hashing it again.
                 RememberVerified(target.Path);

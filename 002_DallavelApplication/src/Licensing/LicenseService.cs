@@ -93,7 +93,7 @@ public sealed class LicenseService
                     if (status == "revoked")
                     {
                         File.Delete(Path.Combine(_root, "license.json"));
-                        Set(new(LicenseStatus.Revoked, Reason: Optional(response, "reason")));
+                        Set(new(LicenseStatus.Revoked, Message: Optional(response, "reason")));
                     }
                     else if (status != "soft_fail" && Valid(response, false))
                     {
