@@ -17,6 +17,12 @@ public sealed record LibraryItem(string AudioPath, string Folder, string Display
     /// <summary>自动生成的显示名。</summary>
     public string AutoTitle { get; init; }
 
+    /// <summary>Whether the transcript holds notes; the library sidebar marks such rows.</summary>
+    public bool HasNotes { get; init; }
+
+    /// <summary>When the recording was made, the library's date for a row.</summary>
+    public DateTimeOffset CreatedAt => StartedAt;
+
     /// <summary>
     /// 录音时长（秒），可随后在后台补上；设置时广播 <c>DurationText</c> 的变更。
     /// </summary>

@@ -9,6 +9,24 @@ public partial class AnalysisPanel : UserControl
 {
     private static Flyout? _open;
 
+    /// <summary>Opens a panel for <paramref name="model"/> in a flyout under <paramref name="target"/>,
+    /// closing the one open before.</summary>
+    public static void ShowAt(Control target, AnalysisPanelViewModel model)
+    {
+        if (_open is { IsOpen: true })
+            _open.Hide();
+        var flyout = new Flyout
+        {
+            Content = new AnalysisPanel { DataContext = model },
+            FlyoutPresenterClasses = { "paw-control-flyout" },
+            Placement = PlacementMode.Bottom,
+        };
+        flyout.Closed += (_, _) => { if (ReferenceEquals(_open, flyout)) _open = null; };
+        model.CloseRequested += () => flyout.Hide();
+        _open = flyout;
+        flyout.ShowAt(target);
+    }
+
     public AnalysisPanel()
     {
         InitializeComponent();

@@ -38,6 +38,15 @@ public partial class TranscribePanel : UserControl
         flyout.ShowAt(target);
     }
 
+    /// <summary>Opens a panel for <paramref name="model"/> under <paramref name="target"/>; the
+    /// panel asks its questions through <paramref name="confirm"/> and closes when the model asks.</summary>
+    public static void ShowAt(Control target, TranscribePanelViewModel model, Func<string, string, Task<bool>> confirm)
+    {
+        model.Confirm = confirm;
+        model.CloseRequested += () => _open?.Hide();
+        new TranscribePanel { DataContext = model }.Show(target);
+    }
+
     public TranscribePanel()
     {
         InitializeComponent();

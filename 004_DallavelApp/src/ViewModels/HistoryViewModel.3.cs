@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dallavel.App.Platform;
-using Dallavel.App.Playback;
 using Dallavel.Application;
 using Dallavel.Core.Logic;
 using Dallavel.Core.Models;

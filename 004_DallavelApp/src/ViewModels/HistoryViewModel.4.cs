@@ -364,7 +364,8 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
             {
                 DurationSeconds = original.DurationSeconds,
                 UserName = original.UserName,
-                AutoTitle = original.AutoTitle
+                AutoTitle = original.AutoTitle,
+                HasNotes = original.HasNotes
             };
             // The known duration is recorded under the new path with the moved file's write time,
             // so the move does not trigger a new measurement.

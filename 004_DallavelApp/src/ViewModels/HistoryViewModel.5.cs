@@ -183,7 +183,7 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
         var file = new FileInfo(TranscriptStore.JsonPathFor(item.AudioPath));
         if (!file.Exists) return "";
         if (_searchCache.TryGetValue(item.AudioPath, out var cached)
-            && cached.Length == file.Length && cached.Written == file.LastWriteTimeUtc)
+            && cached.Bytes == file.Length && cached.Modified == file.LastWriteTimeUtc)
             return cached.Text;
         var doc = TranscriptStore.LoadDoc(item.AudioPath);
         var text = doc is null ? ""
@@ -224,7 +224,7 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
             // Child projects are sorted ordinally. Top-level projects keep the order of the folder
             // list.
             var childFolders = children[folder.Name!].OrderBy(c => c.Name, StringComparer.Ordinal).ToList();
-            var expanded = childFolders.Count > 0 && (_expandedFolders.Contains(key) || FolderFilter == key || query.Length > 0);
+            var expanded = (childFolders.Count > 0 || direct[folder.Name!].Any()) && (_expandedFolders.Contains(key) || FolderFilter == key || query.Length > 0);
             var row = SidebarRow(key, key, true, false, false);
             row.Title = folder.Label;
             row.Count = counts.GetValueOrDefault(folder.Name!);

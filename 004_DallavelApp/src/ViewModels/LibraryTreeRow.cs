@@ -23,7 +23,7 @@ public partial class LibraryTreeRow : ObservableObject
     /// The folder this row belongs to: <c>__all__</c> for the everything row, or <c>project:</c>
     /// followed by a path for a project folder.
     /// </summary>
-    public string FolderKey { get; }
+    public string FolderKey { get; set; }
     public bool IsFolder { get; }
     public bool IsDate { get; }
     public bool IsPlaceholder { get; }
@@ -117,4 +117,46 @@ public partial class LibraryTreeRow : ObservableObject
     }
 
     partial void OnIsChosenChanged(bool value) => OnPropertyChanged(nameof(TitleWeight));
+
+    /// <summary>What the row stands for beyond the folder/date/recording flags, such as a chat entry.</summary>
+    public LibraryRowKind Kind { get; set; }
+
+    [ObservableProperty] private string? _secondaryText;
+    [ObservableProperty] private string? _badgeText;
+    [ObservableProperty] private string? _noteTip;
+
+    /// <summary>The recording this row shows; the same value as <see cref="Recording"/>.</summary>
+    public LibraryItem? Item
+    {
+        get => Recording;
+        set => Recording = value;
+    }
+
+    private DateTime _today = DateTime.Today;
+
+    /// <summary>Dates the row against the given day, so its caption reads "today" or a date.</summary>
+    public void RelativeTo(DateTime today)
+    {
+        _today = today.Date;
+        OnPropertyChanged(nameof(DateText));
+    }
+
+    /// <summary>The recording's day, relative to the day given to <see cref="RelativeTo"/>.</summary>
+    public string DateText => Recording is not { } item ? ""
+        : item.StartedAt.LocalDateTime.Date == _today
+            ? Dallavel.App.Platform.LocalizationService.T("今天", "Today")
+            : item.StartedAt.LocalDateTime.Date == _today.AddDays(-1)
+                ? Dallavel.App.Platform.LocalizationService.T("昨天", "Yesterday")
+                : item.StartedAt.LocalDateTime.ToString("yyyy-MM-dd");
+
+    partial void OnRecordingChanged(LibraryItem? value) => OnPropertyChanged(nameof(DateText));
+}
+
+/// <summary>The kinds of sidebar row beyond folders and recordings.</summary>
+public enum LibraryRowKind
+{
+    Folder,
+    Recording,
+    ChatsCategory,
+    ProjectChatAction,
 }

@@ -18,7 +18,7 @@ namespace Dallavel.App.Windows
                 Margin = new Thickness(2d, 2d, 0d, 10d)
             };
             // Set on the panel, so hovering either the text or the button shows the tooltip.
-            panel.Bind(ToolTip.TipProperty, new Binding("TranscriptHintTip"));
+            panel.Bind(ToolTip.TipProperty, new Binding("Tip"));
             // Fires on each attach to the visual tree, so the handler can run again if the row is
             // re-added.
             panel.AttachedToVisualTree += TranscriptHintShown;
@@ -28,7 +28,7 @@ namespace Dallavel.App.Windows
                 FontSize = 11d,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            text.Bind(TextBlock.TextProperty, new Binding("TranscriptHintText"));
+            text.Bind(TextBlock.TextProperty, new Binding("Text"));
             text.Classes.Add("paw-secondary");
             panel.Children.Add(text);
 
@@ -38,7 +38,7 @@ namespace Dallavel.App.Windows
                 Padding = new Thickness(7d, 2d, 7d, 2d)
             };
             // Content comes from the inherited DataContext, like the other bindings.
-            button.Bind(ContentControl.ContentProperty, new Binding("TranscriptHintAction"));
+            button.Bind(ContentControl.ContentProperty, new Binding("ButtonText"));
             button.Click += TranscriptHintClicked;
             panel.Children.Add(button);
 

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;

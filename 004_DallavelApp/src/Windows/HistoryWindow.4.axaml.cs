@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Dallavel.App.Controls;
 
 using AvaloniaWindow = Avalonia.Controls.Window;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Dallavel.App.Windows;
 
@@ -48,12 +49,12 @@ public partial class HistoryWindow : AvaloniaWindow
         var status = new Border { Name = "SummarySection", Padding = new Thickness(16) };
         scope.Register("SummarySection", status);
         status.Classes.Add("paw-card");
-        BindTo(status, Visual.IsVisibleProperty, "HasSummaryStatus");
+        BindTo(status, Visual.IsVisibleProperty, "ShowSummaryPlaceholder");
         var statusBody = new StackPanel { Spacing = 6 };
         var statusTitle = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 14 };
-        BindTo(statusTitle, TextBlock.TextProperty, "SummaryStatusTitle");
+        BindTo(statusTitle, TextBlock.TextProperty, "SummaryPlaceholderTitle");
         var statusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        BindTo(statusText, TextBlock.TextProperty, "SummaryStatusText");
+        BindTo(statusText, TextBlock.TextProperty, "SummaryPlaceholderHint");
         statusText.Classes.Add("paw-secondary");
         statusBody.Children.Add(statusTitle);
         statusBody.Children.Add(statusText);
@@ -64,15 +65,15 @@ public partial class HistoryWindow : AvaloniaWindow
 
         // Edit bar, only while the summaries are being edited.
         var editBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        BindTo(editBar, Visual.IsVisibleProperty, "IsEditingSummary");
+        BindTo(editBar, Visual.IsVisibleProperty, "EditSummary");
         var editToggle = new CheckBox();
         BindResource(editToggle, ContentControl.ContentProperty, "loc_9bbfe496c6c0");
         // The box and the bar's visibility use the same flag, so unchecking it ends summary
         // editing and hides the bar with it. Editing can only be turned on from elsewhere.
-        BindTo(editToggle, ToggleButton.IsCheckedProperty, "IsEditingSummary");
+        BindTo(editToggle, ToggleButton.IsCheckedProperty, "EditSummary");
         var saveSummary = new Button { FontSize = 12 };
         BindResource(saveSummary, ContentControl.ContentProperty, "loc_991bb7cfe5a8");
-        BindTo(saveSummary, Button.CommandProperty, "SaveCommand");
+        BindTo(saveSummary, Button.CommandProperty, "SaveEditsCommand");
         editBar.Children.Add(editToggle);
         editBar.Children.Add(saveSummary);
         summaries.Children.Add(editBar);
@@ -80,7 +81,7 @@ public partial class HistoryWindow : AvaloniaWindow
         // Cards are stacked in a fixed order: the cloud summary, then chapters, then the local
         // summary, then action items.
         summaries.Children.Add(BuildSummaryCard(
-            "HasCloudSummary", "PawAccentBrush", "loc_634a0181e247", "cloud", "CloudSummary", "HideCloudChapters"));
+            "ShowCloudSummary", "PawAccentBrush", "loc_634a0181e247", "cloud", "CloudSummary", "HideCloudChapters"));
 
         var chapters = new Border { Name = "ChaptersSection", Padding = new Thickness(16) };
         scope.Register("ChaptersSection", chapters);
@@ -89,24 +90,24 @@ public partial class HistoryWindow : AvaloniaWindow
         var chapterList = new ChapterListView();
         BindTo(chapterList, ChapterListView.ChaptersProperty, "Chapters");
         BindTo(chapterList, ChapterListView.RecordingStartProperty, "RecordingStart");
-        BindTo(chapterList, ChapterListView.DurationProperty, "Duration");
-        BindTo(chapterList, ChapterListView.PositionProperty, "Position");
+        BindTo(chapterList, ChapterListView.DurationProperty, "DurationSeconds");
+        BindTo(chapterList, ChapterListView.PositionProperty, "PlaybackSeconds");
         BindTo(chapterList, ChapterListView.IsPlayingProperty, "IsPlaying");
         chapterList.ChapterClicked += ChapterClicked;
         chapters.Child = chapterList;
         summaries.Children.Add(chapters);
 
         summaries.Children.Add(BuildSummaryCard(
-            "HasLocalSummary", "PawChannelMicBrush", "loc_eb26c66c2c7b", "local", "LocalSummary", "HideLocalChapters"));
+            "ShowLocalSummary", "PawChannelMicBrush", "loc_eb26c66c2c7b", "local", "LocalSummary", "HideLocalChapters"));
 
         var actionItems = new Border { Padding = new Thickness(16) };
         actionItems.Classes.Add("paw-card");
-        BindTo(actionItems, Visual.IsVisibleProperty, "HasActionItems");
+        BindTo(actionItems, Visual.IsVisibleProperty, "HasRewriteResult");
         var actionItemsBody = new StackPanel { Spacing = 12 };
         var actionItemsTitle = new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold };
         BindResource(actionItemsTitle, TextBlock.TextProperty, "loc_f690677f7f7b");
         var actionItemsView = new MarkdownView();
-        BindTo(actionItemsView, MarkdownView.MarkdownProperty, "ActionItems");
+        BindTo(actionItemsView, MarkdownView.MarkdownProperty, "RewriteResult");
         actionItemsView.CitationClicked += CitationClicked;
         actionItemsBody.Children.Add(actionItemsTitle);
         actionItemsBody.Children.Add(actionItemsView);
@@ -136,22 +137,22 @@ public partial class HistoryWindow : AvaloniaWindow
         BindTo(notesView, MarkdownView.MarkdownProperty, "Notes");
         // The leading "!" negates the bound value, so the rendered notes and the editor below are
         // never shown at the same time.
-        BindTo(notesView, Visual.IsVisibleProperty, "!IsEditingNotes");
+        BindTo(notesView, Visual.IsVisibleProperty, "!EditNotes");
         notesView.CitationClicked += CitationClicked;
         notesBody.Children.Add(notesView);
 
         var notesEditor = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 120 };
         BindTo(notesEditor, TextBox.IsReadOnlyProperty, "!CanEdit");
         BindTo(notesEditor, TextBox.TextProperty, "Notes");
-        BindTo(notesEditor, Visual.IsVisibleProperty, "IsEditingNotes");
+        BindTo(notesEditor, Visual.IsVisibleProperty, "EditNotes");
         notesBody.Children.Add(notesEditor);
 
         var saveNotes = new Button { HorizontalAlignment = HorizontalAlignment.Right };
         // This reuses the summary's save text and SaveCommand, so saving notes runs the same
         // command as saving summaries.
         BindResource(saveNotes, ContentControl.ContentProperty, "loc_991bb7cfe5a8");
-        BindTo(saveNotes, Button.CommandProperty, "SaveCommand");
-        BindTo(saveNotes, Visual.IsVisibleProperty, "IsEditingNotes");
+        BindTo(saveNotes, Button.CommandProperty, "SaveEditsCommand");
+        BindTo(saveNotes, Visual.IsVisibleProperty, "EditNotes");
         notesBody.Children.Add(saveNotes);
 
         notes.Child = notesBody;
@@ -212,7 +213,7 @@ public partial class HistoryWindow : AvaloniaWindow
         BindTo(view, MarkdownView.HideChaptersProperty, hideChaptersPath);
         // Both summary cards follow the single IsEditingSummary flag, so they switch between view
         // and editor together.
-        BindTo(view, Visual.IsVisibleProperty, "!IsEditingSummary");
+        BindTo(view, Visual.IsVisibleProperty, "!EditSummary");
         view.CitationClicked += CitationClicked;
         view.TimeClicked += MinutesTimeClicked;
         body.Children.Add(view);
@@ -222,7 +223,7 @@ public partial class HistoryWindow : AvaloniaWindow
         // The editor binds the same path as the view above it, so typed text goes straight into
         // the summary that the view renders.
         BindTo(editor, TextBox.TextProperty, summaryPath);
-        BindTo(editor, Visual.IsVisibleProperty, "IsEditingSummary");
+        BindTo(editor, Visual.IsVisibleProperty, "EditSummary");
         body.Children.Add(editor);
 
         card.Child = body;
@@ -240,7 +241,7 @@ public partial class HistoryWindow : AvaloniaWindow
         BindResource(button, ContentControl.ContentProperty, "loc_9cf6d4395272");
         // The opener and the run button are both disabled during a regeneration, so no second
         // request can start from either card.
-        BindTo(button, InputElement.IsEnabledProperty, "!IsRegenerating");
+        BindTo(button, InputElement.IsEnabledProperty, "!Analyzing");
 
         var panel = new StackPanel { Width = 280, Spacing = 10 };
 
@@ -249,7 +250,7 @@ public partial class HistoryWindow : AvaloniaWindow
         panel.Children.Add(title);
 
         var style = new LocalizedComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        BindTo(style, SelectingItemsControl.SelectedIndexProperty, "RegenerateStyleIndex");
+        BindTo(style, SelectingItemsControl.SelectedIndexProperty, "RewriteIndex");
         foreach (var key in RegenerateStyleKeys)
         {
             var item = new ComboBoxItem();
@@ -259,7 +260,7 @@ public partial class HistoryWindow : AvaloniaWindow
         panel.Children.Add(style);
 
         var instructions = new TextBox();
-        BindTo(instructions, TextBox.TextProperty, "RegenerateInstructions");
+        BindTo(instructions, TextBox.TextProperty, "RewriteInstruction");
         BindResource(instructions, TextBox.WatermarkProperty, "loc_ece15d080781");
         panel.Children.Add(instructions);
 
@@ -268,8 +269,8 @@ public partial class HistoryWindow : AvaloniaWindow
         var run = new Button { CommandParameter = source };
         BindResource(run, ContentControl.ContentProperty, "loc_2aa25f90c812");
         run.Classes.Add("paw-primary");
-        BindTo(run, Button.CommandProperty, "RegenerateCommand");
-        BindTo(run, InputElement.IsEnabledProperty, "!IsRegenerating");
+        BindTo(run, Button.CommandProperty, "RewriteCommand");
+        BindTo(run, InputElement.IsEnabledProperty, "!Analyzing");
         panel.Children.Add(run);
 
         button.Flyout = new Flyout { Content = panel };
