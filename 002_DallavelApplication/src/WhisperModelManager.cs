@@ -250,7 +250,14 @@ public sealed class WhisperModelManager
     /// <summary>Source order: the mirror first when preferred, otherwise the primary host first;
     /// duplicates removed.</summary>
     public static IReadOnlyList<string> SourcesOf(ModelFile file, bool mirrorFirst) =>
-        (mirrorFirst ? new[] { file.MirrorUrl, file.Url } : new[] { file.Url, file.MirrorUrl }).Distinct().ToArray();
+        (mirrorFirst ? new[] { file.MirrorUrl, file.Url } : new[] { file.Url, file.MirrorUrl }).Select(Hosted).Distinct().ToArray();
+
+    /// <summary>The URL on the host DownloadSources.Host names for its prefix (the mirror, or Hugging
+    /// Face and ModelScope as the primary), path kept.</summary>
+    private static string Hosted(string url) =>
+        url.StartsWith(DownloadSources.Mirror + "/") ? DownloadSources.Host(DownloadSources.MirrorVariable, DownloadSources.Mirror) + url[DownloadSources.Mirror.Length..]
+        : new[] { DownloadSources.HuggingFace, "https://modelscope.cn" }.FirstOrDefault(h => url.StartsWith(h + "/")) is { } primary
+            ? DownloadSources.Host(DownloadSources.HostVariable, primary) + url[primary.Length..] : url;
 
     public string ModelsDirectory => _modelsDir;
 

@@ -20,7 +20,14 @@ public static class DownloadSources
 
     /// Both hosts, the mirror first when asked for, Hugging Face first otherwise.
     public static IReadOnlyList<string> Hosts(bool mirrorFirst) =>
-        mirrorFirst ? [Mirror, HuggingFace] : [HuggingFace, Mirror];
+        mirrorFirst ? [Host(MirrorVariable, Mirror), Host(HostVariable, HuggingFace)] : [Host(HostVariable, HuggingFace), Host(MirrorVariable, Mirror)];
+
+    /// Environment variables naming other hosts for the two (e.g. loopback stand-ins).
+    public const string HostVariable = "VELDALIO_MODEL_HOST", MirrorVariable = "VELDALIO_MODEL_MIRROR";
+
+    /// The host the variable names, or the code's own when it is unset.
+    public static string Host(string variable, string host) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } named ? named.TrimEnd('/') : host;
 
     /// What went wrong with a source. Separated because they have different causes and
     /// different remedies, and lumping them together is what left people staring at a network

@@ -36,7 +36,8 @@ public sealed class UpdateService
         _privacy = privacy; _publicKey = publicKey;
         _http = Client(http);
     }
-    private static Source Route() => new(FeedUrl, null, null, null);
+    // VELDALIO_UPDATE_FEED points the check at another feed (e.g. a loopback stand-in); FeedUrl by default.
+    private static Source Route() => new(Environment.GetEnvironmentVariable("VELDALIO_UPDATE_FEED") is { Length: > 0 } feed ? feed : FeedUrl, null, null, null);
     public UpdateRelease VerifyRelease(string manifest)
     {
         var release = ValidateManifest(manifest, _publicKey);
