@@ -120,7 +120,7 @@ public class App : Avalonia.Application
         // Authorization comes first: the recording window consults it before starting.
         _licenseService = new LicenseService(LicenseIdentity.StoreRoot, LicenseIdentity.DeviceId(),
             LicenseIdentity.DeviceLabel(), AppVersion.Product, Environment.OSVersion.VersionString,
-            verificationKey: "LICENSE_VERIFICATION_KEY_PLACEHOLDER");
+            publicKey: "LICENSE_VERIFICATION_KEY_PLACEHOLDER");
         _licenseService.Changed += state =>
             _log?.Log(LogLevel.Info, "License", $"Authorization state: {state.Status}");
         // The license view is told whether it may go online; local-only mode keeps it offline.
@@ -201,11 +201,11 @@ public class App : Avalonia.Application
         _log.Log(LogLevel.Info, "App", "Veldalio started");
 
         _processor = new TranscribeProcessor(
-            WhisperModel: () => _settingsStore.Load().WhisperModel,
-            AudioLanguage: () => _settingsStore.Load().AudioLanguage,
-            Licensed: () => _licenseService.IsUsable,
-            ChannelLanguage: ch => _settingsStore.Load().LanguageFor(ch == Channel.Mic),
-            ResolveAudioSource: path => AutoRetranscriber.Locate(path,
+            model: () => _settingsStore.Load().WhisperModel,
+            language: () => _settingsStore.Load().AudioLanguage,
+            canTranscribe: () => _licenseService.IsUsable,
+            channelLanguage: ch => _settingsStore.Load().LanguageFor(ch == Channel.Mic),
+            locate: path => AutoRetranscriber.Locate(path,
                 Path.Combine(_settingsStore.Load().EffectiveLibraryRoot, "recordings")),
             log: _log.Adapter("Transcription"));
         _queue = PostProcessQueue.ForJobs(_processor.ProcessJob);
@@ -220,7 +220,7 @@ public class App : Avalonia.Application
 
         var autoRetranscriber = new AutoRetranscriber(
             () => _settingsStore.Load(),
-            path => _queue!.Enqueue(path, priority: true),
+            path => _queue!.Enqueue(path, automatic: true),
             log: _log.Adapter("Transcription"));
         // The library is told of every finished recording; automatic retranscription starts only
         // with a usable license and is not awaited.
@@ -241,8 +241,8 @@ public class App : Avalonia.Application
             ConfirmExitWhileRecording,
             () => desktop.Shutdown(),
             () => _settingsStore.Load().AutomaticUpdateChecks,
-            stagingEnabled: () => false,
-            CanInstallUpdateAutomatically);
+            automaticInstall: () => false,
+            canAutoInstall: CanInstallUpdateAutomatically);
         _updateWindow = new UpdateWindow { DataContext = _updateVm };
         _updateVm.UpdateAvailable += ShowUpdates;
         _recorderVm.ShowUpdatesRequested += () =>
@@ -263,9 +263,9 @@ public class App : Avalonia.Application
             RequireLicense);
         _historyVm.TranscriptionDevice = () => _processor?.Device;
         var modelManager = new WhisperModelManager(
-            mirrorFirst: () => _settingsStore.Load().MirrorFirst,
+            useMirror: () => _settingsStore.Load().MirrorFirst,
             log: _log.Adapter("Models"),
-            allowDownloads: () => !_settingsStore.Load().LocalOnlyMode);
+            allowNetwork: () => !_settingsStore.Load().LocalOnlyMode);
         var switcher = new AiServiceSwitcher(_settingsStore);
 
         // A switch of AI service reloads the editable cloud settings.
@@ -295,14 +295,14 @@ public class App : Avalonia.Application
         {
             Log = _log,
             Health = new HealthCheckService(_settingsStore),
-            ModelManager = modelManager
+            ModelManager = modelManager,
+            CloudConfig = _cloudConfigVm,
+            // About-page status lines and actions.
+            LicenseStatus = () => _licenseVm?.StatusText ?? "",
+            UpdateStatus = () => _updateVm?.StatusText ?? "",
+            OpenLicense = ShowLicense,
+            OpenUpdates = () => { ShowUpdates(); _updateVm?.CheckCommand.Execute(null); }
         };
-        _settingsVm.CloudConfig = _cloudConfigVm;
-        // About-page status lines and actions.
-        _settingsVm.LicenseStatus = () => _licenseVm?.StatusText ?? "";
-        _settingsVm.UpdateStatus = () => _updateVm?.StatusText ?? "";
-        _settingsVm.OpenLicense = ShowLicense;
-        _settingsVm.OpenUpdates = () => { ShowUpdates(); _updateVm?.CheckCommand.Execute(null); };
         _settings = new SettingsWindow { DataContext = _settingsVm };
 
         // Kept so Saved can react to what changed rather than to every save.
@@ -687,7 +687,7 @@ public class App : Avalonia.Application
 
         // The dialog needs an owner; the first visible window in this order is used, and with none
         // visible the popover is shown to serve as owner.
-        var owner = new[] { _updateWindow, _history, _licenseWindow, _settings, _popover }
+        var owner = new Window?[] { _updateWindow, _history, _licenseWindow, _settings, _popover }
             .FirstOrDefault(window => window?.IsVisible == true);
         if (owner is null)
         {

@@ -27,14 +27,14 @@ namespace Dallavel.App.Controls
                 },
                 Margin = new Thickness(0, 3, 0, 3)
             };
-            row.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+            row.Bind(ToolTip.TipProperty, new Binding("PurposeDetail"));
             // A fully transparent background makes the empty parts of the row hit-testable, so the
             // tooltip shows anywhere over the row.
             row.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
             var label = new TextBlock();
             row.Children.Add(label);
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Purpose"));
             label.FontSize = 12;
             label.Classes.Add("paw-secondary");
             label.VerticalAlignment = VerticalAlignment.Center;
@@ -51,7 +51,7 @@ namespace Dallavel.App.Controls
 
             var title = new TextBlock();
             header.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             title.FontSize = 12;
             title.FontWeight = FontWeight.SemiBold;
             title.Margin = new Thickness(0, 0, 8, 0);
@@ -61,13 +61,13 @@ namespace Dallavel.App.Controls
 
             // All three badges show the same BadgeText, and each flag decides whether its badge is
             // visible.
-            header.Children.Add(CreateBadge("PawToolGreenBrush", "IsPositive", true));
-            header.Children.Add(CreateBadge("PawToolOrangeBrush", "IsWarning", true));
-            header.Children.Add(CreateBadge("PawStrokeBrush", "IsNeutral", false));
+            header.Children.Add(CreateBadge("PawToolGreenBrush", "Ok", true));
+            header.Children.Add(CreateBadge("PawToolOrangeBrush", "Warn", true));
+            header.Children.Add(CreateBadge("PawStrokeBrush", "Neutral", false));
 
             var description = new TextBlock();
             details.Children.Add(description);
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Note"));
             description.FontSize = 11;
             description.Classes.Add("paw-secondary");
             description.TextWrapping = TextWrapping.Wrap;
@@ -90,7 +90,7 @@ namespace Dallavel.App.Controls
 
             var text = new TextBlock();
             badge.Child = text;
-            text.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            text.Bind(TextBlock.TextProperty, new Binding("Tag"));
             text.FontSize = 10;
             if (colouredText)
             {

@@ -2,10 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
-using Dallavel.App.Localization;
 using Dallavel.App.ViewModels;
-using Dallavel.Cloud.Transfer;
-using Dallavel.Core.Settings;
 
 namespace Dallavel.App.Controls;
 

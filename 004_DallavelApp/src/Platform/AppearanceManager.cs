@@ -12,7 +12,7 @@ static class AppearanceManager
     public static void Apply(string appearance)
     {
         // Does nothing while no Application exists.
-        if (Application.Current is not { } app) return;
+        if (Avalonia.Application.Current is not { } app) return;
         // Only exact lowercase "light" and "dark" pick a variant; anything else, null included,
         // follows the system.
         app.RequestedThemeVariant = appearance switch

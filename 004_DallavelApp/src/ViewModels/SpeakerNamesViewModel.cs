@@ -77,7 +77,7 @@ public sealed partial class SpeakerNamesViewModel : ObservableObject
         _memory = memory
             ?? (path => SpeakerMemoryService.ForRecording(
                 path,
-                remember: () => new SettingsStore().Load().RememberSpeakers));
+                enabled: () => new SettingsStore().Load().RememberSpeakers));
 
         LocalizationService.LanguageChanged += () =>
         {

@@ -219,6 +219,61 @@ public partial class UpdateViewModel : ObservableObject
     [RelayCommand]
     private Task Install() => InstallCore(automatic: false);
 
+    /// <summary>
+    /// Downloads the release unless a verified one is staged, asks to quit (a manual install), then
+    /// hands over to the helper copy of the app, which installs once this process has exited.
+    /// </summary>
+    private async Task InstallCore(bool automatic)
+    {
+        if (_storeManaged || Release is not { } release || Busy) return;
+        if (automatic && !_canAutoInstall()) return;
+        using var lease = _idleLease?.Invoke();
+        Busy = true; Progress = 0;
+        _cts = new CancellationTokenSource();
+        try
+        {
+            if (_stagedArchive is null)
+            {
+                StatusText = LocalizationService.T("正在下载更新…", "Downloading the update…");
+                var work = Path.Combine(Path.GetDirectoryName(_pendingPath)!, Guid.NewGuid().ToString("N"));
+                var archive = await _service.DownloadAsync(release, work,
+                    new Progress<double>(p => Progress = p), _cts.Token);
+                File.WriteAllText(_pendingPath, JsonSerializer.Serialize(new PendingUpdate(archive, release.SignedManifest)));
+                _stagedArchive = archive;
+            }
+            StatusText = LocalizationService.T("更新已验证，等待安装。", "Update verified; waiting for installation.");
+            if (!automatic && !await _confirmExit()) return;
+            var directory = Path.GetDirectoryName(_stagedArchive)!;
+            var helper = UpdateInstaller.PrepareHelper(new UpdatePlan(AppContext.BaseDirectory, _stagedArchive,
+                release.SignedManifest, Environment.ProcessId, Environment.ProcessPath!), directory);
+            StatusText = LocalizationService.T("正在安装更新…", "Installing the update…");
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(helper)
+            {
+                ArgumentList = { Program.ApplyUpdateOption, Path.Combine(directory, "plan.json") },
+                UseShellExecute = false,
+            })!;
+            await UpdateInstaller.WaitForReadyAsync(process, directory, release.Version, _cts.Token);
+            _exit();
+        }
+        catch (OperationCanceledException)
+        {
+            StatusText = LocalizationService.T("更新已取消。", "Update canceled.");
+        }
+        catch
+        {
+            StatusText = LocalizationService.T("更新安装失败，当前版本已保留。",
+                "The update could not be installed; your current version was kept.");
+            // An automatic attempt is not repeated for this release; a manual install still is.
+            if (automatic) _blockedAutomaticManifest = release.SignedManifest;
+            _retryInstallAfter = DateTimeOffset.UtcNow.AddHours(6);
+        }
+        finally
+        {
+            Busy = false;
+            _cts.Dispose(); _cts = null;
+        }
+    }
+
     [RelayCommand]
     private void Cancel() => _cts?.Cancel();
 

@@ -25,6 +25,16 @@ public partial class LicenseWindow : Window
         };
     }
 
+    private LicenseViewModel? _subscribed;
+
+    // Done in the view model hides the window; only the current view model's event is followed.
+    private void OnDataContextChanged(object? sender, EventArgs e)
+    {
+        if (_subscribed != null) _subscribed.Completed -= Hide;
+        _subscribed = DataContext as LicenseViewModel;
+        if (_subscribed != null) _subscribed.Completed += Hide;
+    }
+
     protected override void OnClosing(WindowClosingEventArgs e)
     {
         // Only a user-initiated close becomes a hide; shutdown and other close reasons still close

@@ -13,4 +13,16 @@ public partial class SettingsWindow : Window
         // Builds the controls from the markup file; they don't exist before this call.
         InitializeComponent();
     }
+
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        // Closes from the window itself only hide it, so the next ShowSettings can show it again.
+        if (e.CloseReason == WindowCloseReason.WindowClosing)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+
+        base.OnClosing(e);
+    }
 }
