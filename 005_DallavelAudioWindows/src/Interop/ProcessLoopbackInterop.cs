@@ -117,6 +117,12 @@ internal static class ProcessLoopbackInterop
         void ActivateCompleted(IActivateAudioInterfaceAsyncOperation activateOperation);
     }
 
+    /// <summary>COM marker: the object may be called from any apartment.</summary>
+    [ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IAgileObject
+    {
+    }
+
     [ComImport, Guid("C8ADBD64-E71E-48a0-A4DE-185C395CD317"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IAudioCaptureClient
     {

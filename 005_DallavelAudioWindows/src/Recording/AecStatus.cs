@@ -15,4 +15,9 @@ public enum AecStatus
     /// <summary>A reference was wired but the native AEC core could not be created
     /// (e.g. native DLL missing).</summary>
     NativeUnavailable = 2,
+
+    Requested = 3,
+    UnsupportedDevice = 4,
+    Failed = 5,
+    Engaged = Active,
 }

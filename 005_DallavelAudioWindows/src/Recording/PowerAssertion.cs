@@ -14,6 +14,7 @@ public static class PowerAssertion
     /// <summary>录制开始时请求系统保持唤醒（持续 + 系统请求）。</summary>
     public static void Hold()
     {
+        if (!OperatingSystem.IsWindows()) return;   // kernel32 exists only on Windows
         // The request belongs to the calling thread and lasts until that thread calls again.
         // SystemRequired blocks idle sleep but not display-off.
         SetThreadExecutionState(ExecutionState.Continuous | ExecutionState.SystemRequired);
@@ -22,6 +23,7 @@ public static class PowerAssertion
     /// <summary>释放——只保留 Continuous，清除之前的系统请求。</summary>
     public static void Release()
     {
+        if (!OperatingSystem.IsWindows()) return;   // kernel32 exists only on Windows
         // Continuous alone clears the earlier SystemRequired, so Release should run on the thread
         // that called Hold.
         SetThreadExecutionState(ExecutionState.Continuous);

@@ -130,6 +130,15 @@ public sealed class Recorder : IDisposable
     }
 
     public bool IsRecording { get; private set; }
+
+    /// <summary>Current state; Elapsed is live while recording.</summary>
+    public RecordingSnapshot Snapshot
+    {
+        get
+        {
+            lock (_stateLock) return IsRecording ? _snapshot with { Elapsed = ActiveElapsed } : _snapshot;
+        }
+    }
     public string OutputPath => _outputPath;
 
     /// <summary>
@@ -314,7 +323,7 @@ public sealed class Recorder : IDisposable
             coordinator.Aec3 = Aec3Engine.TryCreate(_log);
             aecStatus = coordinator.Aec3 == null
                 ? AecStatus.NativeUnavailable
-                : AecStatus.NativeActive;
+                : AecStatus.Active;
         }
 
         coordinator.AudioLevel += x => AudioLevel?.Invoke(x);
@@ -386,7 +395,7 @@ public sealed class Recorder : IDisposable
             Phase = RecordingPhase.Recording,
             OutputPath = _outputPath,
             StartedUtc = _startedUtc,
-            CaptureMode = mode == LoopbackSourceFactory.Mode.IncludeTree ? CaptureMode.IncludeTree : CaptureMode.DeviceLoopback,
+            CaptureMode = mode == LoopbackSourceFactory.Mode.ProcessLoopback ? CaptureMode.ProcessLoopback : CaptureMode.DeviceLoopback,
             RenderDeviceName = system.SourceName,
             CaptureDeviceName = mic?.SourceName,
             TargetPid = _targetPid,
@@ -475,7 +484,7 @@ public sealed class Recorder : IDisposable
         if (_isStopping) return;
         // the clock is the source of truth — what the tracks have not received
         // by now is written out as silence
-        _coordinator?.BackfillSilence(ActiveElapsed, triggerTranscription: true, includeSystem: IncludeSystem);
+        _coordinator?.BackfillSilence(ActiveElapsed, micActive: true, systemActive: IncludeSystem);
         PowerAssertion.Hold();
         WatchMicrophone();
     }
@@ -496,7 +505,7 @@ public sealed class Recorder : IDisposable
                 coordinator.Aec3 = Aec3Engine.TryCreate(_log);
                 var aecStatus = coordinator.Aec3 == null
                     ? AecStatus.NativeUnavailable
-                    : AecStatus.NativeActive;
+                    : AecStatus.Active;
                 Publish(s => s with { AecStatus = aecStatus });
             }
             fresh.DataAvailable += coordinator.AppendMic;

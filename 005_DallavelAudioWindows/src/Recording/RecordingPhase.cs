@@ -22,10 +22,20 @@ public enum RecordingPhase
     /// <summary>User has paused recording via the UI. Resuming transitions back to
     /// <see cref="Recording"/>; stopping from this phase finalises normally.</summary>
     Paused,
+    /// <summary>Recording while transcription runs alongside it (tray state).</summary>
+    TranscribeWhileRecording,
+
+    // Names the application layer uses for the phases above.
+    WaitingForSource = Starting,
+    Finalizing = Stopping,
+    Finalized = Idle,
+    Completed = Idle,
+    Faulted = Failed,
 }
 
 /// <summary>
-/// Why the death watchdog declared a capture leg dead.
+/// Why the death watchdog declared a capture leg dead. Raised by RecorderWatchdog, once per
+/// watchdog. MicStopped covers any capture source that stops running.
 /// </summary>
 public enum RecordingDeathReason
 {

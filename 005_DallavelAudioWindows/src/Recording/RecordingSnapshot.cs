@@ -1,41 +1,5 @@
 namespace Dallavel.Audio.Windows.Recording;
 
-public enum RecordingPhase
-{
-    Idle,
-    Starting,
-    Recording,
-    Stopping,
-    Finalized,
-    Failed,
-}
-
-public enum CaptureMode
-{
-    DeviceLoopback,
-    ProcessLoopback,
-}
-
-public enum AecStatus
-{
-    Disabled,
-    Requested,
-    Engaged,
-    UnsupportedDevice,
-    Failed,
-}
-
-/// <summary>
-/// Raised by RecorderWatchdog, once per watchdog. MicStopped covers any capture source that stops
-/// running.
-/// </summary>
-public enum RecordingDeathReason
-{
-    MicStopped,
-    FileStagnant,
-    WriterNotWriting,
-}
-
 /// <summary>
 /// Immutable state for display. Change it with a with-expression. The three trailing flags are
 /// optional, so existing constructor calls keep compiling.

@@ -7,7 +7,7 @@ namespace Dallavel.Audio.Windows.Writer;
 /// 用 ffmpeg 子进程写双轨 AAC M4A。
 /// 本类负责 ffmpeg 生命周期：15 秒 Finalize 超时 + 超时后 Kill。
 /// </summary>
-public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe) : IDualTrackWriter
+public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe, bool includeMic = true, bool includeSystem = true) : IDualTrackWriter
 {
     private readonly string _path = path;
     private readonly string _ffmpegExe = ffmpegExe;
@@ -19,6 +19,9 @@ public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe) : IDual
     private Process? _proc;
     private NamedPipeServerStream? _sysPipe;
     private NamedPipeServerStream? _micPipe;
+    // Blocks written before ffmpeg has opened a pipe wait here (at most 10 s of audio).
+    private readonly MemoryStream _sysPending = new(), _micPending = new();
+    private const int MaxPendingBytes = 48000 * 4 * 10;
     // 统一口径为“已送给 ffmpeg 的 PCM 时间轴”。
     private long _systemFrames;
     private long _micFrames;
@@ -44,16 +47,18 @@ public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe) : IDual
             string mp = _pipeBase + "_mic";
             // Each pipe allows only one instance, and ffmpeg opens it as the client. The 1 MiB out
             // buffer absorbs short encoder stalls.
-            _sysPipe = new NamedPipeServerStream(sp, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
-            _micPipe = new NamedPipeServerStream(mp, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
+            // A track that is not recorded gets neither a pipe nor an input, as in MfDualTrackWriter.
+            _sysPipe = !includeSystem ? null : new NamedPipeServerStream(sp, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
+            _micPipe = !includeMic ? null : new NamedPipeServerStream(mp, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
 
             // Input order fixes track order: the system pipe is input 0 and becomes the first
             // track, and mic becomes the second.
             string args = string.Join(" ",
                 "-hide_banner -loglevel error -y",
-                "-f s16le -ar 48000 -ac 2 -i \\\\.\\pipe\\" + sp,
-                "-f s16le -ar 48000 -ac 2 -i \\\\.\\pipe\\" + mp,
-                "-map 0:a -map 1:a -c:a aac -b:a 128k",
+                includeSystem ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(sp) : "",
+                includeMic ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(mp) : "",
+                includeSystem && includeMic ? "-map 0:a -map 1:a" : "-map 0:a",
+                "-c:a aac -b:a 128k",
                 "-movflags empty_moov+frag_keyframe -frag_duration 10000000",
                 "-f mp4",
                 "\"" + _path + "\"");
@@ -69,24 +74,43 @@ public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe) : IDual
             Process? proc = Process.Start(si);
             if (proc == null) throw new InvalidOperationException("ffmpeg failed to start");
             _proc = proc;
+            proc.BeginErrorReadLine();   // drained, so a chatty ffmpeg never blocks on a full stderr
 
-            // ffmpeg 以客户端形式连接，启动写入前先等它连上。
-            _sysPipe.WaitForConnectionAsync().Wait(TimeSpan.FromSeconds(10));
-            _micPipe.WaitForConnectionAsync().Wait(TimeSpan.FromSeconds(10));
+            // ffmpeg opens its second input only after it has read from the first, so the mic
+            // pipe is waited for only when it is the sole input; until it connects, its blocks
+            // wait in _micPending.
+            _sysPipe?.WaitForConnectionAsync().Wait(TimeSpan.FromSeconds(10));
+            var micConnected = _micPipe?.WaitForConnectionAsync();
+            if (_sysPipe == null) micConnected?.Wait(TimeSpan.FromSeconds(10));
         }
     }
 
-    public void WriteSystem(byte[] pcm, int bytes) => Write(_sysPipe, ref _systemFrames, pcm, bytes);
-    public void WriteMic(byte[] pcm, int bytes) => Write(_micPipe, ref _micFrames, pcm, bytes);
+    /// <summary>ffmpeg's address of a pipe. Off Windows .NET serves a named pipe as a Unix socket
+    /// in the temp folder.</summary>
+    private static string PipeAddress(string name) => OperatingSystem.IsWindows()
+        ? "\\\\.\\pipe\\" + name
+        : "unix:" + Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name);
 
-    private void Write(NamedPipeServerStream? pipe, ref long frames, byte[] pcm, int bytes)
+    public void WriteSystem(byte[] pcm, int bytes) => Write(_sysPipe, _sysPending, ref _systemFrames, pcm, bytes);
+    public void WriteMic(byte[] pcm, int bytes) => Write(_micPipe, _micPending, ref _micFrames, pcm, bytes);
+
+    private void Write(NamedPipeServerStream? pipe, MemoryStream pending, ref long frames, byte[] pcm, int bytes)
     {
         lock (_lock)
         {
-            if (pipe == null || _finalized || bytes <= 0 || !pipe.IsConnected) return;
+            if (pipe == null || _finalized || bytes <= 0) return;
             try
             {
-                pipe.Write(pcm, 0, bytes);
+                if (!pipe.IsConnected)
+                {
+                    if (pending.Length + bytes > MaxPendingBytes) return;
+                    pending.Write(pcm, 0, bytes);
+                }
+                else
+                {
+                    if (pending.Length > 0) { pending.WriteTo(pipe); pending.SetLength(0); }
+                    pipe.Write(pcm, 0, bytes);
+                }
                 // Frames are counted only after the write succeeds.
                 frames += bytes / BytesPerFrame;
             }

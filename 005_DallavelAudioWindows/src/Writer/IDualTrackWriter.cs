@@ -16,5 +16,5 @@ public interface IDualTrackWriter : IDisposable
     /// source has been Stop()'d.</summary>
     void FinalizeFile();
     /// <summary>(System, Mic) seconds committed to the writer so far.</summary>
-    System.ValueTuple<double, double> WrittenSeconds { get; }
+    (double SystemSeconds, double MicSeconds) WrittenSeconds { get; }
 }
