@@ -20,7 +20,7 @@ public static class DataFolders
     /// </summary>
     public const string ProfileVariable = "VELDALIO_PROFILE_ROOT";
 
-    static string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+    static string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
 
     static string LocalData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
@@ -41,9 +41,10 @@ public static class DataFolders
 
     /// <summary>
     /// The working folder inside the Documents library, resolved the same way as
-    /// <see cref="ProfileRoot"/>. See <see cref="IsLegacyDocumentsRoot"/>.
+    /// <see cref="ProfileRoot"/>, and inside the sandbox when <see cref="ProfileVariable"/> is set.
+    /// See <see cref="IsLegacyDocumentsRoot"/>.
     /// </summary>
-    public static string DocumentsRoot => Resolve(Documents);
+    public static string DocumentsRoot => Resolve(ProfileOverride ?? Documents);
 
     /// <summary>
     /// Returns parent\Name when it exists, else parent\LegacyName when that exists, else
