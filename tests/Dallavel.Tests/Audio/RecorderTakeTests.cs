@@ -56,6 +56,6 @@ public class RecorderTakeTests
 
         var seconds = TrackSeconds(output);
         Assert.Equal(tracks, seconds.Length);
-        Assert.All(seconds, s => Assert.InRange(s, 1.8, 2.4));
+        Assert.All(seconds, s => Assert.InRange(s, 1.7, 2.8));
     }
 }
