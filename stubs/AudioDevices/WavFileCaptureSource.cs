@@ -12,7 +12,6 @@ public sealed class WavFileCaptureSource : IAudioCaptureSource
 {
     private readonly byte[] _data;
     private readonly object _gate = new();
-    private Timer? _timer;
     private long _startTick;
     private long _framesSent;
     private volatile bool _running;
@@ -58,6 +57,14 @@ public sealed class WavFileCaptureSource : IAudioCaptureSource
         return new WavFileCaptureSource(path, "mic (" + Path.GetFileName(path) + ")");
     }
 
+    /// <summary>The microphones a device list shows: the VELDALIO_MIC_WAV file, if set.</summary>
+    public static IEnumerable<(string Id, string Name)> Microphones()
+    {
+        var path = Environment.GetEnvironmentVariable("VELDALIO_MIC_WAV");
+        if (!string.IsNullOrWhiteSpace(path))
+            yield return (path, "mic (" + Path.GetFileName(path) + ")");
+    }
+
     public void Start()
     {
         lock (_gate)
@@ -66,7 +73,9 @@ public sealed class WavFileCaptureSource : IAudioCaptureSource
             _startTick = Stopwatch.GetTimestamp();
             _framesSent = 0;
             _running = true;
-            _timer = new Timer(_ => Tick(), null, 20, 20);
+            // Its own thread, as a device's capture thread: pool timers starved under load would
+            // hand over late the frames due during a pause.
+            new Thread(() => { while (_running) { Thread.Sleep(20); Tick(); } }) { IsBackground = true, Name = SourceName }.Start();
         }
     }
 
@@ -94,8 +103,6 @@ public sealed class WavFileCaptureSource : IAudioCaptureSource
         {
             if (!_running) return;
             _running = false;
-            _timer?.Dispose();
-            _timer = null;
         }
         Stopped?.Invoke(null);
     }

@@ -13,6 +13,7 @@ using Dallavel.Cloud;
 using Dallavel.Core.Logic;
 using Dallavel.Core.Models;
 using Dallavel.Core.Storage;
+using Dallavel.Stubs.AudioDevices;
 using Dallavel.Transcription;
 
 namespace Dallavel.App.Platform;
@@ -77,7 +78,7 @@ public sealed class WindowsRecordingBackend : IRecordingBackend, IDisposable
         var settings = _settings();
         var recorder = new Recorder(
             outputPath,
-            p => new MfDualTrackWriter(p, true, true),
+            p => OperatingSystem.IsWindows() ? new MfDualTrackWriter(p, true, true) : new FfmpegDualTrackWriter(p, "ffmpeg"),
             targetPid,
             includeMic,
             _log)
@@ -85,7 +86,12 @@ public sealed class WindowsRecordingBackend : IRecordingBackend, IDisposable
             UseAec = useAec,
             IncludeSystem = settings.IncludeSystem,
             MicrophoneDeviceId = settings.MicrophoneDeviceId,
-            SourceWriterFactory = (p, mic, system) => new MfDualTrackWriter(p, mic, system),
+            SourceWriterFactory = (p, mic, system) => OperatingSystem.IsWindows()
+                ? new MfDualTrackWriter(p, mic, system) : new FfmpegDualTrackWriter(p, "ffmpeg", mic, system),
+            // Off Windows there are no WASAPI devices: WAV stand-ins play as system audio and microphone.
+            SystemFactory = OperatingSystem.IsWindows() ? null : WavFileCaptureSource.ForSystem,
+            MicrophoneFactory = OperatingSystem.IsWindows() ? null : WavFileCaptureSource.ForMicrophone,
+            WatchDevices = OperatingSystem.IsWindows(),
         };
 
         recorder.StateChanged += snap =>

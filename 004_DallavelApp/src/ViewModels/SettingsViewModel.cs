@@ -898,6 +898,13 @@ public partial class SettingsViewModel : ObservableObject
         Microphones.Add(new MicrophoneOption(null, Platform.LocalizationService.T("跟随系统默认麦克风", "Default system microphone")));
         try
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // No WASAPI off Windows: the recorder's stand-in microphone is listed instead.
+                foreach (var (id, name) in Dallavel.Stubs.AudioDevices.WavFileCaptureSource.Microphones())
+                    Microphones.Add(new MicrophoneOption(id, name));
+                return;
+            }
             using var enumerator = new NAudio.CoreAudioApi.MMDeviceEnumerator();
             foreach (var device in enumerator.EnumerateAudioEndPoints(
                          NAudio.CoreAudioApi.DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active))
