@@ -9,6 +9,9 @@ public static class UpdateInstaller
 {
     private const string UpdateSigningPublicKey = "UPDATE_SIGNING_PUBLIC_KEY_BASE64";
 
+    /// <summary>The app's executable: Veldalio.exe on Windows, the apphost Veldalio elsewhere.</summary>
+    private static readonly string ExecutableName = OperatingSystem.IsWindows() ? "Veldalio.exe" : "Veldalio";
+
     /// <summary>
     /// Copies only the top-level runtime files into "host", so the helper runs from a copy rather
     /// than from files it will replace.
@@ -21,11 +24,11 @@ public static class UpdateInstaller
         foreach (var file in Directory.EnumerateFiles(sourceFull))
         {
             var name = Path.GetFileName(file);
-            if (name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".deps.json", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase) || name.Equals("Veldalio.exe", StringComparison.OrdinalIgnoreCase))
+            if (name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".deps.json", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".runtimeconfig.json", StringComparison.OrdinalIgnoreCase) || name.Equals(ExecutableName, StringComparison.OrdinalIgnoreCase))
                 File.Copy(file, Path.Combine(host, name), true);
         }
         File.WriteAllText(Path.Combine(directory, "plan.json"), JsonSerializer.Serialize(plan));
-        return Path.Combine(host, "Veldalio.exe");
+        return Path.Combine(host, ExecutableName);
     }
     public static async Task<int> RunAsync(string planPath)
     {
@@ -40,9 +43,9 @@ public static class UpdateInstaller
             var plan = JsonSerializer.Deserialize<UpdatePlan>(await File.ReadAllTextAsync(planPath)) ?? throw new InvalidDataException("Invalid update plan");
             target = Path.GetFullPath(plan.TargetDirectory);
             var parentPath = Path.GetFullPath(plan.ParentExecutable);
-            // The target must not be a drive root, the parent must be Veldalio.exe inside it, and
+            // The target must not be a drive root, the parent must be the executable inside it, and
             // the archive must be update.zip beside plan.json.
-            if (target == Path.GetPathRoot(target) || !Path.Combine(target, "Veldalio.exe").Equals(parentPath, StringComparison.OrdinalIgnoreCase) || !Path.GetFullPath(plan.ArchivePath).Equals(Path.Combine(directory, "update.zip"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid update target");
+            if (target == Path.GetPathRoot(target) || !Path.Combine(target, ExecutableName).Equals(parentPath, StringComparison.OrdinalIgnoreCase) || !Path.GetFullPath(plan.ArchivePath).Equals(Path.Combine(directory, "update.zip"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Invalid update target");
             // Re-verifies signed bytes and content; a compromised parent cannot substitute an unsigned executable/archive.
             var release = UpdateService.ValidateManifest(plan.SignedManifest, UpdateSigningPublicKey);
             await UpdateService.VerifyArchiveAsync(plan.ArchivePath, release);
@@ -54,7 +57,7 @@ public static class UpdateInstaller
             var extracted = Path.Combine(directory, "extracted-" + Guid.NewGuid().ToString("N"));
             ExtractChecked(plan.ArchivePath, extracted);
             // The extracted executable is verified before any replacement. Wait for the parent so no file is locked; rollback restores partial copies if file locks remain.
-            if (FileVersionInfo.GetVersionInfo(Path.Combine(extracted, "Veldalio.exe")).FileVersion != release.Version) throw new InvalidDataException("Executable version does not match signed manifest");
+            if (FileVersionInfo.GetVersionInfo(Path.Combine(extracted, ExecutableName)).FileVersion != release.Version) throw new InvalidDataException("Executable version does not match signed manifest");
             // Every staged file passes the user-data rule before any target file is touched.
             foreach (var staged in Directory.EnumerateFiles(extracted, "*", SearchOption.AllDirectories)) AssertInstallRelative(Path.GetRelativePath(extracted, staged));
             // Set only once the package is fully verified, so earlier failures never relaunch from
@@ -150,7 +153,7 @@ public static class UpdateInstaller
             if (normalized.EndsWith('/')) Directory.CreateDirectory(destination);
             else { Directory.CreateDirectory(Path.GetDirectoryName(destination)!); entry.ExtractToFile(destination, false); }
         }
-        if (!File.Exists(Path.Combine(full, "Veldalio.exe"))) throw new InvalidDataException("Update lacks Veldalio.exe");
+        if (!File.Exists(Path.Combine(full, ExecutableName))) throw new InvalidDataException("Update lacks " + ExecutableName);
     }
     public static void InstallWithRollback(string source, string target, string backup, Action<int>? afterFile = null)
     {

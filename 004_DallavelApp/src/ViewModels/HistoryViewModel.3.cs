@@ -279,8 +279,9 @@ public partial class HistoryViewModel
         try
         {
             // Progress<T> raises its callback on the context it was created on, so the streamed
-            // text is set on the UI thread.
-            await _chat.AskAsync(chat, question, items, cts.Token, new Progress<string>(text => StreamingAnswer = text));
+            // text is set on the UI thread. Reports still queued when the answer ends arrive after
+            // the finally below, so they are dropped once Asking is cleared.
+            await _chat.AskAsync(chat, question, items, cts.Token, new Progress<string>(text => { if (Asking) StreamingAnswer = text; }));
             // Pin only after a successful answer.
             ChatPinned = true;
             // The user may switch conversations while the answer streams. Only refresh the visible

@@ -139,14 +139,14 @@ public partial class HistoryWindow : Window
     protected override void OnInitialized()
     {
         base.OnInitialized();
-        DataTemplates.Add(new FuncDataTemplate<DocumentHeader>((header, _) =>
+        DataTemplates.Add(new FuncDataTemplate<DocumentHeader>(header => header is not null, (header, _) =>
         {
             var sections = BuildRecordSections();
             sections.DataContext = header.Owner;
             return sections;
         }));
-        DataTemplates.Add(new FuncDataTemplate<TranscriptHint>((_, _) => BuildTranscriptHint()));
-        DataTemplates.Add(new FuncDataTemplate<MeetingMessage>((_, _) => BuildMessageCard()));
+        DataTemplates.Add(new FuncDataTemplate<TranscriptHint>(hint => hint is not null, (_, _) => BuildTranscriptHint()));
+        DataTemplates.Add(new FuncDataTemplate<MeetingMessage>(message => message is not null, (_, _) => BuildMessageCard()));
     }
 
     /// <summary>The inline chat's two columns follow the view model, which collapses them to zero

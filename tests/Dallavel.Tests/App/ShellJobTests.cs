@@ -144,7 +144,7 @@ public class ShellJobTests
         Assert.Equal(AppContext.BaseDirectory, plan.TargetDirectory);
         Assert.Equal(Environment.ProcessId, plan.ParentProcessId);
         Assert.True(File.Exists(Path.Combine(root, "pending.json")));
-        // This host has no Veldalio.exe to run as the helper: the install stops with the app kept.
+        // The helper refuses a plan outside the profile's updates folder: the install stops with the app kept.
         Assert.False(exited);
         Assert.False(vm.Busy);
     }
