@@ -59,7 +59,7 @@ public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe, bool in
                 includeMic ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(mp) : "",
                 includeSystem && includeMic ? "-map 0:a -map 1:a" : "-map 0:a",
                 "-c:a aac -b:a 128k",
-                "-movflags empty_moov+frag_keyframe -frag_duration 10000000",
+                "-movflags empty_moov+frag_keyframe -frag_duration 10000000 -flush_packets 1",
                 "-f mp4",
                 "\"" + _path + "\"");
 
