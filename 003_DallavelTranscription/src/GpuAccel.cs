@@ -29,8 +29,8 @@ public static class GpuAdapters
     private static IReadOnlyList<GpuAdapter> Enumerate()
     {
         var found = new List<GpuAdapter>();
-        // dxgi.dll exists only on Windows, so every other platform gets the empty list.
-        if (!OperatingSystem.IsWindows()) return found;
+        // dxgi.dll exists only on Windows, so every other platform gets the stand-in's adapter (stubs/Gpu).
+        if (!OperatingSystem.IsWindows()) return StandInGpu.List();
         try
         {
             // This interface id has to match the vtable slots used below, or the slot numbers

@@ -1,7 +1,9 @@
 /* Stand-in for the transcribe.cpp 0.4.2 native library (transcribe.dll), which cannot be had here.
  * It exposes exactly the C functions and struct layouts that Dallavel.Transcription.TranscribeCpp
- * calls and checks. It recognizes no words: a run describes the voiced spans it finds in the
- * samples it is given (their times and pitch), so the text always comes from the audio.
+ * calls and checks. Its devices are the CPU and, when the Vulkan backend is started, a Vulkan
+ * device standing for the stand-in graphics card of stubs/Gpu; both compute alike. It recognizes
+ * no words: a run describes the voiced spans it finds in the samples it is given (their times and
+ * pitch), so the text always comes from the audio.
  * Built by stubs/build.sh (or 003's csproj) into <app>/transcribe-cpp/transcribe.dll. */
 #include <math.h>
 #include <stdbool.h>
@@ -34,7 +36,9 @@ enum { OK = 0, ERR_INVALID_ARG = 1, ERR_FILE = 3, ERR_BACKEND = 8, ERR_NOT_INITI
 static transcribe_log_cb log_cb;
 static void *log_user;
 static uint32_t backends;
-static int cpu_device = 1;
+static int cpu_device = 1, gpu_device = 2;
+/* The stand-in card: the name and memory stubs/Gpu/StandInGpu.cs gives the adapter. */
+static const uint64_t gpu_memory = 4ull << 30;
 
 EXPORT size_t transcribe_abi_struct_size(int id)
 {
@@ -65,8 +69,6 @@ EXPORT const char *transcribe_status_string(int status)
 
 EXPORT void transcribe_log_set(transcribe_log_cb cb, void *user) { log_cb = cb; log_user = user; }
 
-static void say(int level, const char *text) { if (log_cb) log_cb(level, text, log_user); }
-
 EXPORT void transcribe_backend_init_params_init(struct transcribe_backend_init_params *p)
 { memset(p, 0, sizeof *p); p->struct_size = sizeof *p; p->allowed_backends = 1; }
 EXPORT void transcribe_device_info_init(struct transcribe_device_info *p) { memset(p, 0, sizeof *p); p->struct_size = sizeof *p; }
@@ -78,20 +80,29 @@ EXPORT void transcribe_run_params_init(struct transcribe_run_params *p) { memset
 EXPORT int transcribe_init_backends_ex(const struct transcribe_backend_init_params *p)
 {
     if (!p || !(p->allowed_backends & 1)) return ERR_INVALID_ARG;
-    /* Only the CPU exists here; a Vulkan request is noted and left out. */
-    if (p->allowed_backends & 4) say(2, "stand-in: no Vulkan backend, CPU only");
-    backends = 1;
+    /* The CPU, and Vulkan when asked for. */
+    backends = p->allowed_backends & 5;
     return OK;
 }
 
-EXPORT int transcribe_device_count(void) { return backends ? 1 : 0; }
-EXPORT void *transcribe_device_get(int index) { return backends && index == 0 ? &cpu_device : NULL; }
+/* The Vulkan device comes first, as ggml lists GPUs before the CPU. */
+EXPORT int transcribe_device_count(void) { return !backends ? 0 : (backends & 4) ? 2 : 1; }
+EXPORT void *transcribe_device_get(int index)
+{
+    if (index < 0 || index >= transcribe_device_count()) return NULL;
+    return (backends & 4) && index == 0 ? &gpu_device : &cpu_device;
+}
 
 EXPORT int transcribe_device_get_info(void *dev, struct transcribe_device_info *d)
 {
-    if (dev != &cpu_device || !d) return ERR_INVALID_ARG;
-    d->name = "CPU"; d->description = "CPU"; d->kind = "cpu"; d->device_id = "cpu0";
-    d->memory_total = d->memory_free = 0; d->device_type = 0;
+    if (!d) return ERR_INVALID_ARG;
+    if (dev == &cpu_device) {
+        d->name = "CPU"; d->description = "CPU"; d->kind = "cpu"; d->device_id = "cpu0";
+        d->memory_total = d->memory_free = 0; d->device_type = 0;
+    } else if (dev == &gpu_device && (backends & 4)) {
+        d->name = "Vulkan0"; d->description = "Stand-in GPU"; d->kind = "gpu"; d->device_id = "vulkan0";
+        d->memory_total = d->memory_free = gpu_memory; d->device_type = 1;
+    } else return ERR_INVALID_ARG;
     return OK;
 }
 
@@ -100,12 +111,14 @@ EXPORT int transcribe_model_load_file(const char *path, const struct transcribe_
     if (!path || !p || !out) return ERR_INVALID_ARG;
     *out = NULL;
     if (!backends) return ERR_NOT_INITIALIZED;
-    if (p->backend != 1) return ERR_BACKEND;
+    /* 1 = CPU; 3 = Vulkan, on the Vulkan device once that backend is started. */
+    bool gpu = p->backend == 3;
+    if (!(p->backend == 1 || (gpu && (backends & 4) && p->device == &gpu_device))) return ERR_BACKEND;
     FILE *f = fopen(path, "rb");
     if (!f) return ERR_FILE;
     fclose(f);
     transcribe_model *m = calloc(1, sizeof *m);
-    strcpy(m->backend, "CPU");
+    strcpy(m->backend, gpu ? "Vulkan" : "CPU");
     *out = m;
     return OK;
 }

@@ -29,7 +29,7 @@ public class TranscriptionTests
         var model = Path.Combine(Path.GetDirectoryName(wav)!, "Qwen3-ASR-0.6B-Q8_0.gguf");
         File.WriteAllBytes(model, [0]);
         var start = new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.Zero);
-        using var engine = (ISpeechTranscriber)await SpeechEngines.CreateAsync("qwen3-asr-0.6b", model);
+        using var engine = (ISpeechTranscriber)await SpeechEngines.CreateAsync("qwen3-asr-0.6b", model, allowGpu: false);
 
         var track = await new TranscriptionPipeline(engine).TranscribeTrackAsync(wav, 0, Channel.System, start);
         TranscriptionPipeline.Commit(wav, [track], engine.Source);
