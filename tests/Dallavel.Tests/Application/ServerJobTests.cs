@@ -18,6 +18,7 @@ public sealed class ApplicationStandInsCollection { }
 public sealed class ServerJobTests : IDisposable
 {
     static readonly string[] Variables = ["VELDALIO_PROFILE_ROOT", "VELDALIO_UPDATE_FEED", "VELDALIO_MODEL_HOST", "VELDALIO_MODEL_MIRROR"];
+    readonly string?[] _before = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
     readonly string _profile = Directory.CreateTempSubdirectory("appl-servers-").FullName;
     readonly SettingsStore _store;
     readonly PrivacyPolicy _policy;
@@ -170,7 +171,7 @@ public sealed class ServerJobTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var name in Variables) Environment.SetEnvironmentVariable(name, null);
+        for (var i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _before[i]);
         Directory.Delete(_profile, true);
     }
 }

@@ -15,6 +15,7 @@ public sealed class CloudStandIns : IDisposable
     readonly StubServer _aws = StubServer.Start("aws");
     readonly StubServer _dashscope = StubServer.Start("dashscope", 0, new StubOptions { FailTask = "Access denied to the model." });
     static readonly string[] Variables = ["VELDALIO_PROFILE_ROOT", "VELDALIO_TRANSCRIBE_STREAMING", "VELDALIO_AWS_ENDPOINT", "VELDALIO_DASHSCOPE_WS"];
+    readonly string?[] _before = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
 
     public CloudStandIns()
     {
@@ -40,7 +41,7 @@ public sealed class CloudStandIns : IDisposable
     public void Dispose()
     {
         try { CredentialStore.Delete("awsAccessKey"); CredentialStore.Delete("awsSecretKey"); } catch { }
-        foreach (var name in Variables) Environment.SetEnvironmentVariable(name, null);
+        for (var i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _before[i]);
         _aws.Dispose();
         _dashscope.Dispose();
         Directory.Delete(Profile, true);

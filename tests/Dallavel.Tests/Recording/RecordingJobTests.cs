@@ -49,6 +49,7 @@ public class RecordingJobTests
         Thread.Sleep(3000);
         session.Stop();
         wall.Stop();
+        Environment.SetEnvironmentVariable("VELDALIO_SYSTEM_WAV", null);
 
         var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=duration -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
         var seconds = probe.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => double.Parse(l, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
