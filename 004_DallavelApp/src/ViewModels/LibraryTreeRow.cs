@@ -132,24 +132,10 @@ public partial class LibraryTreeRow : ObservableObject
         set => Recording = value;
     }
 
-    private DateTime _today = DateTime.Today;
-
-    /// <summary>Dates the row against the given day, so its caption reads "today" or a date.</summary>
+    /// <summary>Called by the sidebar builder with the day it lists against; no row text reads it.</summary>
     public void RelativeTo(DateTime today)
     {
-        _today = today.Date;
-        OnPropertyChanged(nameof(DateText));
     }
-
-    /// <summary>The recording's day, relative to the day given to <see cref="RelativeTo"/>.</summary>
-    public string DateText => Recording is not { } item ? ""
-        : item.StartedAt.LocalDateTime.Date == _today
-            ? Dallavel.App.Platform.LocalizationService.T("今天", "Today")
-            : item.StartedAt.LocalDateTime.Date == _today.AddDays(-1)
-                ? Dallavel.App.Platform.LocalizationService.T("昨天", "Yesterday")
-                : item.StartedAt.LocalDateTime.ToString("yyyy-MM-dd");
-
-    partial void OnRecordingChanged(LibraryItem? value) => OnPropertyChanged(nameof(DateText));
 }
 
 /// <summary>The kinds of sidebar row beyond folders and recordings.</summary>
