@@ -3,6 +3,12 @@
 // calls. No neural models run: speech runs are found by energy, each run gets a spectral
 // embedding, and runs are clustered by cosine distance against the threshold. Everything is
 // computed from the samples handed in; the model paths are only carried along.
+// It now also stands in for the offline recognizer that runs Qwen3-ASR on the CPU: loading
+// fails, as the real loader does, when a model file named in the config is missing, and it
+// recognizes no words: like stubs/transcribe-cpp, the text describes the voiced spans of the
+// samples (their times and pitch).
+using System.Globalization;
+
 namespace SherpaOnnx;
 
 public struct OfflineSpeakerSegmentationPyannoteModelConfig
@@ -137,6 +143,65 @@ public class SpeakerEmbeddingExtractor : IDisposable
     public void Dispose() { }
 }
 
+public struct OfflineQwen3AsrModelConfig
+{
+    public string ConvFrontend;
+    public string Encoder;
+    public string Decoder;
+    public string Tokenizer;
+}
+
+public struct OfflineModelConfig
+{
+    public OfflineQwen3AsrModelConfig Qwen3Asr;
+    public int NumThreads;
+}
+
+public struct OfflineRecognizerConfig
+{
+    public OfflineModelConfig ModelConfig;
+}
+
+public class OfflineRecognizerResult
+{
+    public string Text { get; internal set; } = "";
+}
+
+public class OfflineStream : IDisposable
+{
+    internal readonly List<float> Samples = new();
+
+    public OfflineRecognizerResult Result { get; } = new();
+
+    public void AcceptWaveform(int sampleRate, float[] samples)
+    {
+        if (sampleRate != Voice.Rate) throw new ArgumentException("16 kHz expected", nameof(sampleRate));
+        Samples.AddRange(samples);
+    }
+
+    public void Dispose() { }
+}
+
+public class OfflineRecognizer : IDisposable
+{
+    /// <summary>Fails when the Qwen3-ASR model files or the tokenizer folder are not there.</summary>
+    public OfflineRecognizer(OfflineRecognizerConfig config)
+    {
+        var qwen = config.ModelConfig.Qwen3Asr;
+        foreach (var (name, file) in new[] { ("conv frontend", qwen.ConvFrontend), ("encoder", qwen.Encoder), ("decoder", qwen.Decoder) })
+            if (string.IsNullOrEmpty(file) || !File.Exists(file))
+                throw new InvalidOperationException($"qwen3-asr {name} '{file}' does not exist");
+        if (string.IsNullOrEmpty(qwen.Tokenizer) || !Directory.Exists(qwen.Tokenizer))
+            throw new InvalidOperationException($"qwen3-asr tokenizer '{qwen.Tokenizer}' does not exist");
+    }
+
+    public OfflineStream CreateStream() => new();
+
+    public void Decode(OfflineStream stream) => stream.Result.Text = Voice.Describe(stream.Samples.ToArray());
+
+    public void Dispose() { }
+}
+
 /// <summary>The signal measures behind the stand-in.</summary>
 static class Voice
 {
@@ -200,6 +265,72 @@ static class Voice
         if (frames == 0) return new float[Bands];
         var mean = sums.Average();
         return sums.Select(x => (float)((x - mean) / frames)).ToArray();
+    }
+
+    /// <summary>
+    /// Each voiced span (20 ms frames louder than -45 dBFS and within 26 dB of the loudest, ended by
+    /// 200 ms below that, at least 100 ms long) as its times and mean pitch; empty under 0.1 s.
+    /// </summary>
+    public static string Describe(float[] samples)
+    {
+        const int frame = 320;
+        if (samples.Length < 1600) return "";
+        var frames = samples.Length / frame;
+        var rms = new double[frames];
+        for (var f = 0; f < frames; f++)
+        {
+            double sum = 0;
+            for (var i = 0; i < frame; i++) sum += samples[f * frame + i] * (double)samples[f * frame + i];
+            rms[f] = Math.Sqrt(sum / frame);
+        }
+        var threshold = Math.Max(0.0056, rms.Max() / 20);
+        var lines = new List<string>();
+        for (var f = 0; f < frames;)
+        {
+            if (rms[f] < threshold) { f++; continue; }
+            int start = f, quiet = 0, end = f;
+            while (f < frames && quiet < 10) { if (rms[f] < threshold) quiet++; else { quiet = 0; end = f; } f++; }
+            if (end - start + 1 < 5) continue;
+            double hz = 0;
+            var voiced = 0;
+            for (var g = start; g + 2 <= end; g += 2)
+            {
+                var h = Pitch(samples.AsSpan(g * frame, 2 * frame));
+                if (h > 0) { hz += h; voiced++; }
+            }
+            lines.Add(voiced > 0
+                ? string.Create(CultureInfo.InvariantCulture, $"Voice from {start * 0.02:F2} to {(end + 1) * 0.02:F2} seconds at about {Math.Round(hz / voiced, MidpointRounding.AwayFromZero)} hertz.")
+                : string.Create(CultureInfo.InvariantCulture, $"Sound from {start * 0.02:F2} to {(end + 1) * 0.02:F2} seconds."));
+        }
+        return string.Join(" ", lines);
+    }
+
+    /// <summary>Pitch of a 40 ms frame by autocorrelation over 60..400 Hz; 0 when nothing periodic.</summary>
+    static double Pitch(ReadOnlySpan<float> x)
+    {
+        static double Lag(ReadOnlySpan<float> s, int lag)
+        {
+            double r = 0;
+            for (var i = 0; i + lag < s.Length; i++) r += s[i] * (double)s[i + lag];
+            return r;
+        }
+        var e = Lag(x, 0);
+        if (e <= 0) return 0;
+        int best = 0;
+        double bestR = 0;
+        for (var lag = Rate / 400; lag <= Rate / 60 && lag < x.Length; lag++)
+        {
+            var r = Lag(x, lag);
+            if (r > bestR) { bestR = r; best = lag; }
+        }
+        if (best == 0 || bestR <= 0.3 * e) return 0;
+        // The shortest period nearly as strong as the best, so a multiple of it is not taken instead.
+        for (var lag = Rate / 400; lag < best; lag++)
+        {
+            var r = Lag(x, lag);
+            if (r > 0.9 * bestR && r >= Lag(x, lag - 1) && r >= Lag(x, lag + 1)) return (double)Rate / lag;
+        }
+        return (double)Rate / best;
     }
 
     public static double Cosine(float[] a, float[] b)

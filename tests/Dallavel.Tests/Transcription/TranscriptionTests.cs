@@ -43,6 +43,24 @@ public class TranscriptionTests
     }
 
     [Fact]
+    public async Task QwenOnnxFolderIsTranscribedOnTheCpu()
+    {
+        var wav = Wav((0.5, 0), (2.0, 200), (1.0, 0), (1.5, 120), (0.5, 0));
+        var folder = Path.Combine(Path.GetDirectoryName(wav)!, "qwen3-asr-0.6b");
+        Directory.CreateDirectory(Path.Combine(folder, "tokenizer"));
+        foreach (var file in new[] { "conv_frontend.onnx", "encoder.int8.onnx", "decoder.int8.onnx" })
+            File.WriteAllBytes(Path.Combine(folder, file), []);
+        using var engine = (ISpeechTranscriber)await SpeechEngines.CreateAsync("qwen3-asr-0.6b", folder, allowGpu: false);
+
+        var track = await new TranscriptionPipeline(engine).TranscribeTrackAsync(wav, 0, Channel.System, DateTimeOffset.UnixEpoch);
+
+        Assert.Equal("CPU", engine.Device);
+        Assert.Equal(2, track.Entries.Count);
+        Assert.Contains("200 hertz", track.Entries[0].Text);
+        Assert.Contains("120 hertz", track.Entries[1].Text);
+    }
+
+    [Fact]
     public async Task SpeakerSeparationLabelsEntriesBySegment()
     {
         var wav = Wav((2, 140), (1, 0), (2, 520), (1, 0), (2, 140));
