@@ -159,9 +159,9 @@ public partial class HistoryViewModel
     private void RevealRecording()
     {
         if (Selected is null) return;
-        var info = new ProcessStartInfo("explorer.exe") { UseShellExecute = true };
-        // The quotes keep paths with spaces as one argument to /select.
-        info.Arguments = "/select,\"" + Selected.AudioPath + "\"";
+        var info = new ProcessStartInfo(OperatingSystem.IsWindows() ? "explorer.exe" : "xdg-open") { UseShellExecute = true };
+        // The quotes keep paths with spaces as one argument to /select; xdg-open opens the containing folder.
+        info.Arguments = OperatingSystem.IsWindows() ? "/select,\"" + Selected.AudioPath + "\"" : "\"" + Path.GetDirectoryName(Selected.AudioPath) + "\"";
         try { Process.Start(info); }
         catch (Exception ex) { JobStatus = ex.Message; }
     }

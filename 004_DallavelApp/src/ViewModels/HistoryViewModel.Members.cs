@@ -218,7 +218,7 @@ public partial class HistoryViewModel
     [ObservableProperty] private bool _chatPinned;   // 保持
     partial void OnChatPinnedChanged(bool value) => OnPropertyChanged(nameof(ChatScopeLabel));
 
-    partial void OnFolderFilterChanged(string? value)
+    partial void OnFolderFilterChanged(string value)
     {
         // Keeps the multi-selection across folder changes.
         RefreshList();

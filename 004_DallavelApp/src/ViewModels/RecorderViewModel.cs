@@ -207,8 +207,8 @@ public partial class RecorderViewModel : ObservableObject
         try
         {
             // The path is quoted so that folders with spaces still select the right file.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                "explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(OperatingSystem.IsWindows() ? "explorer.exe" : "xdg-open",
+                OperatingSystem.IsWindows() ? $"/select,\"{path}\"" : $"\"{System.IO.Path.GetDirectoryName(path)}\"") { UseShellExecute = true });
         }
         catch (Exception ex) { ErrorMessage = ex.Message; }
     }

@@ -261,7 +261,7 @@ public partial class SettingsViewModel : ObservableObject
         {
             // Quoted so a folder name with spaces reaches Explorer as one argument.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                "explorer.exe", "\"" + NearestExistingFolder(ModelsFolder) + "\"") { UseShellExecute = true });
+                OperatingSystem.IsWindows() ? "explorer.exe" : "xdg-open", "\"" + NearestExistingFolder(ModelsFolder) + "\"") { UseShellExecute = true });
         }
         catch (Exception ex)
         {

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using Dallavel.App.Platform;
+using Dallavel.App.ViewModels;
 using Dallavel.Application;
 using Dallavel.Cloud;
 using Dallavel.Core.Storage;
@@ -101,12 +103,17 @@ public sealed class CloudSpeechTests(CloudStandIns standIns)
         var settings = new SettingsStore(Path.Combine(standIns.Profile, "settings.json"));
         var saved = settings.Load();
         saved.AwsTranscribeBucket = "meetings";
+        saved.LibraryRoot = Path.Combine(standIns.Profile, "library");
         settings.Save(saved);
         // A two-track recording: the other side speaks low, then the microphone speaks high.
-        var audio = Path.Combine(standIns.Profile, "veldalio_20260514_013100.m4a");
+        var audio = Path.Combine(Directory.CreateDirectory(Path.Combine(saved.LibraryRoot, "recordings")).FullName, "veldalio_20260514_013100.m4a");
         CloudStandIns.Tones(audio, "-c:a aac", Low, High);
+        File.SetLastWriteTimeUtc(audio, DateTime.UtcNow.AddMinutes(-1));
+        using var vm = new HistoryViewModel(new LibraryService(saved.LibraryRoot), PostProcessQueue.ForJobs((_, _, _) => Task.FromResult<string?>(null)),
+            new FfmpegPlayerService(), settings, requireLicense: () => true, profileRoot: standIns.Profile);
+        vm.Selected = vm.Items.Single();
 
-        await new CloudTranscriptionService(settings, () => true).TranscribeAsync(audio, null);
+        await vm.TranscribeCloudCommand.ExecuteAsync(null);
 
         var doc = TranscriptStore.LoadDoc(audio)!;
         Assert.Equal("aws", doc.TranscriptSource);
