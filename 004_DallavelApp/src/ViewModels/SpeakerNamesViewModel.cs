@@ -193,7 +193,7 @@ public sealed partial class SpeakerNamesViewModel : ObservableObject
 
         // Apply returns before running the change when there is no path, so the null-forgiving
         // access is only reached with one.
-        Apply(memory => memory.SetName(_audioPath!, row.Label, row.Name));
+        Apply(memory => { memory.SetName(_audioPath!, row.Label, row.Name); row.MarkSaved(); });
     }
 
     /// <summary>Fills a row from the drop-down and files it away in one step.</summary>

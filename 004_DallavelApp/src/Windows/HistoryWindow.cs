@@ -110,7 +110,7 @@ public partial class HistoryWindow
         var cancel = new Button { Content = Platform.LocalizationService.T("取消", "Cancel"), IsCancel = true };
         var boxes = candidates.Select(item =>
         {
-            var box = new CheckBox { Content = $"{item.DisplayName} · {item.StartedAt:yyyy-MM-dd HH:mm}", IsChecked = chosen.Contains(item.AudioPath), Margin = new Thickness(4, 6) };
+            var box = new CheckBox { Content = new TextBlock { Text = $"{item.DisplayName} · {item.StartedAt:yyyy-MM-dd HH:mm}" }, IsChecked = chosen.Contains(item.AudioPath), Margin = new Thickness(4, 6) };
             box.IsCheckedChanged += (_, _) => { if (box.IsChecked == true) chosen.Add(item.AudioPath); else chosen.Remove(item.AudioPath); };
             return box;
         }).ToArray();
