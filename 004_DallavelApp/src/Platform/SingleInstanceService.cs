@@ -32,7 +32,7 @@ public sealed class SingleInstanceService : IDisposable
     {
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16];
         var name = "Veldalio-" + hash;
-        var mutex = new Mutex(true, name, out bool createdNew);
+        var mutex = new Mutex(true, (OperatingSystem.IsWindows() ? "" : @"Global\") + name, out bool createdNew);
         if (createdNew) return new SingleInstanceService(mutex, name);
         mutex.Dispose();
         try

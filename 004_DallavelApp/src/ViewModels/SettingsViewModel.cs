@@ -642,8 +642,11 @@ public partial class SettingsViewModel : ObservableObject
         Platform.LocalizationService.LanguageChanged += () =>
         {
             // A null property name tells bindings that every property changed, which re-reads all
-            // the translated labels.
+            // the translated labels. Pickers whose choice lists are rebuilt drop their selection, so
+            // the picks are put back.
+            var picks = (UiLanguageIndex, AnalysisLanguageIndex, GpuModeIndex, PanelStyleIndex, TrayIconStyleIndex);
             OnPropertyChanged((string?)null);
+            (UiLanguageIndex, AnalysisLanguageIndex, GpuModeIndex, PanelStyleIndex, TrayIconStyleIndex) = picks;
             // Only the plain saved message is re-translated. Other status texts stay in the
             // language they were written in.
             if (SaveStatus is "已保存" or "Saved")
