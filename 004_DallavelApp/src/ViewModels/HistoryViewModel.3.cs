@@ -411,12 +411,20 @@ public partial class HistoryViewModel
     [RelayCommand]
     private void Transcribe()
     {
-        if (Selected is null) return;
-        if (!_requireLicense()) return;
+        if (!ReadyToTranscribe()) return;
+        _queue.Enqueue(Selected!.AudioPath);
+    }
+
+    /// <summary>The checks and confirmation every transcription of the open recording passes
+    /// first, local or in the cloud.</summary>
+    private bool ReadyToTranscribe()
+    {
+        if (Selected is null) return false;
+        if (!_requireLicense()) return false;
         // Retranscribing replaces every transcript edit. Never in one click: the first click
         // states the consequence, the second performs it.
         try { AssertEditable(); }
-        catch (Exception ex) { JobStatus = ex.Message; return; }
+        catch (Exception ex) { JobStatus = ex.Message; return false; }
         // No transcript document counts as zero edits.
         var edited = TranscriptStore.LoadDoc(Selected.AudioPath)?.Entries.Count(e => e.EditedAt is not null) ?? 0;
         // Two-click confirmation. The first click only warns and arms the flag; the next click
@@ -425,14 +433,14 @@ public partial class HistoryViewModel
         {
             JobStatus = LocalizationService.T($"注意：重新转写将覆盖 {edited} 条人工修改（再次点击确认）", $"Transcription will replace {edited} manual edits. Click again to confirm.");
             _confirmedOverwrite = true;
-            return;
+            return false;
         }
         _confirmedOverwrite = false;
-        if (_detailDirty) { SaveEdits(); if (_detailDirty) return; }
-        // The language choice is written to the transcript before enqueueing so the queued job
+        if (_detailDirty) { SaveEdits(); if (_detailDirty) return false; }
+        // The language choice is written to the transcript before the job starts so the job
         // reads it.
         ApplyForcedLanguage();
-        _queue.Enqueue(Selected.AudioPath);
+        return true;
     }
 
     private bool ConfirmNotesOverwrite(bool local)

@@ -210,21 +210,8 @@ public partial class HistoryViewModel
     [RelayCommand]
     private async Task TranscribeCloud()
     {
-        if (Selected is null || _cloudJobCts is not null) return;
-        if (!_requireLicense()) return;
-        try { AssertEditable(); }
-        catch (Exception ex) { JobStatus = ex.Message; return; }
-        var edited = TranscriptStore.LoadDoc(Selected.AudioPath)?.Entries.Count(e => e.EditedAt is not null) ?? 0;
-        if (edited > 0 && !_confirmedOverwrite)
-        {
-            JobStatus = LocalizationService.T($"注意：重新转写将覆盖 {edited} 条人工修改（再次点击确认）", $"Transcription will replace {edited} manual edits. Click again to confirm.");
-            _confirmedOverwrite = true;
-            return;
-        }
-        _confirmedOverwrite = false;
-        if (_detailDirty) { SaveEdits(); if (_detailDirty) return; }
-        ApplyForcedLanguage();
-        var path = Selected.AudioPath;
+        if (_cloudJobCts is not null || !ReadyToTranscribe()) return;
+        var path = Selected!.AudioPath;
         var cts = _cloudJobCts = new CancellationTokenSource();
         _cloudJobPath = path;
         JobRunning = true;
