@@ -55,9 +55,7 @@ public sealed class ModelCatalogService
         {
             // The timestamp query, together with the no-cache header, keeps intermediaries from
             // serving a stale list.
-            // VELDALIO_LICENSE_SERVER points this at another licence host (e.g. a loopback stand-in).
-            var host = Environment.GetEnvironmentVariable("VELDALIO_LICENSE_SERVER") is { Length: > 0 } h ? h.TrimEnd('/') : "https://license.vendor.example";
-            var url = host + "/v1/models/dallavel?cb=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var url = Licensing.LicenseService.ServerBase + "/v1/models/dallavel?cb=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // The privacy check runs before any request goes out.
             _privacy.AssertCloudAllowed(url);
             // 4 << 20 caps the response at 4,194,304 bytes.

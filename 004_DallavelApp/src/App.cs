@@ -118,11 +118,8 @@ public class App : Avalonia.Application
         MarkdownExporter.English = () => LocalizationService.IsEnglish;
 
         // Authorization comes first: the recording window consults it before starting.
-        // VELDALIO_LICENSE_SERVER points the licence client at another host (e.g. a loopback stand-in).
-        var licenseHost = Environment.GetEnvironmentVariable("VELDALIO_LICENSE_SERVER");
         _licenseService = new LicenseService(LicenseIdentity.StoreRoot, LicenseIdentity.DeviceId(),
             LicenseIdentity.DeviceLabel(), AppVersion.Product, Environment.OSVersion.VersionString,
-            http: string.IsNullOrWhiteSpace(licenseHost) ? null : new HttpClient { BaseAddress = new Uri(licenseHost), Timeout = TimeSpan.FromSeconds(15) },
             publicKey: "LICENSE_VERIFICATION_KEY_PLACEHOLDER");
         _licenseService.Changed += state =>
             _log?.Log(LogLevel.Info, "License", $"Authorization state: {state.Status}");

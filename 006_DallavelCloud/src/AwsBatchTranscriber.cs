@@ -62,7 +62,7 @@ public sealed class AwsBatchTranscriber
         // derived from it.
         var job = "veldalio-" + Guid.NewGuid().ToString("N");
         var key = "veldalio/" + job + ".m4a";
-        var s3 = new Uri($"{Environment.GetEnvironmentVariable("VELDALIO_AWS_ENDPOINT") ?? $"https://{_bucket}.s3.{_region}.amazonaws.com"}/{key}");
+        var s3 = new Uri($"{Dallavel.Core.Logic.DownloadSources.Host("VELDALIO_AWS_ENDPOINT", $"https://{_bucket}.s3.{_region}.amazonaws.com")}/{key}");
         // These flags are set only after each step succeeds, so the finally block deletes only
         // what actually exists.
         var uploaded = false;
@@ -141,7 +141,7 @@ public sealed class AwsBatchTranscriber
     private async Task<JsonDocument> Invoke(string target, object body, CancellationToken ct)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(body);
-        using var request = new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("VELDALIO_AWS_ENDPOINT") ?? "https://transcribe." + _region + ".amazonaws.com") + "/") { Content = new ByteArrayContent(payload) };
+        using var request = new HttpRequestMessage(HttpMethod.Post, Dallavel.Core.Logic.DownloadSources.Host("VELDALIO_AWS_ENDPOINT", "https://transcribe." + _region + ".amazonaws.com") + "/") { Content = new ByteArrayContent(payload) };
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/x-amz-json-1.1");
         request.Headers.Add("x-amz-target", "Transcribe." + target);
         AwsSigV4.Sign(request, payload, _accessKey, _secretKey, _region, "transcribe", null, _token);

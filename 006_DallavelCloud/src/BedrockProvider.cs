@@ -60,7 +60,7 @@ public sealed class BedrockProvider : IChatProvider
         // The body is serialized once because a SigV4 signature covers these exact bytes.
         var body = RequestBody(messages);
         // Escaping keeps ':' or '/' in a model id inside a single path segment.
-        var url = $"{Environment.GetEnvironmentVariable("VELDALIO_BEDROCK_ENDPOINT") ?? $"https://bedrock-runtime.{_region}.amazonaws.com"}/model/{Uri.EscapeDataString(_modelId)}/converse";
+        var url = $"{DownloadSources.Host("VELDALIO_BEDROCK_ENDPOINT", $"https://bedrock-runtime.{_region}.amazonaws.com")}/model/{Uri.EscapeDataString(_modelId)}/converse";
         using var req = new HttpRequestMessage(HttpMethod.Post, url);
         req.Content = new ByteArrayContent(body);
         req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
@@ -121,7 +121,7 @@ public sealed class BedrockProvider : IChatProvider
     public async IAsyncEnumerable<string> StreamAsync(IReadOnlyList<ChatMessage> messages, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
     {
         var body = RequestBody(messages);
-        var url = $"{Environment.GetEnvironmentVariable("VELDALIO_BEDROCK_ENDPOINT") ?? $"https://bedrock-runtime.{_region}.amazonaws.com"}/model/{Uri.EscapeDataString(_modelId)}/converse-stream";
+        var url = $"{DownloadSources.Host("VELDALIO_BEDROCK_ENDPOINT", $"https://bedrock-runtime.{_region}.amazonaws.com")}/model/{Uri.EscapeDataString(_modelId)}/converse-stream";
         using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = new ByteArrayContent(body) };
         req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
         if (_bearerToken != null)

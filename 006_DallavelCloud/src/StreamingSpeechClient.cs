@@ -128,7 +128,7 @@ public sealed class StreamingSpeechClient : IAsyncDisposable
                 _ready = false;
                 using var socket = new ClientWebSocket();
                 _socket = socket;
-                var endpoint = new Uri(Environment.GetEnvironmentVariable("VELDALIO_DASHSCOPE_WS") ?? "wss://dashscope.aliyuncs.com/api-ws/v1/inference");
+                var endpoint = new Uri(DownloadSources.Host("VELDALIO_DASHSCOPE_WS", "wss://dashscope.aliyuncs.com/api-ws/v1/inference"));
                 if (_engine == "aws")
                 {
                     // With "auto", Transcribe identifies the language from _autoLanguages; any
@@ -137,7 +137,7 @@ public sealed class StreamingSpeechClient : IAsyncDisposable
                         ? BuildAutoLanguageQuery(_autoLanguages)
                         : $"language-code={LanguageCode(_language)}";
                     endpoint = AwsSigV4.PresignWebSocket(new Uri(
-                        (Environment.GetEnvironmentVariable("VELDALIO_TRANSCRIBE_STREAMING") ?? $"wss://transcribestreaming.{_region}.amazonaws.com:8443") + "/stream-transcription-websocket" +
+                        DownloadSources.Host("VELDALIO_TRANSCRIBE_STREAMING", $"wss://transcribestreaming.{_region}.amazonaws.com:8443") + "/stream-transcription-websocket" +
                         $"?{query}&media-encoding=pcm&sample-rate=16000"),
                         _key, _secret, _region, "transcribe", sessionToken: _sessionToken);
                 }

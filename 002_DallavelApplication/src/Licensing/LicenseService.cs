@@ -66,8 +66,11 @@ public sealed class LicenseService
     {
         _root = root; _deviceId = deviceId; _deviceLabel = deviceLabel; _version = version;
         _osVersion = osVersion; _publicKey = publicKey; _clock = clock ?? (() => DateTimeOffset.UtcNow);
-        _http = http ?? new HttpClient { BaseAddress = new Uri("https://license.vendor.example"), Timeout = TimeSpan.FromSeconds(15) };
+        _http = http ?? new HttpClient { BaseAddress = new Uri(ServerBase), Timeout = TimeSpan.FromSeconds(15) };
     }
+
+    /// <summary>The licence host; VELDALIO_LICENSE_SERVER points it at another (e.g. a loopback stand-in).</summary>
+    public static string ServerBase => Dallavel.Core.Logic.DownloadSources.Host("VELDALIO_LICENSE_SERVER", "https://license.vendor.example");
 
     public async Task BootAsync(bool allowNetwork = true, CancellationToken ct = default)
     {

@@ -37,7 +37,7 @@ public sealed class UpdateService
         _http = Client(http);
     }
     // VELDALIO_UPDATE_FEED points the check at another feed (e.g. a loopback stand-in); FeedUrl by default.
-    private static Source Route() => new(Environment.GetEnvironmentVariable("VELDALIO_UPDATE_FEED") is { Length: > 0 } feed ? feed : FeedUrl, null, null, null);
+    private static Source Route() => new(Dallavel.Core.Logic.DownloadSources.Host("VELDALIO_UPDATE_FEED", FeedUrl), null, null, null);
     public UpdateRelease VerifyRelease(string manifest)
     {
         var release = ValidateManifest(manifest, _publicKey);
