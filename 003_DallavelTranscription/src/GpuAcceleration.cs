@@ -57,7 +57,7 @@ public static class GpuAcceleration
     /// </summary>
     public static bool CanRun(long modelBytes)
     {
-        if (!Enabled || Adapter is not { } adapter) return false;
+        if (Failure != null || Adapter is not { } adapter) return false;
         var memory = adapter.DedicatedBytes >= DiscreteBytes ? adapter.DedicatedBytes : adapter.SharedBytes;
         return modelBytes > 0 && modelBytes < memory;
     }

@@ -42,8 +42,7 @@ public sealed class Qwen3AsrTranscriber : ISpeechTranscriber, IUtteranceRecogniz
             return new Qwen3AsrTranscriber(new OfflineRecognizer(config));
         }
         var gpu = device != "cpu";
-        TranscribeCpp.Initialize(gpu, log);
-        return new Qwen3AsrTranscriber(TranscribeCpp.LoadModel(path, gpu, gpu ? device : null, CpuTopology.PhysicalCores));
+        return CreateGguf(path, gpu, gpu ? device : null, log);
     }
 
     public UtteranceText RecognizeUtterance(float[] samples16kMono, string? prompt)
