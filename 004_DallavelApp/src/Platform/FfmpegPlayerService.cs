@@ -125,7 +125,7 @@ public sealed class FfmpegPlayerService : IDisposable
 
     private void Start()
     {
-        var info = new ProcessStartInfo("ffmpeg")
+        var info = new ProcessStartInfo(AudioDecoder.FindFfmpeg() ?? "ffmpeg")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -76,9 +76,12 @@ public sealed class WindowsRecordingBackend : IRecordingBackend, IDisposable
                 "Please verify your trial or license first."));
 
         var settings = _settings();
+        // Off Windows, ffmpeg writes the file in place of Media Foundation.
+        static IDualTrackWriter Writer(string p, bool mic, bool system) => OperatingSystem.IsWindows()
+            ? new MfDualTrackWriter(p, mic, system) : new FfmpegDualTrackWriter(p, AudioDecoder.FindFfmpeg() ?? "ffmpeg", mic, system);
         var recorder = new Recorder(
             outputPath,
-            p => OperatingSystem.IsWindows() ? new MfDualTrackWriter(p, true, true) : new FfmpegDualTrackWriter(p, "ffmpeg"),
+            p => Writer(p, true, true),
             targetPid,
             includeMic,
             _log)
@@ -86,8 +89,7 @@ public sealed class WindowsRecordingBackend : IRecordingBackend, IDisposable
             UseAec = useAec,
             IncludeSystem = settings.IncludeSystem,
             MicrophoneDeviceId = settings.MicrophoneDeviceId,
-            SourceWriterFactory = (p, mic, system) => OperatingSystem.IsWindows()
-                ? new MfDualTrackWriter(p, mic, system) : new FfmpegDualTrackWriter(p, "ffmpeg", mic, system),
+            SourceWriterFactory = Writer,
             // Off Windows there are no WASAPI devices: WAV stand-ins play as system audio and microphone.
             SystemFactory = OperatingSystem.IsWindows() ? null : WavFileCaptureSource.ForSystem,
             MicrophoneFactory = OperatingSystem.IsWindows() ? null : WavFileCaptureSource.ForMicrophone,
