@@ -81,9 +81,10 @@ public sealed class AwsServer : StubServer
         {
             case "PUT":
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                await using (var output = File.Create(file)) await request.InputStream.CopyToAsync(output);
-                response.AddHeader("ETag", "\"" + Convert.ToHexString(System.Security.Cryptography.MD5.HashData(await File.ReadAllBytesAsync(file))).ToLowerInvariant() + "\"");
-                Log($"s3 PUT {key} ({new FileInfo(file).Length} bytes)");
+                var bytes = await ReadBytesAsync(request);
+                await File.WriteAllBytesAsync(file, bytes);
+                response.AddHeader("ETag", "\"" + Convert.ToHexString(System.Security.Cryptography.MD5.HashData(bytes)).ToLowerInvariant() + "\"");
+                Log($"s3 PUT {key} ({bytes.Length} bytes)");
                 await WriteAsync(response, 200, "text/plain", []);
                 break;
             case "GET":
@@ -110,17 +111,17 @@ public sealed class AwsServer : StubServer
 
     private async Task BatchAsync(HttpListenerContext context, string target)
     {
-        var response = context.Response;
+        Task Reply(int status, object value) => JsonAsync(context.Response, status, value, "application/x-amz-json-1.1");
         if (!(context.Request.Headers["Authorization"] ?? "").StartsWith("AWS4-HMAC-SHA256 Credential=", StringComparison.Ordinal))
         {
-            await JsonAsync(response, 400, new { __type = "MissingAuthenticationTokenException", message = "Missing Authentication Token" }, "application/x-amz-json-1.1");
+            await Reply(400, new { __type = "MissingAuthenticationTokenException", message = "Missing Authentication Token" });
             return;
         }
         JsonNode? body;
         try { body = JsonNode.Parse(await ReadBodyAsync(context.Request)); }
         catch (JsonException) { body = null; }
         var name = (string?)body?["TranscriptionJobName"] ?? "";
-        Task Fail(string type, string message) => JsonAsync(response, 400, new { __type = type, Message = message }, "application/x-amz-json-1.1");
+        Task Fail(string type, string message) => Reply(400, new { __type = type, Message = message });
         switch (target)
         {
             case "Transcribe.StartTranscriptionJob":
@@ -140,16 +141,16 @@ public sealed class AwsServer : StubServer
                 var job = new Job { Name = name, Language = language, Speakers = body["Settings"]?["ShowSpeakerLabels"]?.GetValue<bool>() == true };
                 _jobs[name] = job;
                 _ = Task.Run(() => Transcribe(job, file));
-                await JsonAsync(response, 200, new { TranscriptionJob = Describe(job) }, "application/x-amz-json-1.1");
+                await Reply(200, new { TranscriptionJob = Describe(job) });
                 return;
             }
             case "Transcribe.GetTranscriptionJob":
                 if (!_jobs.TryGetValue(name, out var found)) { await Fail("BadRequestException", "The requested job couldn't be found. Check the job name and try your request again."); return; }
-                await JsonAsync(response, 200, new { TranscriptionJob = Describe(found) }, "application/x-amz-json-1.1");
+                await Reply(200, new { TranscriptionJob = Describe(found) });
                 return;
             case "Transcribe.DeleteTranscriptionJob":
                 if (!_jobs.TryRemove(name, out _)) { await Fail("BadRequestException", "The requested job couldn't be found."); return; }
-                await JsonAsync(response, 200, new { }, "application/x-amz-json-1.1");
+                await Reply(200, new { });
                 return;
             default:
                 await Fail("UnknownOperationException", "Unknown operation " + target);
@@ -264,9 +265,7 @@ public sealed class AwsServer : StubServer
         using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
         var chinese = language.StartsWith("zh", StringComparison.Ordinal);
         var spans = new SpeechSpans(chinese);
-        var lastPartial = 0.0;
         var resultId = Guid.NewGuid().ToString();
-        var buffer = new byte[64 * 1024];
         async Task Send(SpeechSpans.Span span, bool partial)
         {
             var payload = JsonSerializer.SerializeToUtf8Bytes(new
@@ -287,54 +286,32 @@ public sealed class AwsServer : StubServer
             });
             await socket.SendAsync(EventStreamFrames.Event("TranscriptEvent", payload), WebSocketMessageType.Binary, true, ct);
         }
-        try
+        while (socket.State == WebSocketState.Open && await ReceiveAsync(socket, ct) is { } message)
         {
-            while (socket.State == WebSocketState.Open)
+            (Dictionary<string, string> Headers, byte[] Payload) frame;
+            try { frame = EventStreamFrames.Decode(message.Bytes); }
+            catch (InvalidDataException error)
             {
-                using var message = new MemoryStream();
-                WebSocketReceiveResult received;
-                do
-                {
-                    received = await socket.ReceiveAsync(buffer, ct);
-                    if (received.MessageType == WebSocketMessageType.Close)
-                    {
-                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", ct);
-                        return;
-                    }
-                    message.Write(buffer, 0, received.Count);
-                } while (!received.EndOfMessage);
-
-                (Dictionary<string, string> Headers, byte[] Payload) frame;
-                try { frame = EventStreamFrames.Decode(message.ToArray()); }
-                catch (InvalidDataException error)
-                {
-                    await socket.SendAsync(EventStreamFrames.Exception("BadRequestException", error.Message), WebSocketMessageType.Binary, true, ct);
-                    await socket.CloseOutputAsync(WebSocketCloseStatus.ProtocolError, "bad frame", ct);
-                    return;
-                }
-                if (frame.Headers.GetValueOrDefault(":event-type") != "AudioEvent") continue;
-                if (frame.Payload.Length == 0)
-                {
-                    // End of audio: the last open span becomes final.
-                    if (spans.Flush() is { } last) await Send(last, false);
-                    Log($"transcribe stream ended at {spans.Seconds:0.0} s");
-                    continue;
-                }
-                foreach (var span in spans.Add(sampleRate == 16000 ? frame.Payload : Resample(frame.Payload, sampleRate)))
-                    await Send(span, false);
-                if (spans.Open is { } open && spans.Seconds - lastPartial >= 0.5)
-                {
-                    lastPartial = spans.Seconds;
-                    await Send(open, true);
-                }
+                await socket.SendAsync(EventStreamFrames.Exception("BadRequestException", error.Message), WebSocketMessageType.Binary, true, ct);
+                await socket.CloseOutputAsync(WebSocketCloseStatus.ProtocolError, "bad frame", ct);
+                return;
             }
+            if (frame.Headers.GetValueOrDefault(":event-type") != "AudioEvent") continue;
+            if (frame.Payload.Length == 0)
+            {
+                // End of audio: the last open span becomes final.
+                if (spans.Flush() is { } last) await Send(last, false);
+                Log($"transcribe stream ended at {spans.Seconds:0.0} s");
+                continue;
+            }
+            foreach (var span in spans.Add(sampleRate == 16000 ? frame.Payload : Resample(frame.Payload, sampleRate)))
+                await Send(span, false);
+            if (spans.DuePartial() is { } open) await Send(open, true);
         }
-        catch (WebSocketException) { }
-        catch (OperationCanceledException) { }
     }
 
     /// <summary>Nearest-sample conversion of mono s16le to 16 kHz.</summary>
-    internal static byte[] Resample(byte[] pcm, int rate)
+    private static byte[] Resample(byte[] pcm, int rate)
     {
         var samples = pcm.Length / 2;
         var count = (int)((long)samples * 16000 / rate);

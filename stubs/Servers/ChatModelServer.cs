@@ -95,13 +95,9 @@ public sealed class ChatModelServer : StubServer
                 await JsonAsync(response, 200, new { output = new { message = new { role = "assistant", content = new[] { new { text = reply } } } }, stopReason = "end_turn" });
                 break;
             case ("converse-stream", _):
-                response.StatusCode = 200;
-                response.ContentType = "application/vnd.amazon.eventstream";
-                response.SendChunked = true;
-                foreach (var piece in Pieces(reply))
-                    await response.OutputStream.WriteAsync(EventStreamFrames.Event("contentBlockDelta", JsonSerializer.SerializeToUtf8Bytes(new { contentBlockIndex = 0, delta = new { text = piece } })), ct);
-                await response.OutputStream.WriteAsync(EventStreamFrames.Event("messageStop", JsonSerializer.SerializeToUtf8Bytes(new { stopReason = "end_turn" })), ct);
-                response.Close();
+                await StreamAsync(response, "application/vnd.amazon.eventstream", Pieces(reply)
+                    .Select(piece => EventStreamFrames.Event("contentBlockDelta", JsonSerializer.SerializeToUtf8Bytes(new { contentBlockIndex = 0, delta = new { text = piece } })))
+                    .Append(EventStreamFrames.Event("messageStop", JsonSerializer.SerializeToUtf8Bytes(new { stopReason = "end_turn" }))), ct);
                 break;
         }
     }
@@ -115,14 +111,18 @@ public sealed class ChatModelServer : StubServer
 
     private static string Data(object value) => "data: " + JsonSerializer.Serialize(value) + "\n\n";
 
-    private static async Task SseAsync(HttpListenerResponse response, IEnumerable<string> events, CancellationToken ct)
+    private static Task SseAsync(HttpListenerResponse response, IEnumerable<string> events, CancellationToken ct) =>
+        StreamAsync(response, "text/event-stream", events.Select(Encoding.UTF8.GetBytes), ct);
+
+    /// <summary>A chunked 200 response, each chunk flushed as it is written.</summary>
+    private static async Task StreamAsync(HttpListenerResponse response, string contentType, IEnumerable<byte[]> chunks, CancellationToken ct)
     {
         response.StatusCode = 200;
-        response.ContentType = "text/event-stream";
+        response.ContentType = contentType;
         response.SendChunked = true;
-        foreach (var item in events)
+        foreach (var chunk in chunks)
         {
-            await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(item), ct);
+            await response.OutputStream.WriteAsync(chunk, ct);
             await response.OutputStream.FlushAsync(ct);
         }
         response.Close();
@@ -141,7 +141,7 @@ public sealed class ChatModelServer : StubServer
     }
 
     /// <summary>The conversation in (role, text) form, whichever wire format carried it.</summary>
-    internal static List<ReplyWriter.Message> Messages(JsonNode body, string format)
+    private static List<ReplyWriter.Message> Messages(JsonNode body, string format)
     {
         var list = new List<ReplyWriter.Message>();
         static string Text(JsonNode? content) => content switch

@@ -32,7 +32,7 @@ internal static class EventStreamFrames
         [":message-type"] = "exception", [":exception-type"] = exceptionType, [":content-type"] = "application/json",
     }, Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { Message = message })));
 
-    public static byte[] Encode(Dictionary<string, string> headers, byte[] payload)
+    private static byte[] Encode(Dictionary<string, string> headers, byte[] payload)
     {
         var head = new List<byte>();
         foreach (var (name, value) in headers)

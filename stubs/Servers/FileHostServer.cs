@@ -1,8 +1,8 @@
 // Stand-in of the update feed (UpdateService: latest.json and the release archive) and of the model
 // download hosts (WhisperModelManager/ModelDownloader: {host}/{repo}/resolve/main/{file}, and the
 // mirror). Serves files from --root by request path, with HTTP Range (206/416) so downloads resume.
-// --cut-after N (or ?cut=N on a URL) ends the first response for each path after N body bytes by
-// dropping the connection, to exercise resume. The code's own size, hash and signature checks judge
+// --cut-after N ends the first response for each path after N body bytes by dropping the
+// connection, to exercise resume. The code's own size, hash and signature checks judge
 // what it gets.
 using System.Collections.Concurrent;
 using System.Net;
@@ -21,9 +21,7 @@ public sealed class FileHostServer : StubServer
             return;
         }
         var root = Options.Root ?? Directory.GetCurrentDirectory();
-        long? cut = null;
-        if (long.TryParse(context.Request.QueryString["cut"], out var asked)) cut = asked;
-        else if (Options.CutAfter is { } option && _cut.TryAdd(context.Request.Url!.AbsolutePath, true)) cut = option;
+        var cut = Options.CutAfter is { } option && _cut.TryAdd(context.Request.Url!.AbsolutePath, true) ? option : (long?)null;
         if (!await TryServeAsync(context, root, cut, Log))
             await JsonAsync(context.Response, 404, new { error = "not_found", path = context.Request.Url!.AbsolutePath });
     }

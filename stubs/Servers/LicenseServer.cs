@@ -23,9 +23,7 @@ public sealed class LicenseServer : StubServer
         // The key an activation names is never found; a trial is never granted.
         var (status, code) = path switch
         {
-            "/v1/activate" => (404, "license_not_found"),
-            "/v1/verify" => (404, "license_not_found"),
-            "/v1/deactivate" => (404, "license_not_found"),
+            "/v1/activate" or "/v1/verify" or "/v1/deactivate" => (404, "license_not_found"),
             "/v1/trial/register" => (403, "trial_unavailable"),
             _ => (404, "not_found"),
         };

@@ -129,6 +129,15 @@ public static class ReplyWriter
 
     private static string Cell(string text) => text.Replace("|", "/").Replace("\n", " ").Trim();
 
+    /// <summary>The non-empty cells of a table row, joined.</summary>
+    private static string Joined(string[] cells, string separator = " — ") => string.Join(separator, cells.Where(x => x.Length > 0));
+
+    private static void TableHeader(StringBuilder output, string[] columns) =>
+        output.Append("| ").Append(string.Join(" | ", columns)).Append(" |\n|").Append(string.Concat(columns.Select(_ => "---|"))).Append('\n');
+
+    private static List<string> SummaryOf(List<Chapter> chapters, bool en) =>
+        chapters.Select(c => en ? $"{c.Title} ({c.Time}): {c.Gist}" : $"{c.Title}（{c.Time}）：{c.Gist}").ToList();
+
     private static string FirstSentence(string text)
     {
         var match = Regex.Match(text.Trim(), @"^.+?[.!?。！？](\s|$)");
@@ -178,13 +187,11 @@ public static class ReplyWriter
                     output.Append(digest.Overview).Append('\n');
                     break;
                 case Kind.Actions:
-                    output.Append("| ").Append(string.Join(" | ", actionColumns)).Append(" |\n|")
-                        .Append(string.Concat(actionColumns.Select(_ => "---|"))).Append('\n');
+                    TableHeader(output, actionColumns);
                     foreach (var row in digest.ActionRows) output.Append(row).Append('\n');
                     break;
                 case Kind.Chapters:
-                    output.Append("| ").Append(string.Join(" | ", chapterColumns)).Append(" |\n|")
-                        .Append(string.Concat(chapterColumns.Select(_ => "---|"))).Append('\n');
+                    TableHeader(output, chapterColumns);
                     foreach (var chapter in digest.Chapters)
                         output.Append("| ").Append(string.Join(" | ", chapterColumns.Select((column, index) =>
                             column.Contains("Time", StringComparison.OrdinalIgnoreCase) || column.Contains("时间") ? chapter.Time
@@ -237,7 +244,7 @@ public static class ReplyWriter
             if (group.Count > 1) gist += en ? $" … then {last.Speaker}: {Short(last.Text, 10)}" : $"……随后 {last.Speaker}：{Short(last.Text, 10)}";
             digest.Chapters.Add(new(first.Time, TitleOf(group.Select(l => l.Text), en, 3, first.Text), gist));
         }
-        digest.Summary = digest.Chapters.Select(c => en ? $"{c.Title} ({c.Time}): {c.Gist}" : $"{c.Title}（{c.Time}）：{c.Gist}").ToList();
+        digest.Summary = SummaryOf(digest.Chapters, en);
 
         foreach (var line in lines.Where(l => ActionWords.IsMatch(l.Text)).Take(12))
         {
@@ -328,7 +335,7 @@ public static class ReplyWriter
         if (digest.Chapters.Count > 8)
             digest.Chapters = Enumerable.Range(0, 8).Select(i => digest.Chapters[i * digest.Chapters.Count / 8]).ToList();
         if (digest.Summary.Count == 0)
-            digest.Summary = digest.Chapters.Select(c => en ? $"{c.Title} ({c.Time}): {c.Gist}" : $"{c.Title}（{c.Time}）：{c.Gist}").ToList();
+            digest.Summary = SummaryOf(digest.Chapters, en);
         digest.Overview = string.Join(" ", overviews.Select(FirstSentence));
         var corpus = overviews.Concat(digest.Chapters.Select(c => c.Title + " " + c.Gist)).ToList();
         digest.Title = TitleOf(corpus, en, 4, corpus.FirstOrDefault() ?? material);
@@ -420,13 +427,13 @@ public static class ReplyWriter
             if (chapters.Count > 0)
             {
                 output.Append(en ? "What we covered:\n" : "讨论内容：\n");
-                foreach (var c in chapters) output.Append("- ").Append(string.Join(" — ", c.Where(x => x.Length > 0))).Append('\n');
+                foreach (var c in chapters) output.Append("- ").Append(Joined(c)).Append('\n');
                 output.Append('\n');
             }
             if (actions.Count > 0)
             {
                 output.Append(en ? "Next steps:\n" : "后续事项：\n");
-                foreach (var a in actions) output.Append("- ").Append(string.Join(" — ", a.Where(x => x.Length > 0))).Append('\n');
+                foreach (var a in actions) output.Append("- ").Append(Joined(a)).Append('\n');
                 output.Append('\n');
             }
             output.Append(en ? "Best regards" : "谢谢");
@@ -435,23 +442,23 @@ public static class ReplyWriter
         {
             output.Append('*').Append(title).Append("*\n");
             if (body.Length > 0) output.Append(FirstSentence(body)).Append('\n');
-            foreach (var a in actions) output.Append("• ").Append(string.Join(" · ", a.Where(x => x.Length > 0))).Append('\n');
+            foreach (var a in actions) output.Append("• ").Append(Joined(a, " · ")).Append('\n');
             foreach (var p in points.Take(actions.Count > 0 ? 3 : 6)) output.Append("• ").Append(p).Append('\n');
         }
         else if (lower.Contains("report") || instruction.Contains("报告"))
         {
             output.Append("# ").Append(title).Append(en ? " — status\n\n## Summary\n" : " — 状态报告\n\n## 概况\n").Append(body).Append("\n\n");
             output.Append(en ? "## Progress\n" : "## 进展\n");
-            foreach (var c in chapters) output.Append("- ").Append(string.Join(" — ", c.Where(x => x.Length > 0))).Append('\n');
+            foreach (var c in chapters) output.Append("- ").Append(Joined(c)).Append('\n');
             foreach (var p in points.Take(5)) output.Append("- ").Append(p).Append('\n');
             output.Append(en ? "\n## Next\n" : "\n## 下一步\n");
-            foreach (var a in actions) output.Append("- ").Append(string.Join(" — ", a.Where(x => x.Length > 0))).Append('\n');
+            foreach (var a in actions) output.Append("- ").Append(Joined(a)).Append('\n');
         }
         else
         {
             output.Append(title).Append("\n\n");
             if (body.Length > 0) output.Append(body).Append("\n\n");
-            foreach (var p in points.Concat(chapters.Concat(actions).Select(c => string.Join(" — ", c.Where(x => x.Length > 0)))))
+            foreach (var p in points.Concat(chapters.Concat(actions).Select(c => Joined(c))))
                 output.Append("- ").Append(p).Append('\n');
         }
         return output.ToString().TrimEnd();

@@ -8,7 +8,7 @@ public sealed class SpeechSpans
 {
     public sealed record Word(double Start, double End, string Text);
 
-    public sealed record Span(double Start, double End, double Level, double Crossings, IReadOnlyList<Word> Words)
+    public sealed record Span(double Start, double End, double Crossings, IReadOnlyList<Word> Words)
     {
         public string Text(bool chinese) => string.Join(chinese ? "" : " ", Words.Select(w => w.Text)) + (chinese ? "。" : ".");
     }
@@ -28,14 +28,20 @@ public sealed class SpeechSpans
     private long _frameIndex;
     private long _spanStart = -1;
     private int _quiet;
+    private double _lastPartial;            // Seconds when DuePartial last gave a span
 
     public SpeechSpans(bool chinese) => _chinese = chinese;
 
     /// <summary>Seconds of audio taken in so far.</summary>
     public double Seconds => _frameIndex * Frame / (double)Rate;
 
-    /// <summary>Whether a span is open, and the words it has so far.</summary>
-    public Span? Open => _spanStart < 0 || _frames.Count < MinFrames ? null : Build(_spanStart, _frames);
+    /// <summary>The open span with the words it has so far, at most every 0.5 s of audio; else null.</summary>
+    public Span? DuePartial()
+    {
+        if (Seconds - _lastPartial < 0.5 || _spanStart < 0 || _frames.Count < MinFrames) return null;
+        _lastPartial = Seconds;
+        return Build(_spanStart, _frames);
+    }
 
     /// <summary>Adds s16le bytes; returns the spans this audio closed.</summary>
     public List<Span> Add(ReadOnlySpan<byte> pcm)
@@ -89,7 +95,6 @@ public sealed class SpeechSpans
     private Span Build(long startFrame, List<(double Db, double Zcr)> frames)
     {
         double start = startFrame * Frame / (double)Rate;
-        var level = 10 * Math.Log10(frames.Average(f => Math.Pow(10, f.Db / 10)) + 1e-12);
         var words = new List<Word>();
         // A syllable: a run of frames within 8 dB of the span's loudest level.
         var peak = frames.Max(f => f.Db);
@@ -106,7 +111,7 @@ public sealed class SpeechSpans
                 runStart = null;
             }
         }
-        return new Span(start, start + frames.Count * 0.02, level, frames.Average(f => f.Zcr), words);
+        return new Span(start, start + frames.Count * 0.02, frames.Average(f => f.Zcr), words);
     }
 
     /// <summary>The spans of a whole recording (any format ffmpeg reads), decoded to 16 kHz mono.</summary>

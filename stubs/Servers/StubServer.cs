@@ -1,7 +1,9 @@
 // Stand-in infrastructure: the loopback HTTP/WebSocket listener every server stand-in in this
-// project runs on (System.Net.HttpListener), and the one Start entry point for programs and tests.
+// project runs on (System.Net.HttpListener), the body, reply and whole-WebSocket-message helpers
+// they share, and the one Start entry point for programs and tests.
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 
@@ -34,16 +36,16 @@ public abstract class StubServer : IDisposable
     public int Port { get; private set; }
     protected StubOptions Options { get; private set; } = new();
 
-    /// <summary>Starts a stand-in of <paramref name="kind"/> (chat|ollama, license, files|updates|models,
-    /// aws, dashscope) on <paramref name="port"/>, or on a free port when 0.</summary>
+    /// <summary>Starts a stand-in of <paramref name="kind"/> (chat, license, files, aws, dashscope) on
+    /// <paramref name="port"/>, or on a free port when 0.</summary>
     public static StubServer Start(string kind, int port = 0, StubOptions? options = null)
     {
         StubServer server = kind.ToLowerInvariant() switch
         {
-            "chat" or "ollama" or "openai" => new ChatModelServer(),
-            "license" or "licence" => new LicenseServer(),
-            "files" or "updates" or "models" => new FileHostServer(),
-            "aws" or "transcribe" or "s3" => new AwsServer(),
+            "chat" => new ChatModelServer(),
+            "license" => new LicenseServer(),
+            "files" => new FileHostServer(),
+            "aws" => new AwsServer(),
             "dashscope" => new DashScopeServer(),
             _ => throw new ArgumentException("unknown stand-in kind: " + kind, nameof(kind)),
         };
@@ -51,9 +53,6 @@ public abstract class StubServer : IDisposable
         server.Listen(port);
         return server;
     }
-
-    /// <summary>Lets a test write <c>var (url, server) = StubServer.Start(...)</c>.</summary>
-    public void Deconstruct(out string baseUrl, out IDisposable server) { baseUrl = BaseUrl; server = this; }
 
     private void Listen(int port)
     {
@@ -100,6 +99,8 @@ public abstract class StubServer : IDisposable
             _ = Task.Run(async () =>
             {
                 try { await HandleAsync(context, _stop.Token); }
+                // A WebSocket client that went away, or the stand-in stopping, ends a request quietly.
+                catch (Exception error) when (error is WebSocketException or OperationCanceledException) { }
                 catch (Exception error)
                 {
                     Log($"{context.Request.HttpMethod} {context.Request.Url?.PathAndQuery} failed: {error.Message}");
@@ -124,6 +125,25 @@ public abstract class StubServer : IDisposable
         using var memory = new MemoryStream();
         await request.InputStream.CopyToAsync(memory);
         return memory.ToArray();
+    }
+
+    /// <summary>One whole WebSocket message, or null once the client closed (its Close answered).</summary>
+    protected static async Task<(WebSocketMessageType Type, byte[] Bytes)?> ReceiveAsync(WebSocket socket, CancellationToken ct)
+    {
+        var buffer = new byte[64 * 1024];
+        using var message = new MemoryStream();
+        WebSocketReceiveResult received;
+        do
+        {
+            received = await socket.ReceiveAsync(buffer, ct);
+            if (received.MessageType == WebSocketMessageType.Close)
+            {
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", ct);
+                return null;
+            }
+            message.Write(buffer, 0, received.Count);
+        } while (!received.EndOfMessage);
+        return (received.MessageType, message.ToArray());
     }
 
     protected static async Task WriteAsync(HttpListenerResponse response, int status, string contentType, byte[] body)
