@@ -17,15 +17,14 @@ public sealed class ApplicationStandInsCollection { }
 [Collection("application stand-ins")]
 public sealed class ServerJobTests : IDisposable
 {
-    static readonly string[] Variables = ["VELDALIO_PROFILE_ROOT", "VELDALIO_UPDATE_FEED", "VELDALIO_MODEL_HOST", "VELDALIO_MODEL_MIRROR"];
-    readonly string?[] _before = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
+    readonly EnvironmentScope _variables = new("VELDALIO_PROFILE_ROOT", "VELDALIO_UPDATE_FEED", "VELDALIO_MODEL_HOST", "VELDALIO_MODEL_MIRROR");
     readonly string _profile = Directory.CreateTempSubdirectory("appl-servers-").FullName;
     readonly SettingsStore _store;
     readonly PrivacyPolicy _policy;
 
     public ServerJobTests()
     {
-        Environment.SetEnvironmentVariable(Variables[0], _profile);
+        Environment.SetEnvironmentVariable("VELDALIO_PROFILE_ROOT", _profile);
         _store = new SettingsStore(null);
         _policy = new PrivacyPolicy(() => _store.Load().LocalOnlyMode);
     }
@@ -171,7 +170,7 @@ public sealed class ServerJobTests : IDisposable
 
     public void Dispose()
     {
-        for (var i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _before[i]);
+        _variables.Dispose();
         Directory.Delete(_profile, true);
     }
 }

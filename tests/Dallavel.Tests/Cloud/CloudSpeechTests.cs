@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using Dallavel.App.Platform;
 using Dallavel.App.ViewModels;
 using Dallavel.Application;
@@ -10,40 +9,29 @@ using Dallavel.Stubs.Servers;
 namespace Dallavel.Tests.Cloud;
 
 /// <summary>The AWS and DashScope stand-ins, with the code's address variables and the profile pointed
-/// at them. The variables are process-wide, so this collection runs alone.</summary>
+/// at them, and stand-in AWS keys. The variables are process-wide, so this collection runs alone.</summary>
 public sealed class CloudStandIns : IDisposable
 {
     public readonly string Profile = Directory.CreateTempSubdirectory("cloud-speech-").FullName;
-    readonly StubServer _aws = StubServer.Start("aws");
-    readonly StubServer _dashscope = StubServer.Start("dashscope", 0, new StubOptions { FailTask = "Access denied to the model." });
-    static readonly string[] Variables = ["VELDALIO_PROFILE_ROOT", "VELDALIO_TRANSCRIBE_STREAMING", "VELDALIO_AWS_ENDPOINT", "VELDALIO_DASHSCOPE_WS"];
-    readonly string?[] _before = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
+    public SettingsStore Settings => new(Path.Combine(Profile, "settings.json"));
+    readonly StubServer _aws, _dashscope = StubServer.Start("dashscope", 0, new StubOptions { FailTask = "Access denied to the model." });
+    readonly EnvironmentScope _variables = new("VELDALIO_PROFILE_ROOT", "VELDALIO_TRANSCRIBE_STREAMING", "VELDALIO_AWS_ENDPOINT", "VELDALIO_DASHSCOPE_WS");
 
     public CloudStandIns()
     {
-        Environment.SetEnvironmentVariable(Variables[0], Profile);
-        Environment.SetEnvironmentVariable(Variables[1], _aws.BaseUrl.Replace("http:", "ws:"));
-        Environment.SetEnvironmentVariable(Variables[2], _aws.BaseUrl);
-        Environment.SetEnvironmentVariable(Variables[3], _dashscope.BaseUrl.Replace("http:", "ws:") + "/api-ws/v1/inference");
-    }
-
-    /// <summary>Writes tone bursts with ffmpeg, one track per expression of t (seconds).</summary>
-    public static void Tones(string path, string format, params string[] tracks)
-    {
-        var info = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[] { "-v", "error", "-y" }) info.ArgumentList.Add(a);
-        foreach (var t in tracks) foreach (var a in new[] { "-f", "lavfi", "-i", $"aevalsrc='{t}':s=48000:d=4" }) info.ArgumentList.Add(a);
-        for (var i = 0; i < tracks.Length; i++) { info.ArgumentList.Add("-map"); info.ArgumentList.Add($"{i}:a"); }
-        foreach (var a in format.Split(' ').Append(path)) info.ArgumentList.Add(a);
-        using var ffmpeg = Process.Start(info)!;
-        ffmpeg.WaitForExit();
-        Assert.True(ffmpeg.ExitCode == 0, ffmpeg.StandardError.ReadToEnd());
+        _aws = StubServer.Start("aws", 0, new StubOptions { Root = Profile }); // uploads go to Profile/s3
+        Environment.SetEnvironmentVariable("VELDALIO_PROFILE_ROOT", Profile);
+        Environment.SetEnvironmentVariable("VELDALIO_TRANSCRIBE_STREAMING", _aws.BaseUrl.Replace("http:", "ws:"));
+        Environment.SetEnvironmentVariable("VELDALIO_AWS_ENDPOINT", _aws.BaseUrl);
+        Environment.SetEnvironmentVariable("VELDALIO_DASHSCOPE_WS", _dashscope.BaseUrl.Replace("http:", "ws:") + "/api-ws/v1/inference");
+        CredentialStore.Set("awsAccessKey", "AKIDTEST");
+        CredentialStore.Set("awsSecretKey", "secret");
     }
 
     public void Dispose()
     {
         try { CredentialStore.Delete("awsAccessKey"); CredentialStore.Delete("awsSecretKey"); } catch { }
-        for (var i = 0; i < Variables.Length; i++) Environment.SetEnvironmentVariable(Variables[i], _before[i]);
+        _variables.Dispose();
         _aws.Dispose();
         _dashscope.Dispose();
         Directory.Delete(Profile, true);
@@ -62,7 +50,7 @@ public sealed class CloudSpeechTests(CloudStandIns standIns)
     public async Task StreamedWavGetsCaptionsFromItsAudio()
     {
         var wav = Path.Combine(standIns.Profile, "live.wav");
-        CloudStandIns.Tones(wav, "-ac 2 -c:a pcm_s16le -f wav", Low + "+" + High);
+        TestMedia.Tones(wav, "-ac 2 -c:a pcm_s16le -f wav", Low + "+" + High);
         var bytes = File.ReadAllBytes(wav);
         var captions = new ConcurrentQueue<SpeechCaption>();
         var client = new StreamingSpeechClient("aws", "en", "AKIDTEST", "us-east-1", "secret");
@@ -98,16 +86,14 @@ public sealed class CloudSpeechTests(CloudStandIns standIns)
     [Fact]
     public async Task CloudTranscriptionWritesSpeakerLabelledEntries()
     {
-        CredentialStore.Set("awsAccessKey", "AKIDTEST");
-        CredentialStore.Set("awsSecretKey", "secret");
-        var settings = new SettingsStore(Path.Combine(standIns.Profile, "settings.json"));
+        var settings = standIns.Settings;
         var saved = settings.Load();
         saved.AwsTranscribeBucket = "meetings";
         saved.LibraryRoot = Path.Combine(standIns.Profile, "library");
         settings.Save(saved);
         // A two-track recording: the other side speaks low, then the microphone speaks high.
         var audio = Path.Combine(Directory.CreateDirectory(Path.Combine(saved.LibraryRoot, "recordings")).FullName, "veldalio_20260514_013100.m4a");
-        CloudStandIns.Tones(audio, "-c:a aac", Low, High);
+        TestMedia.Tones(audio, "-c:a aac", Low, High);
         File.SetLastWriteTimeUtc(audio, DateTime.UtcNow.AddMinutes(-1));
         using var vm = new HistoryViewModel(new LibraryService(saved.LibraryRoot), PostProcessQueue.ForJobs((_, _, _) => Task.FromResult<string?>(null)),
             new FfmpegPlayerService(), settings, requireLicense: () => true, profileRoot: standIns.Profile);

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Dallavel.App.Platform;
 using Dallavel.Application;
-using Dallavel.Cloud;
 using Dallavel.Core.Models;
 using Dallavel.Core.Storage;
 using Dallavel.Tests.Cloud;
@@ -16,16 +15,10 @@ public sealed class CloudCaptionJobTests(CloudStandIns standIns)
     public void StreamedCaptionsReachTheBackendWithTheirChannel()
     {
         var dir = Directory.CreateTempSubdirectory("rec-aws-").FullName;
-        string Wav(string name, string tone)
-        {
-            var path = Path.Combine(dir, name);
-            CloudStandIns.Tones(path, "-ac 1 -ar 16000 -c:a pcm_s16le -f wav", tone);
-            return path;
-        }
+        string Wav(string name, string tone) => TestMedia.Tones(Path.Combine(dir, name), "-ac 1 -ar 16000 -c:a pcm_s16le -f wav", tone);
+        using var system = new EnvironmentScope("VELDALIO_SYSTEM_WAV");
         Environment.SetEnvironmentVariable("VELDALIO_SYSTEM_WAV", Wav("sys.wav", "0.3*sin(2*PI*300*t)*between(t,0.5,1.5)"));
-        CredentialStore.Set("awsAccessKey", "AKIDTEST");
-        CredentialStore.Set("awsSecretKey", "secret");
-        var store = new SettingsStore(Path.Combine(standIns.Profile, "settings.json"));
+        var store = standIns.Settings;
         var saved = store.Load();
         saved.RealtimeEngine = "aws";
         saved.AwsTranscribeRegion = "eu-west-1";
@@ -40,7 +33,6 @@ public sealed class CloudCaptionJobTests(CloudStandIns standIns)
         var path = session.Start(dir);
         Thread.Sleep(4500);
         session.Stop();
-        Environment.SetEnvironmentVariable("VELDALIO_SYSTEM_WAV", null);
 
         var them = Assert.Single(captions, c => c.Final && c.Channel == Channel.Them);
         var me = Assert.Single(captions, c => c.Final && c.Channel == Channel.Me);

@@ -1,11 +1,9 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using Dallavel.App.Platform;
 using Dallavel.Application;
 using Dallavel.Core.Models;
 using Dallavel.Core.Storage;
 using Dallavel.Transcription;
-using NAudio.Wave;
 
 namespace Dallavel.Tests.Recording;
 
@@ -14,29 +12,21 @@ namespace Dallavel.Tests.Recording;
 public class RecordingJobTests
 {
     /// <summary>10 s of 16 kHz mono: a tone of <paramref name="hz"/> from <paramref name="from"/> for 2.3 s.</summary>
-    static string Wav(string dir, string name, double from, double hz)
-    {
-        var path = Path.Combine(dir, name);
-        using var w = new WaveFileWriter(path, new WaveFormat(16000, 16, 1));
-        for (var i = 0; i < 160000; i++)
-            w.WriteSample(i / 16000.0 is var t && t >= from && t < from + 2.3 ? 0.3f * MathF.Sin(i * 2 * MathF.PI * (float)hz / 16000) : 0);
-        return path;
-    }
+    static string Wav(string dir, string name, double from, double hz) => TestMedia.Wav(Path.Combine(dir, name), 10,
+        i => i / 16000.0 is var t && t >= from && t < from + 2.3 ? 0.3f * MathF.Sin(i * 2 * MathF.PI * (float)hz / 16000) : 0);
 
     [Fact]
     public async Task TakeGetsTwoTracksLiveCaptionsAndAQueuedTranscript()
     {
         var dir = Directory.CreateTempSubdirectory("rec-job-").FullName;
+        using var system = new EnvironmentScope("VELDALIO_SYSTEM_WAV");
         Environment.SetEnvironmentVariable("VELDALIO_SYSTEM_WAV", Wav(dir, "sys.wav", 0.2, 150));
         var settings = new AppSettings
         {
             RealtimeEngine = "whisper", EchoDedup = false, AutoTranscribe = true, AutoTranscribeChosen = true,
             MicrophoneDeviceId = Wav(dir, "mic.wav", 4.2, 250), // played from wall 4.2 s, after the pause: file 3.2 s
         };
-        // Installed as the catalogue sizes it; the stand-in engine loads any file.
-        var gguf = Path.Combine(WhisperModelManager.DefaultDirectory, "qwen3-asr-0.6b", "Qwen3-ASR-0.6B-Q8_0.gguf");
-        Directory.CreateDirectory(Path.GetDirectoryName(gguf)!);
-        using (var f = File.Create(gguf)) f.SetLength(WhisperModelManager.BytesOf("qwen3-asr-0.6b-gguf"));
+        var gguf = TestMedia.QwenGguf();
 
         var backend = new WindowsRecordingBackend(settings: () => settings, requireLicense: () => true);
         using var session = new RecordingSessionService(backend);
@@ -49,10 +39,8 @@ public class RecordingJobTests
         Thread.Sleep(3000);
         session.Stop();
         wall.Stop();
-        Environment.SetEnvironmentVariable("VELDALIO_SYSTEM_WAV", null);
 
-        var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=duration -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
-        var seconds = probe.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => double.Parse(l, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        var seconds = TestMedia.TrackSeconds(path);
         Assert.Equal(2, seconds.Length);
         Assert.All(seconds, s => Assert.InRange(s, 5.6, wall.Elapsed.TotalSeconds - 0.8)); // the paused second is left out
         var live = TranscriptStore.LoadDoc(path)!;

@@ -3,7 +3,6 @@ using Dallavel.App.Platform;
 using Dallavel.Application;
 using Dallavel.Core.Models;
 using Dallavel.Core.Storage;
-using NAudio.Wave;
 
 namespace Dallavel.Tests.Recording;
 
@@ -15,14 +14,9 @@ public class RollingCaptionTests
     public void QwenOnTheGpuShowsInterimsAndKeepsFinalsFromTheAudio()
     {
         var dir = Directory.CreateTempSubdirectory("rec-rolling-").FullName;
-        var mic = Path.Combine(dir, "mic.wav");
-        using (var w = new WaveFileWriter(mic, new WaveFormat(16000, 16, 1)))
-            for (var i = 0; i < 64000; i++) // 4 s: 250 Hz from 0.5 s for 2.3 s
-                w.WriteSample(i >= 8000 && i < 44800 ? 0.3f * MathF.Sin(i * 2 * MathF.PI * 250 / 16000) : 0);
-        var gguf = Path.Combine(WhisperModelManager.DefaultDirectory, "qwen3-asr-0.6b", "Qwen3-ASR-0.6B-Q8_0.gguf");
-        Directory.CreateDirectory(Path.GetDirectoryName(gguf)!);
-        if (!WhisperModelManager.HasFiles(WhisperModelManager.DefaultDirectory, "qwen3-asr-0.6b-gguf"))
-            using (var f = File.Open(gguf, FileMode.OpenOrCreate)) f.SetLength(WhisperModelManager.BytesOf("qwen3-asr-0.6b-gguf"));
+        // 4 s: 250 Hz from 0.5 s for 2.3 s
+        var mic = TestMedia.Wav(Path.Combine(dir, "mic.wav"), 4, i => i >= 8000 && i < 44800 ? 0.3f * MathF.Sin(i * 2 * MathF.PI * 250 / 16000) : 0);
+        TestMedia.QwenGguf();
         var settings = new AppSettings { RealtimeEngine = "whisper", IncludeSystem = false, MicrophoneDeviceId = mic };
 
         var interims = new ConcurrentQueue<string>();

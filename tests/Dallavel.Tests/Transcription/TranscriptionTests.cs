@@ -9,17 +9,10 @@ public class TranscriptionTests
     /// <summary>Writes 16 kHz mono 16-bit WAV: each part is (seconds, pitch in Hz, 0 for silence).</summary>
     static string Wav(params (double Seconds, double Hz)[] parts)
     {
-        var samples = new List<short>();
-        foreach (var (seconds, hz) in parts)
-            for (var i = 0; i < (int)(seconds * 16000); i++)
-                samples.Add(hz == 0 ? (short)0 : (short)(6000 * Enumerable.Range(1, 5).Sum(h => Math.Sin(2 * Math.PI * hz * h * i / 16000) / h)));
-        var path = Path.Combine(Directory.CreateTempSubdirectory("dallavel-trans").FullName, "meeting.wav");
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + samples.Count * 2); w.Write("WAVEfmt "u8);
-        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(samples.Count * 2);
-        foreach (var s in samples) w.Write(s);
-        return path;
+        // Each short s is passed as s / 32767f, which NAudio writes back as exactly s.
+        var samples = parts.SelectMany(p => Enumerable.Range(0, (int)(p.Seconds * 16000)).Select(i => p.Hz == 0 ? 0
+            : (short)(6000 * Enumerable.Range(1, 5).Sum(h => Math.Sin(2 * Math.PI * p.Hz * h * i / 16000) / h)) / 32767f)).ToArray();
+        return TestMedia.Wav(Path.Combine(Directory.CreateTempSubdirectory("dallavel-trans").FullName, "meeting.wav"), samples.Length / 16000.0, i => samples[i]);
     }
 
     [Fact]
