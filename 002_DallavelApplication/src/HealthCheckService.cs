@@ -26,7 +26,11 @@ public sealed class HealthCheckService
         // OperationCanceledException but is reported as Missing.
         try
         {
-            using var response = await (http ?? owned!).GetAsync(cfg.OllamaEndpoint.TrimEnd('/') + "/api/tags", ct);
+            // The endpoint may carry the /v1 of the chat route (the Ollama preset does); the model
+            // list is served at the root.
+            var root = cfg.OllamaEndpoint.TrimEnd('/');
+            if (root.EndsWith("/v1", StringComparison.OrdinalIgnoreCase)) root = root[..^3];
+            using var response = await (http ?? owned!).GetAsync(root + "/api/tags", ct);
             // A failed status, or a reply without "models" or "name", throws and is reported as
             // Missing.
             response.EnsureSuccessStatusCode();

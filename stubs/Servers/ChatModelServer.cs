@@ -18,7 +18,7 @@ public sealed class ChatModelServer : StubServer
         var request = context.Request;
         var response = context.Response;
         var path = request.Url!.AbsolutePath.TrimEnd('/');
-        if (request.HttpMethod == "GET" && path.EndsWith("/api/tags", StringComparison.Ordinal))
+        if (request.HttpMethod == "GET" && path == "/api/tags")
         {
             await JsonAsync(response, 200, new
             {

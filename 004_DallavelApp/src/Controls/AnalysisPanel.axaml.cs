@@ -25,6 +25,8 @@ public partial class AnalysisPanel : UserControl
         model.CloseRequested += () => flyout.Hide();
         _open = flyout;
         flyout.ShowAt(target);
+        // The "On this PC" row says whether Ollama is ready before anything is pressed.
+        _ = model.ProbeLocalAsync();
     }
 
     public AnalysisPanel()

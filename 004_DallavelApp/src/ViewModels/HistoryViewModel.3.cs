@@ -135,8 +135,12 @@ public partial class HistoryViewModel
             // The file is gone, so clear the dirty flag to keep nothing from being saved back to
             // it.
             _detailDirty = false;
+            // Nothing is selected after the rescan either, so the status line with its undo button
+            // stays in view.
+            _leaveUnselected = true;
             Selected = null;
             _library.Poke();
+            JobStatus = LocalizationService.T("已移入回收区。", "Moved to the library trash.");
         }
         catch (Exception ex) { JobStatus = ex.Message; }
     }

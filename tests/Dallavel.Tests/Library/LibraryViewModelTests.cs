@@ -3,6 +3,7 @@ using Dallavel.App.ViewModels;
 using Dallavel.Application;
 using Dallavel.Core.Models;
 using Dallavel.Core.Storage;
+using Dallavel.Stubs.Servers;
 
 namespace Dallavel.Tests.Library;
 
@@ -105,9 +106,28 @@ public sealed class LibraryViewModelTests : IDisposable
         Open(_beta);
         await _vm.DeleteRecordingCommand.ExecuteAsync(null);
         Assert.False(File.Exists(_beta));
+        Assert.True(_vm.ShowJobStatus);   // the status line holds the undo button
         _vm.UndoDeleteCommand.Execute(null);
         Assert.True(File.Exists(_beta));
         Assert.Equal("Hiring plan review", TranscriptStore.LoadDoc(_beta)!.Entries[0].Text);
+    }
+
+    [Fact]
+    public async Task Analysis_panel_probes_ollama_at_the_preset_endpoint()
+    {
+        var store = new SettingsStore(Path.Combine(_root, "settings.json"));
+        var settings = store.Load();
+        using (var chat = StubServer.Start("chat"))
+        {
+            settings.Cloud.OllamaEndpoint = chat.BaseUrl + "/v1";   // as the "Ollama (本地)" preset stores it
+            store.Save(settings);
+            var ready = _vm.CreateAnalysisPanel();
+            await ready.ProbeLocalAsync();
+            Assert.True(ready.LocalAvailable);
+        }
+        var stopped = _vm.CreateAnalysisPanel();
+        await stopped.ProbeLocalAsync();
+        Assert.True(stopped.LocalUnavailable);
     }
 
     [Fact]
