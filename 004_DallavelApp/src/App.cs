@@ -418,7 +418,8 @@ public class App : Avalonia.Application
         if (PerfProbe.ScriptPath is { } perfScript && _historyVm is not null)
         {
             ShowHistory();
-            PerfProbe.RunAsync(_historyVm, perfScript, () => desktop.Shutdown(0), _history);
+            // Posted so the probe, and its quit, run inside the main loop even when the script fails at once.
+            Dispatcher.UIThread.Post(() => PerfProbe.RunAsync(_historyVm, perfScript, () => desktop.Shutdown(0), _history));
         }
 
         // `--settings` opens the settings window straight away, shown in the taskbar, for previewing the UI.
