@@ -20,6 +20,8 @@ public partial class ModelRow : ObservableObject
     [ObservableProperty] private string _sizeText = "";
     [ObservableProperty] private string _statusText = "";
     [ObservableProperty] private string _downloadGpuLabel = "";
+    // A verification or download verdict stays on the row until the next action on it.
+    private bool _holdStatus;
 
     public ModelRow(WhisperModelManager mgr, ModelInfo info)
     {
@@ -42,8 +44,8 @@ public partial class ModelRow : ObservableObject
         DownloadGpuLabel = LocalizationService.T("下载 GPU 版 · " + FormatBytes(info.GpuBytes),
             "Download for GPU · " + FormatBytes(info.GpuBytes));
         // While downloading, ReportProgress owns Progress and StatusText; resetting them here
-        // would wipe the live figures.
-        if (!Downloading)
+        // would wipe the live figures, as it would a held verdict.
+        if (!Downloading && !_holdStatus)
         {
             Progress = 0;
             // No format suffix for models without a GPU variant.
@@ -91,6 +93,7 @@ public partial class ModelRow : ObservableObject
 
     private async Task Fetch(bool gpuFormat)
     {
+        _holdStatus = false;
         try
         {
             await _mgr.DownloadAsync(Name, gpuFormat);
@@ -99,10 +102,12 @@ public partial class ModelRow : ObservableObject
         {
             // CancelDownload surfaces here, so a cancel reads as paused, not failed.
             StatusText = LocalizationService.T("已暂停，可继续下载", "Paused; download can resume");
+            _holdStatus = true;
         }
         catch (Exception e)
         {
             StatusText = LocalizationService.T("下载失败：", "Download failed: ") + e.Message;
+            _holdStatus = true;
         }
     }
 
@@ -114,6 +119,7 @@ public partial class ModelRow : ObservableObject
     [RelayCommand]
     private async Task Verify()
     {
+        _holdStatus = false;
         try
         {
             StatusText = LocalizationService.T("正在校验…", "Verifying…");
@@ -123,12 +129,14 @@ public partial class ModelRow : ObservableObject
                 : LocalizationService.T("校验失败，请重新下载", "Verification failed. Download again.");
         }
         catch (Exception e) { StatusText = e.Message; }
+        _holdStatus = true;
     }
 
     [RelayCommand]
     private void Delete()
     {
         // Errors go to the status line instead of escaping the command.
+        _holdStatus = false;
         try { _mgr.Delete(Name); }
         catch (Exception e) { StatusText = e.Message; }
     }

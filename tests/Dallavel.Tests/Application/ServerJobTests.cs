@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Dallavel.App.ViewModels;
 using Dallavel.Application;
 using Dallavel.Application.Updates;
 using Dallavel.Core.Linguistic;
@@ -161,9 +162,12 @@ public sealed class ServerJobTests : IDisposable
         var manager = new WhisperModelManager(models, () => _store.Load().MirrorFirst, null, null,
             () => !_store.Load().LocalOnlyMode);
 
-        var error = await Assert.ThrowsAsync<InvalidDataException>(() => manager.DownloadAsync("tiny"));
+        var row = new ModelRow(manager, manager.List().Single(m => m.Name == "tiny"));   // as Settings › Models lists it
 
-        Assert.Contains("failed verification", error.Message);
+        await row.DownloadCommand.ExecuteAsync(null);
+        row.Apply(manager.List().Single(m => m.Name == "tiny"));   // the refresh the manager's Changed posts
+
+        Assert.Contains("failed verification", row.StatusText);
         Assert.Empty(Directory.EnumerateFiles(models));
         Assert.Equal(ModelState.Missing, manager.List().Single(m => m.Name == "tiny").State);
     }
