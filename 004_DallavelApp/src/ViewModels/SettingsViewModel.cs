@@ -590,7 +590,7 @@ public partial class SettingsViewModel : ObservableObject
             return;
         }
         var path = System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
+            Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.Create),
             $"veldalio-log-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
         // Always exported at Debug, whatever level is picked for viewing. The file name carries
         // the time to the second, so only two exports within the same second share a name.
