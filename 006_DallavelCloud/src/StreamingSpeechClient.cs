@@ -195,7 +195,8 @@ public sealed class StreamingSpeechClient : IAsyncDisposable
                 // discarded on the next line.
                 connection.Cancel();
                 try { await Task.WhenAll(receive, send); } catch { }
-                if (_stop.IsCancellationRequested) break;
+                // A drained queue means DisposeAsync completed the writer: a normal end, not a drop.
+                if (_stop.IsCancellationRequested || _audio.Reader.Completion.IsCompleted) break;
                 // A clean finish by either side still reaches the throw below, so it counts as an
                 // attempt.
                 await completed; // surface the error of the side that finished first, if any

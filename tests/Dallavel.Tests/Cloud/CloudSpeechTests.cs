@@ -3,6 +3,7 @@ using Dallavel.App.Platform;
 using Dallavel.App.ViewModels;
 using Dallavel.Application;
 using Dallavel.Cloud;
+using Dallavel.Core.Logic;
 using Dallavel.Core.Storage;
 using Dallavel.Stubs.Servers;
 
@@ -53,8 +54,10 @@ public sealed class CloudSpeechTests(CloudStandIns standIns)
         TestMedia.Tones(wav, "-ac 2 -c:a pcm_s16le -f wav", Low + "+" + High);
         var bytes = File.ReadAllBytes(wav);
         var captions = new ConcurrentQueue<SpeechCaption>();
+        var statuses = new ConcurrentQueue<string>();
         var client = new StreamingSpeechClient("aws", "en", "AKIDTEST", "us-east-1", "secret");
         client.Caption += captions.Enqueue;
+        client.Status += statuses.Enqueue;
         client.Start();
         // 48 kHz stereo s16 in 100 ms pieces, as the recorder hands them over.
         for (var at = bytes.AsSpan().IndexOf("data"u8) + 8; at < bytes.Length; at += 19200)
@@ -67,6 +70,8 @@ public sealed class CloudSpeechTests(CloudStandIns standIns)
         Assert.InRange(finals[0].StartSeconds, 0.45, 0.55);
         Assert.InRange(finals[1].StartSeconds, 2.45, 2.55);
         Assert.NotEqual(finals[0].Text, finals[1].Text);   // 300 Hz and 2.5 kHz read as different words
+        // A normal stop leaves the live status as the last word, not an interrupted connection.
+        Assert.Equal(Bilingual.Pick("AWS 实时字幕", "AWS live captions"), statuses.Last());
     }
 
     [Fact]
