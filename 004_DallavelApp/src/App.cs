@@ -749,25 +749,6 @@ public class App : Avalonia.Application
     }
 
     // Draws a plain dot as a tray icon.
-    static Avalonia.Media.Imaging.Bitmap AssetIcon()
-    {
-        const int size = 32;
-        var bitmap = new WriteableBitmap(new PixelSize(size, size), new Vector(96, 96),
-            Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Premul);
-        using (var framebuffer = bitmap.Lock())
-        unsafe
-        {
-            var pixels = (uint*)framebuffer.Address;
-            for (int y = 0; y < size; y++)
-                for (int x = 0; x < size; x++)
-                {
-                    bool inside = ((x - 16) * (x - 16) + (y - 16) * (y - 16)) < 100;
-                    // RowBytes / 4 converts the byte stride to a pixel stride, since each pixel is
-                    // four bytes; with a 128-byte stride, row 1 starts at index 32.
-                    pixels[y * framebuffer.RowBytes / 4 + x] =
-                        inside ? 0xFF4A9EE8u : 0xFF1E1E24u;
-                }
-        }
-        return bitmap;
-    }
+    static Avalonia.Media.Imaging.Bitmap AssetIcon() => TrayIconArt.Paint((x, y) =>
+        ((x - 16) * (x - 16) + (y - 16) * (y - 16)) < 100 ? 0xFF4A9EE8u : 0xFF1E1E24u);
 }

@@ -41,6 +41,12 @@ static class TrayIconArt
             "transcribing" => 0xFFF59E0Bu,
             _ => parts[2] == "light" ? 0xFF1E1E24u : 0xFFF2F2F2u,
         };
+        return new WindowIcon(Paint((x, y) => Inside(parts[0], x, y) ? colour : 0u));
+    }
+
+    /// <summary>A 32×32 icon bitmap whose every pixel (premultiplied BGRA) comes from <paramref name="pixel"/>.</summary>
+    public static WriteableBitmap Paint(Func<int, int, uint> pixel)
+    {
         const int size = 32;
         var bitmap = new WriteableBitmap(new PixelSize(size, size), new Vector(96, 96),
             Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Premul);
@@ -50,9 +56,11 @@ static class TrayIconArt
             var pixels = (uint*)framebuffer.Address;
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
-                    pixels[y * framebuffer.RowBytes / 4 + x] = Inside(parts[0], x, y) ? colour : 0u;
+                    // RowBytes / 4 converts the byte stride to a pixel stride, since each pixel is
+                    // four bytes; with a 128-byte stride, row 1 starts at index 32.
+                    pixels[y * framebuffer.RowBytes / 4 + x] = pixel(x, y);
         }
-        return new WindowIcon(bitmap);
+        return bitmap;
     }
 
     // The shapes: a dot (fennec), five bars (waveform), a note head with its stem (note).
