@@ -29,7 +29,8 @@ public static class TranscriptStore
     /// Every non-valid state collapses to null here. Callers that must tell missing from busy
     /// should use Read.
     /// </summary>
-    public static TranscriptDocument? LoadDoc(string? audioPath) => Read(audioPath!).Document;
+    public static TranscriptDocument? LoadDoc(string? audioPath) =>
+        audioPath is null ? null : Read(audioPath).Document;
 
     /// <summary>
     /// Reads the sidecar and distinguishes "there is a transcript" from "I could not tell".
