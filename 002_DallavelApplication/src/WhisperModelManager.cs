@@ -478,10 +478,10 @@ public sealed class WhisperModelManager
         foreach (ModelFile file in spec.Files.Concat(Find(model + GpuFormatSuffix)?.Files ?? System.Array.Empty<ModelFile>()))
         {
             string path = FilePath(file);
-            // File.Delete does not throw for a missing file, so absent files and missing .part
-            // leftovers are fine.
-            File.Delete(path);
-            File.Delete(path + ".part");
+            // Absent files and missing .part leftovers are skipped, since File.Delete throws when
+            // the containing folder itself is missing.
+            if (File.Exists(path)) File.Delete(path);
+            if (File.Exists(path + ".part")) File.Delete(path + ".part");
         }
 
         // Only a Qwen3-ASR model lives in a folder of its own; a Whisper model is a single

@@ -172,6 +172,20 @@ public sealed class ServerJobTests : IDisposable
         Assert.Equal(ModelState.Missing, manager.List().Single(m => m.Name == "tiny").State);
     }
 
+    [Fact]
+    public void DeletingAQwenModelWithOnlyItsGpuFileRemovesIt()
+    {
+        var models = Path.Combine(_profile, "models");
+        var gguf = Path.Combine(models, "qwen3-asr-0.6b", "Qwen3-ASR-0.6B-Q8_0.gguf");
+        Directory.CreateDirectory(Path.GetDirectoryName(gguf)!);
+        File.WriteAllBytes(gguf, new byte[16]);   // the tokenizer folder was never downloaded
+        var manager = new WhisperModelManager(models, () => false, null, null, () => true);
+
+        manager.Delete("qwen3-asr-0.6b");
+
+        Assert.False(Directory.Exists(Path.GetDirectoryName(gguf)));
+    }
+
     public void Dispose()
     {
         _variables.Dispose();
