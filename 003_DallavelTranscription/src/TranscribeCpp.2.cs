@@ -198,45 +198,48 @@ public static class TranscribeCpp
     public static TranscribeCppModel LoadModel(string path, bool gpu, string? adapterName = null, int threads = 0)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("Download the speech model from Settings > AI first.", path);
-        var parameters = new Native.ModelLoadParams();
-        Native.transcribe_model_load_params_init(ref parameters);
-        var device = "cpu";
-        if (gpu)
+        lock (Gate)
         {
-            // Asking for the GPU with no GPU device is an error, never a silent CPU load.
-            var pick = PickGpu(Devices(), adapterName)
-                ?? throw new TranscribeCppException(Native.ErrBackend, "transcribe.cpp found no GPU on this machine");
-            parameters.Backend = Native.BackendVulkan;
-            parameters.Device = pick.Handle;
-            // A blank description falls back to the device name for the label.
-            device = pick.Description.Length > 0 ? pick.Description : pick.Name;
-        }
-        else parameters.Backend = Native.BackendCpu;
+            var parameters = new Native.ModelLoadParams();
+            Native.transcribe_model_load_params_init(ref parameters);
+            var device = "cpu";
+            if (gpu)
+            {
+                // Asking for the GPU with no GPU device is an error, never a silent CPU load.
+                var pick = PickGpu(Devices(), adapterName)
+                    ?? throw new TranscribeCppException(Native.ErrBackend, "transcribe.cpp found no GPU on this machine");
+                parameters.Backend = Native.BackendVulkan;
+                parameters.Device = pick.Handle;
+                // A blank description falls back to the device name for the label.
+                device = pick.Description.Length > 0 ? pick.Description : pick.Name;
+            }
+            else parameters.Backend = Native.BackendCpu;
 
-        Check(Native.transcribe_model_load_file(Utf8(path), ref parameters, out var model), $"loading {Path.GetFileName(path)}");
-        // A success status with no model handle is still treated as a failure.
-        if (model == IntPtr.Zero) throw new TranscribeCppException(-1, $"loading {Path.GetFileName(path)} returned nothing");
-        // Zero until the session exists, so the catch below knows whether there is a session to
-        // free.
-        var session = IntPtr.Zero;
-        try
-        {
-            var sessionParams = new Native.SessionParams();
-            Native.transcribe_session_params_init(ref sessionParams);
-            sessionParams.Threads = threads;
-            Check(Native.transcribe_session_init(model, ref sessionParams, out session), "starting a session");
-            var loaded = new TranscribeCppModel(model, session, Text(Native.transcribe_model_backend(model)), device);
-            // Inside the try, so a failure reading capabilities still frees the session and the
-            // model.
-            loaded.ReadCapabilities();
-            return loaded;
-        }
-        catch
-        {
-            // The session is freed before the model it was created from.
-            if (session != IntPtr.Zero) Native.transcribe_session_free(session);
-            Native.transcribe_model_free(model);
-            throw;
+            Check(Native.transcribe_model_load_file(Utf8(path), ref parameters, out var model), $"loading {Path.GetFileName(path)}");
+            // A success status with no model handle is still treated as a failure.
+            if (model == IntPtr.Zero) throw new TranscribeCppException(-1, $"loading {Path.GetFileName(path)} returned nothing");
+            // Zero until the session exists, so the catch below knows whether there is a session to
+            // free.
+            var session = IntPtr.Zero;
+            try
+            {
+                var sessionParams = new Native.SessionParams();
+                Native.transcribe_session_params_init(ref sessionParams);
+                sessionParams.Threads = threads;
+                Check(Native.transcribe_session_init(model, ref sessionParams, out session), "starting a session");
+                var loaded = new TranscribeCppModel(model, session, Text(Native.transcribe_model_backend(model)), device);
+                // Inside the try, so a failure reading capabilities still frees the session and the
+                // model.
+                loaded.ReadCapabilities();
+                return loaded;
+            }
+            catch
+            {
+                // The session is freed before the model it was created from.
+                if (session != IntPtr.Zero) Native.transcribe_session_free(session);
+                Native.transcribe_model_free(model);
+                throw;
+            }
         }
     }
 
