@@ -507,6 +507,7 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
             // to "A=B". A repeated key keeps the last value.
             foreach (var line in SpeakerNamesText.Split('\n', StringSplitOptions.RemoveEmptyEntries))
             {
+                if (string.IsNullOrWhiteSpace(line)) continue;
                 var parts = line.Split('=', 2);
                 if (parts.Length != 2 || string.IsNullOrWhiteSpace(parts[0]))
                     throw new InvalidOperationException(LocalizationService.T("每行一项，格式为 system=对方 或 system#说话人1=姓名", "One per line, as system=Remote or system#说话人1=Name"));

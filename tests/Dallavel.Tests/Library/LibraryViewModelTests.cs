@@ -88,6 +88,15 @@ public sealed class LibraryViewModelTests : IDisposable
     }
 
     [Fact]
+    public void Speaker_names_typed_with_windows_line_breaks_are_saved()
+    {
+        Open(_alpha);
+        _vm.SpeakerNamesText = "system=Remote\r\n\r\nmic=Me\r\n";
+        _vm.SaveEditsCommand.Execute(null);
+        Assert.Equal("Me", TranscriptStore.LoadDoc(_alpha)!.SpeakerNames!["mic"]);
+    }
+
+    [Fact]
     public void Move_to_a_project_moves_audio_and_transcript()
     {
         Open(_alpha);
