@@ -88,7 +88,8 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
             return;
         }
         var target = Path.ChangeExtension(Selected.AudioPath, ".md");
-        MarkdownExporter.ExportTo(Selected.AudioPath, doc, target);
+        try { MarkdownExporter.ExportTo(Selected.AudioPath, doc, target); }
+        catch (Exception ex) { JobStatus = LocalizationService.T("导出失败：", "Export failed: ") + ex.Message; return; }
         JobStatus = LocalizationService.T("已导出：", "Exported: ") + Path.GetFileName(target);
     }
 
@@ -253,7 +254,10 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
         FolderFilter = AllKey;   // the cited clip may be filed anywhere
         SearchText = "";
         Selected = Items.FirstOrDefault(i => i.AudioPath == item.AudioPath);
-        if (!TimeSpan.TryParse(parts.Groups[2].Value, out var offset)) return;
+        // A two-part offset after a recording name is minutes:seconds.
+        var stamp = parts.Groups[2].Value;
+        if (stamp.Count(c => c == ':') == 1 && !DateTime.TryParse(name, out _)) stamp = "0:" + stamp;
+        if (!TimeSpan.TryParse(stamp, out var offset)) return;
         if (DateTime.TryParse(name, out var timestamp))
         {
             offset = new DateTimeOffset(timestamp.Date.Add(offset),

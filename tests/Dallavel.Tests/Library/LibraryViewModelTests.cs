@@ -159,5 +159,8 @@ public sealed class LibraryViewModelTests : IDisposable
         Assert.Equal(2, jumped?.Index);
         Assert.True(jumped!.IsFound);
         Assert.Equal(1, _vm.DetailTab);
+
+        _vm.OpenCitation("veldalio_20250714_100000 @ 00:12");   // minutes:seconds into the recording
+        Assert.Equal(1, jumped?.Index);
     }
 }
