@@ -472,7 +472,7 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
                     HistoryTranslate.AttachCloudSummary(entry.AudioPath, md, segment, entry.Model, entry.Language);
                     // The user may have moved on while the translation ran; the summary is always
                     // attached to the entry, but shown only if that recording is still selected.
-                    if (Selected is not null && SelectionMatches(Selected.AudioPath))
+                    if (Selected is not null && SamePath(Selected.AudioPath, entry.AudioPath))
                         CloudSummary = md;
                     _summaryTab = 1;
                     HistoryChatLog.Add(new HistoryAiChatDock.HistoryChatMessage(
