@@ -299,6 +299,7 @@ public sealed class Recorder : IDisposable
         {
             system.Dispose();
             _system = null;
+            Publish(s => s with { Phase = RecordingPhase.Idle });
             throw new InvalidOperationException(Bilingual.Pick("所选麦克风不可用，无法开始录音", "The selected microphone is not available, so recording cannot start"));
         }
 
@@ -309,9 +310,20 @@ public sealed class Recorder : IDisposable
         Sources = new List<string>();
         if (IncludeSystem) Sources.Add("system");
         Sources.Add("mic");
-        var writer = SourceWriterFactory?.Invoke(_outputPath, true, IncludeSystem) ?? _writerFactory(_outputPath);
-        writer.Start();
-        _writer = writer;
+        IDualTrackWriter writer;
+        try
+        {
+            writer = SourceWriterFactory?.Invoke(_outputPath, true, IncludeSystem) ?? _writerFactory(_outputPath);
+            _writer = writer;
+            writer.Start();
+        }
+        catch (Exception ex)
+        {
+            try { mic?.Dispose(); } catch { }
+            TearDown(cancelWriter: true);
+            Publish(s => s with { Phase = RecordingPhase.Idle, ErrorMessage = ex.Message });
+            throw;
+        }
 
         var coordinator = new WriterCoordinator(writer, system.Format, mic?.Format ?? new WaveFormat(48000, 16, 2));
 
@@ -342,7 +354,13 @@ public sealed class Recorder : IDisposable
         _mic = mic;
 
         // System audio starts before the mic.
-        system.Start();
+        try { system.Start(); }
+        catch (Exception ex)
+        {
+            TearDown(cancelWriter: true);
+            Publish(s => s with { Phase = RecordingPhase.Idle, ErrorMessage = ex.Message });
+            throw;
+        }
         var micWaiting = _micLost ? MicWaitingText(IncludeSystem) : null;
         try { mic?.Start(); }
         catch (Exception ex) when (IncludeSystem)

@@ -38,4 +38,22 @@ public class RecorderTakeTests
         Assert.Equal(tracks, seconds.Length);
         Assert.All(seconds, s => Assert.InRange(s, 1.7, 2.8));
     }
+
+    [Fact]
+    public void WriterThatFailsToStartLeavesTheRecorderIdle()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var system = TestMedia.Wav(Path.Combine(dir, "sys.wav"), 1, _ => 0f, 22050);
+        using var recorder = new Recorder(Path.Combine(dir, "take.m4a"), _ => throw new IOException("folder is read-only"))
+        {
+            SystemFactory = () => new WavFileCaptureSource(system, "system"),
+            MicrophoneFactory = _ => new WavFileCaptureSource(system, "mic"),
+            WatchDevices = false,
+        };
+
+        Assert.Throws<IOException>(recorder.Start);
+
+        Assert.Equal(RecordingPhase.Idle, recorder.Snapshot.Phase);
+        Assert.Equal("folder is read-only", recorder.Snapshot.ErrorMessage);
+    }
 }
