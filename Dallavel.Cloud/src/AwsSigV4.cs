@@ -79,8 +79,7 @@ public static class AwsSigV4
             Hex(SHA256.HashData(Array.Empty<byte>())));
 
         var signature = Signature(secretKey, time, region, service, amzDate, scope, canonical);
-        var builder = new UriBuilder(uri) { Query = canonicalQuery + "&X-Amz-Signature=" + signature };
-        return builder.Uri;
+        return new UriBuilder(uri) { Query = canonicalQuery + "&X-Amz-Signature=" + signature }.Uri;
     }
 
     private static string Signature(string secretKey, DateTimeOffset time, string region, string service,

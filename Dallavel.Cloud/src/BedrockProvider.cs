@@ -51,7 +51,7 @@ public sealed class BedrockProvider : IChatProvider
         // Bedrock Claude 3.7+ defaults to a low output ceiling well below these models' capability.
         if (_modelId.Contains("anthropic.claude-", StringComparison.OrdinalIgnoreCase)
             && new[] { "claude-3-7", "claude-sonnet-4", "claude-opus-4", "claude-sonnet-5", "claude-opus-5", "claude-fable-5", "claude-mythos-5" }.Any(f => _modelId.Contains(f, StringComparison.OrdinalIgnoreCase)))
-            body["inferenceConfig"] = new { maxTokens = 16000 };
+            body["inferenceConfig"] = new { maxTokens = ProviderLimits.ClaudeMaxTokens };
         return JsonSerializer.SerializeToUtf8Bytes(body);
     }
 

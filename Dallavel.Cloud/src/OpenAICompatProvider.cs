@@ -77,7 +77,7 @@ public sealed class OpenAICompatProvider : IChatProvider
             ? JsonContent.Create(new
             {
                 model = _model,
-                max_tokens = 16000,
+                max_tokens = ProviderLimits.ClaudeMaxTokens,
                 system = string.Join("\n", messages.Where(m => m.Role == "system").Select(m => m.Content)),
                 messages = messages.Where(m => m.Role != "system").Select(m => new { role = m.Role, content = m.Content })
             })
@@ -85,7 +85,7 @@ public sealed class OpenAICompatProvider : IChatProvider
             {
                 model = _model,
                 // Isolated tab-summary generation must be allowed to finish without truncation.
-                max_tokens = 4000,
+                max_tokens = ProviderLimits.OpenAICompatMaxTokens,
                 messages = messages.Select(m => new { role = m.Role, content = m.Content }),
                 stream = false
             });
@@ -161,7 +161,7 @@ public sealed class OpenAICompatProvider : IChatProvider
             else req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKey);
         }
         if (_format == "anthropic") req.Headers.Add("anthropic-version", "2023-06-01");
-        req.Content = _format == "anthropic" ? JsonContent.Create(new { model = _model, max_tokens = 16000, stream = true, system = string.Join("\n", messages.Where(m => m.Role == "system").Select(m => m.Content)), messages = messages.Where(m => m.Role != "system").Select(m => new { role = m.Role, content = m.Content }) }) : JsonContent.Create(new { model = _model, max_tokens = 4000, stream = true, messages = messages.Select(m => new { role = m.Role, content = m.Content }) });
+        req.Content = _format == "anthropic" ? JsonContent.Create(new { model = _model, max_tokens = ProviderLimits.ClaudeMaxTokens, stream = true, system = string.Join("\n", messages.Where(m => m.Role == "system").Select(m => m.Content)), messages = messages.Where(m => m.Role != "system").Select(m => new { role = m.Role, content = m.Content }) }) : JsonContent.Create(new { model = _model, max_tokens = ProviderLimits.OpenAICompatMaxTokens, stream = true, messages = messages.Select(m => new { role = m.Role, content = m.Content }) });
 
         // ResponseHeadersRead returns once headers arrive, so chunks can be read as they come
         // instead of after the whole body is buffered.

@@ -327,18 +327,18 @@ public sealed class StreamingSpeechClient : IAsyncDisposable
                     // Only TranscriptEvent payloads carry captions.
                     if (aws.Headers.GetValueOrDefault(":event-type") != "TranscriptEvent") continue;
                     using var detail = JsonDocument.Parse(aws.Payload);
-                    foreach (var result2 in detail.RootElement.GetProperty("Transcript")
+                    foreach (var transcriptResult in detail.RootElement.GetProperty("Transcript")
                         .GetProperty("Results").EnumerateArray())
                     {
-                        var alternatives = result2.GetProperty("Alternatives");
+                        var alternatives = transcriptResult.GetProperty("Alternatives");
                         if (alternatives.GetArrayLength() is 0) continue;
                         // Only the first alternative is used, and an empty transcript raises no
                         // caption.
                         var text = alternatives[0].GetProperty("Transcript").GetString() ?? "";
                         if (text.Length > 0) Caption?.Invoke(new SpeechCaption(
                             text,
-                            !result2.GetProperty("IsPartial").GetBoolean(),
-                            _connectionOffset + result2.GetProperty("StartTime").GetDouble()));
+                            !transcriptResult.GetProperty("IsPartial").GetBoolean(),
+                            _connectionOffset + transcriptResult.GetProperty("StartTime").GetDouble()));
                     }
                     continue;
                 }

@@ -110,11 +110,11 @@ public sealed class CaptionEchoFilter
         {
             // Punctuation, symbols and control characters go as well as spaces, so `Hello, World!`
             // becomes `helloworld`.
-            var whitespace = Rune.IsWhiteSpace(rune)
+            var ignored = Rune.IsWhiteSpace(rune)
                 || Rune.IsPunctuation(rune)
                 || Rune.IsSymbol(rune)
                 || Rune.IsControl(rune);
-            if (!whitespace)
+            if (!ignored)
             {
                 output.Append(rune.ToString());
             }

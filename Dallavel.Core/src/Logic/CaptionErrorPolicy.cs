@@ -94,7 +94,7 @@ namespace Dallavel.Core.Logic
             var kind = CaptionErrorKind.Other;
             var code = 0;
 
-            var cursor = error as Exception;
+            Exception? cursor = error;
             // The walk stops after 32 layers. A socket exception nested deeper than that is
             // classified Other.
             for (var depth = 0; cursor is not null && depth < 32; depth++, cursor = cursor.InnerException)

@@ -119,9 +119,9 @@ public static class EchoGate
             return EchoVerdict.Clean;
         // The ratio of summed powers in dB. A system sum 100 times the microphone's gives 20 dB,
         // which is a Suspect under the defaults (6 up to 24).
-        float out_ = 10 * MathF.Log10(system / mics);
-        return out_ >= o.EchoBelowDb ? EchoVerdict.Echo
-            : out_ >= o.SuspectBelowDb ? EchoVerdict.Suspect
+        float ratioDb = 10 * MathF.Log10(system / mics);
+        return ratioDb >= o.EchoBelowDb ? EchoVerdict.Echo
+            : ratioDb >= o.SuspectBelowDb ? EchoVerdict.Suspect
             : EchoVerdict.Clean;
     }
 
@@ -135,26 +135,26 @@ public static class EchoGate
         // One id table serves both strings, so equal text elements get equal ids and the DP
         // compares ints.
         Dictionary<string, int> ids = new(StringComparer.Ordinal);
-        int[] letters = Letters(text, ids), matched = Letters(reference, ids);
-        if (letters.Length == 0 || matched.Length == 0)
+        int[] letters = Letters(text, ids), referenceLetters = Letters(reference, ids);
+        if (letters.Length == 0 || referenceLetters.Length == 0)
             return 0;
 
         // The longest common subsequence by a two-row rolling DP, so no
         // full table is allocated.
-        int[] previous = new int[matched.Length + 1];
-        int[] current = new int[matched.Length + 1];
+        int[] previous = new int[referenceLetters.Length + 1];
+        int[] current = new int[referenceLetters.Length + 1];
         foreach (int letter in letters)
         {
             // current[0] stays 0 throughout, which is the empty-prefix column.
-            for (int j = 0; j < matched.Length; j++)
-                current[j + 1] = letter == matched[j]
+            for (int j = 0; j < referenceLetters.Length; j++)
+                current[j + 1] = letter == referenceLetters[j]
                     ? previous[j] + 1
                     : Math.Max(previous[j + 1], current[j]);
             (previous, current) = (current, previous);
         }
         // After the last swap, previous holds the final row. The share is over the text's own
         // letters, so a long reference does not lower it.
-        return previous[matched.Length] / (double)letters.Length;
+        return previous[referenceLetters.Length] / (double)letters.Length;
     }
 
     /// <summary>
@@ -187,11 +187,10 @@ public static class EchoGate
             var (start, end) = suspect.Value;
             double low = start - o.TextWindowSeconds, high = end + o.TextWindowSeconds;
             var nearby = new StringBuilder();
-            foreach (var (tat, ttext) in theirs)
-                if (tat >= low && tat <= high)
-                    nearby.Append(ttext);
-            double share = EchoedShare(text, nearby.ToString());
-            if (share >= o.EchoedShare)
+            foreach (var (theirAt, theirText) in theirs)
+                if (theirAt >= low && theirAt <= high)
+                    nearby.Append(theirText);
+            if (EchoedShare(text, nearby.ToString()) >= o.EchoedShare)
                 picked.Add(i);
         }
         return picked;

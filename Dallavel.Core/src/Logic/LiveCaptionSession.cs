@@ -74,9 +74,9 @@ public sealed class LiveCaptionSession
             request.Sentence != _sentence || text.Length == 0)
             return ([], []);
 
-        var (agreed, agreedFphs) = _stabilizer.Add(text);
+        var (agreed, settled) = _stabilizer.Add(text);
         var outputs =
-            new List<LiveCaptionOutput> { new LiveCaptionOutput.Interim(agreed, agreedFphs) };
+            new List<LiveCaptionOutput> { new LiveCaptionOutput.Interim(agreed, settled) };
 
         // A sentence end is preferred; a comma is the fallback.
         var sentence = SentenceEnd(text, request);

@@ -176,7 +176,7 @@ namespace Dallavel.Core.Logic
             if (Position - _start >= Samples(_o.MaxSeconds))
             {
                 // Split at the quietest point so words are not cut in half.
-                int end = (int)_levels.Count - 1 - System.Math.Max(1, (int)(0.5 / _o.FrameSeconds));
+                int end = _levels.Count - 1 - System.Math.Max(1, (int)(0.5 / _o.FrameSeconds));
                 // The index stays at least 1 because QuietStretch reads the neighbour at i - 1.
                 int first = System.Math.Max(1, end - (int)(_o.CutSearchSeconds / _o.FrameSeconds));
                 var stretch = QuietStretch(first, end);
@@ -262,9 +262,9 @@ namespace Dallavel.Core.Logic
             System.Array.Sort(sorted);
             // The reference is the 70th percentile of the utterance's readings. Depth is how far
             // below it the dip is; for example, 0.1 against 0.01 gives 20 dB.
-            float median = sorted[sorted.Length * 7 / 10];
+            float reference = sorted[sorted.Length * 7 / 10];
             double depth = 20 * System.Math.Log10(
-                (double)System.Math.Max(median, 1e-6f) /
+                (double)System.Math.Max(reference, 1e-6f) /
                 System.Math.Max(bestValue, 1e-6f));
             // Returns the middle sample of the chosen frame.
             return System.ValueTuple.Create(_levelsStart + bestIndex * _frame + _frame / 2, depth);

@@ -175,8 +175,8 @@ public static class VoiceMatch
             {
                 return byDistance;
             }
-            var byEntry = string.CompareOrdinal(x.Speaker, y.Speaker);
-            return byEntry != 0 ? byEntry : x.Entry.CompareTo(y.Entry);
+            var bySpeaker = string.CompareOrdinal(x.Speaker, y.Speaker);
+            return bySpeaker != 0 ? bySpeaker : x.Entry.CompareTo(y.Entry);
         });
         var usedEntries = new HashSet<int>();
         var usedSpeakers = new HashSet<string>(StringComparer.Ordinal);
