@@ -17,8 +17,8 @@ public static class AppPaths
     public static string ProfileRoot => Dallavel.Core.Storage.DataFolders.ProfileRoot;
 
     /// <summary>`<ProfileRoot>/Documents` — the macOS native Documents location, and
-    /// where a fresh install's library lives (`資料夾位置.docx` gotcha: without
-    /// this, new installs scattered library folders at the profile root). Forwards
+    /// where a fresh install's library lives (without this, new installs
+    /// scattered library folders at the profile root). Forwards
     /// to <c>Dallavel.Core.Storage.DataFolders</c>.</summary>
     public static string DefaultLibraryRoot => Dallavel.Core.Storage.DataFolders.DocumentsRoot;
 }

@@ -97,7 +97,7 @@ public sealed class AppSettings
     /// stored file has no whisperModel key.
     /// </summary>
     [JsonPropertyName("whisperModel")]
-    public string WhisperModel { get; set; } = "qwen3-asr-0.6b";
+    public string WhisperModel { get; set; } = DefaultModel;
 
     /// <summary>New installs default to the light model. One that names its own is kept.</summary>
     public const string DefaultModel = "qwen3-asr-0.6b";

@@ -82,7 +82,7 @@ public sealed class FolderService
                 if (string.IsNullOrEmpty(name) || name.StartsWith('.')) continue;
                 var path = FolderPath.Child(name, parent);
                 paths.Add(path);
-                if (depth < 3) Walk(subdir, path, depth + 1, ref paths);
+                if (depth < FolderPath.MaxDepth) Walk(subdir, path, depth + 1, ref paths);
             }
         }
         Walk(recordingsDirectory, null, 1, ref paths);
@@ -121,7 +121,7 @@ public sealed class FolderService
         var segments = path.Split('/');
         // An empty path splits into one empty segment and fails CheckLevel. DirectoryOf handles
         // the library root before calling here.
-        if (segments.Length > 3) throw new ArgumentException("Projects nest three levels at most");
+        if (segments.Length > FolderPath.MaxDepth) throw new ArgumentException("Projects nest three levels at most");
         foreach (var s in segments) CheckLevel(s);
         var full = Path.GetFullPath(Path.Combine([_recordings, ..segments]));
         // The trailing separator stops a sibling such as "recordings2", and the recordings root

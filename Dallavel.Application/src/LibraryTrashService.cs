@@ -43,7 +43,7 @@ public sealed class LibraryTrashService
             var entry = Path.Combine(_trash, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(entry);
             var moved = LibraryFileOperations.Move(audioPath, entry);
-            try { var manifest = new TrashEntry(Path.GetFullPath(audioPath), DateTimeOffset.UtcNow); File.WriteAllText(Path.Combine(entry, "restore.json"), JsonSerializer.Serialize(manifest)); }
+            try { File.WriteAllText(Path.Combine(entry, "restore.json"), JsonSerializer.Serialize(new TrashEntry(Path.GetFullPath(audioPath), DateTimeOffset.UtcNow))); }
             catch { LibraryFileOperations.Move(moved, Path.GetDirectoryName(audioPath)!); throw; }
         }
     }
@@ -58,9 +58,8 @@ public sealed class LibraryTrashService
             foreach (var dir in Directory.EnumerateDirectories(_trash))
                 // 条目目录被换成链接时读出的路径不可信
                 if (!File.GetAttributes(dir).HasFlag(FileAttributes.ReparsePoint))
-                    foreach (var json in new[] { Path.Combine(dir, "restore.json") })
-                        try { var entry = JsonSerializer.Deserialize<TrashEntry>(File.ReadAllText(json)); if (entry != null) entries.Add((dir, entry)); }
-                        catch (Exception ex) when (ex is IOException or JsonException) { } // 损坏清单跳过而不是误恢复其它文件
+                    try { var entry = JsonSerializer.Deserialize<TrashEntry>(File.ReadAllText(Path.Combine(dir, "restore.json"))); if (entry != null) entries.Add((dir, entry)); }
+                    catch (Exception ex) when (ex is IOException or JsonException) { } // 损坏清单跳过而不是误恢复其它文件
             var newest = entries.OrderByDescending(e => e.Entry.DeletedAt).FirstOrDefault();
             if (newest.Entry == null) return null;
             // The manifest comes from disk, so the stored path is checked again before anything is

@@ -152,10 +152,10 @@ public sealed class ActionItemsService(string root)
 
             // A time written into the item text itself (a bracketed "@hh:mm:ss" tag or a bare
             // time) is taken out of the content and used as the item's timestamp.
-            var head = Regex.Match(content, @"[〔【\[][^〕】\]]*?@(\d{2}:\d{2}:\d{2})[^〕】\]]*[〕】\]]|@?(\d{2}:\d{2}:\d{2})");
+            var timeTag = Regex.Match(content, @"[〔【\[][^〕】\]]*?@(\d{2}:\d{2}:\d{2})[^〕】\]]*[〕】\]]|@?(\d{2}:\d{2}:\d{2})");
             // A time tag in the item's text wins over the time column. For "Send draft
             // 【@00:12:34】" the timestamp is "00:12:34" and the content is "Send draft".
-            if (head.Success) { timestamp = head.Groups[1].Success ? head.Groups[1].Value : head.Groups[2].Value; content = content.Remove(head.Index, head.Length).Trim(); }
+            if (timeTag.Success) { timestamp = timeTag.Groups[1].Success ? timeTag.Groups[1].Value : timeTag.Groups[2].Value; content = content.Remove(timeTag.Index, timeTag.Length).Trim(); }
             var t = Regex.Match(timestamp ?? "", @"\d{2}:\d{2}:\d{2}");
             // Only the hh:mm:ss part is kept. A cell of "about 00:05:10" gives "00:05:10", and
             // anything without that pattern gives null.

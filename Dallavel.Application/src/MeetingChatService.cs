@@ -14,7 +14,7 @@ public sealed class MeetingChatService
     /// Built from a copy of the shared DallavelJson options, so the camelCase policy and the extra
     /// converter stay local to chat files.
     /// </summary>
-    static JsonSerializerOptions CreateOptions() { var o = new JsonSerializerOptions(Core.Json.DallavelJson.Options) { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, Converters = { new Core.Json.UuidUpperConverter() } }; return o; }
+    static JsonSerializerOptions CreateOptions() { return new JsonSerializerOptions(Core.Json.DallavelJson.Options) { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, Converters = { new Core.Json.UuidUpperConverter() } }; }
     readonly CloudConfigService _cloud;
     readonly string _directory;
 

@@ -40,7 +40,7 @@ public sealed class SettingsStore
                 if (loaded is null) return QuarantineAndDefault("decoded to null");
                 // A settings file that names no model predates the setting: it keeps the legacy
                 // default instead of the new one.
-                if (!NamesAModel(raw)) loaded.WhisperModel = "base";
+                if (!NamesAModel(raw)) loaded.WhisperModel = AppSettings.LegacyDefaultModel;
                 // A newer schema is only logged, not rejected. Its unknown fields ride along in
                 // ExtraFields.
                 if (loaded.SchemaVersion > AppSettings.CurrentSchemaVersion)

@@ -12,8 +12,8 @@ namespace Dallavel.Application;
 
 public sealed class SummaryService
 {
-    public int WholeLimit { get; init; } = 60_000;
-    public int PartLimit { get; init; } = 24_000;
+    public int WholeLimit { get; init; } = WholeTranscriptCharacters;
+    public int PartLimit { get; init; } = LongPartCharacters;
     public TimeSpan RetryDelay { get; init; } = RetryPolicy.Delay;
     public TimeSpan PartialInterval { get; init; } = TimeSpan.FromMilliseconds(200);
 
@@ -70,8 +70,7 @@ public sealed class SummaryService
             ? null
             : new StatusText(progress, Bilingual.English);
         // No partial sink is passed, so this path never streams and only gets stage text.
-        var result = await SummarizeStreamingAsync(audioPath, null, status, ct);
-        return result.Summary;
+        return (await SummarizeStreamingAsync(audioPath, null, status, ct)).Summary;
     }
 
     public async Task<SummaryResult> SummarizeStreamingAsync(string audioPath,
@@ -424,12 +423,12 @@ public sealed class SummaryService
             section.Kind == MinutesLayout.SectionKind.Actions))
         {
             // The first table row in the section is taken as the header and skipped.
-            var headerSeen = true;
+            var awaitingHeader = true;
             foreach (var raw in actions.Text.Split('\n'))
             {
                 var line = raw.Trim();
                 if (!line.StartsWith('|')) continue;
-                if (headerSeen) { headerSeen = false; continue; }
+                if (awaitingHeader) { awaitingHeader = false; continue; }
                 // Separator rows and empty rows are skipped.
                 if (line.All(c => c is ' ' or '-' or ':' or '|')) continue;
                 // Rows holding only bars, spaces and dashes are placeholders and are dropped.
@@ -792,14 +791,14 @@ private static string Restore(string merged, IReadOnlyList<PartMinutes> parts, s
                 {
                     // Starting from the minimum time makes the first piece of text show at once.
                     // After that the page is updated at most once per PartialInterval.
-                    var stopwatch = DateTime.MinValue;
+                    var lastReport = DateTime.MinValue;
                     await foreach (var delta in _provider.StreamAsync(messages, _ct))
                     {
                         text.Append(delta);
                         var now = DateTime.UtcNow;
-                        if (now - stopwatch >= PartialInterval)
+                        if (now - lastReport >= PartialInterval)
                         {
-                            stopwatch = now;
+                            lastReport = now;
                             _partial.Report(SummaryService.ForDisplay(text.ToString()));
                         }
                     }

@@ -100,8 +100,7 @@ public sealed class TranscribeProcessor : IDisposable
 
             // Queue state lives outside the transcript file; check the file
             // itself — a hand-edit or review since queuing vetoes replacement.
-            var kept = TranscriptStore.LoadDoc(audioPath);
-            if (TranscriptionPipeline.HasManualEdits(kept))
+            if (TranscriptionPipeline.HasManualEdits(TranscriptStore.LoadDoc(audioPath)))
                 return Skipped(audioPath, "the transcript was edited by hand");
         }
 
@@ -131,7 +130,7 @@ public sealed class TranscribeProcessor : IDisposable
                 if (!await WhisperModelManager.ValidateFileAsync(modelFile, format, ct))
                     throw new InvalidDataException("Speech model verification failed. Verify or download it again in Settings > AI.");
 
-                (_whisper as IDisposable)?.Dispose();
+                _whisper?.Dispose();
                 // Cleared before creating, so if creation throws, no disposed engine stays
                 // referenced and the next run loads again.
                 _whisper = null;
@@ -264,5 +263,5 @@ public sealed class TranscribeProcessor : IDisposable
         };
     }
 
-    public void Dispose() => (_whisper as IDisposable)?.Dispose();
+    public void Dispose() => _whisper?.Dispose();
 }

@@ -332,7 +332,7 @@ public sealed class WhisperModelManager
             var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(_modelsDir))!);
             // Requires the bytes still to fetch plus a 64 MiB (67,108,864-byte) margin. When the
             // drive is not ready, free space is passed as null and HasRoom makes the decision.
-            if (!DownloadResume.HasRoom(drive.IsReady ? drive.AvailableFreeSpace : null, remaining, 64L * 1024 * 1024))
+            if (!DownloadResume.HasRoom(drive.IsReady ? drive.AvailableFreeSpace : null, remaining, ModelDownloader.DiskMargin))
                 throw new DiskFullException("Not enough free disk space for this model.");
 
             foreach (ModelFile file in pending)
