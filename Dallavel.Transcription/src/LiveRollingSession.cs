@@ -73,7 +73,7 @@ public sealed class LiveRollingSession : IAsyncDisposable
         }
 
         /// <summary>When a sample was heard, so recognition delay measures the source rather than decode speed.</summary>
-        public double HeardAt(int sample) => _heardAt - (Received - sample) / 16_000.0;
+        public double HeardAt(int sample) => _heardAt - (Received - sample) / (double)Rate;
     }
 
     private readonly object _gate = new();
@@ -381,18 +381,18 @@ public sealed class LiveRollingSession : IAsyncDisposable
 
         var text = "";
         // Set when the echo screen is unsure; the recognized text is checked afterwards.
-        var decided = false;
+        var suspect = false;
         // A final whose audio was already dropped is counted and still passed on with empty text.
         if (samples is null && final)
             lock (_gate) _finalsDropped++;
         // The microphone track is screened for the other side's voice before the recognizer is called.
         if (samples is not null && _o.ScreenEcho && track.Channel == Channel.Microphone)
         {
-            EchoVerdict offering;
+            EchoVerdict verdict;
             // The trace is read under the lock because AppendSamples writes to it from the feeding
             // thread.
-            lock (_gate) offering = _trace.Verdict(samples, start, end, _o.Echo);
-            switch (offering)
+            lock (_gate) verdict = _trace.Verdict(samples, start, end, _o.Echo);
+            switch (verdict)
             {
                 // Echo: never sent to the recognizer.
                 case EchoVerdict.Echo:
@@ -404,7 +404,7 @@ public sealed class LiveRollingSession : IAsyncDisposable
                     // An unsure interim is skipped before recognition, costing no decode time and
                     // showing nothing.
                     if (!final) return;
-                    decided = true;
+                    suspect = true;
                     break;
             }
         }
@@ -446,7 +446,7 @@ public sealed class LiveRollingSession : IAsyncDisposable
             var now = _clock.Elapsed.TotalSeconds;
             if (text is null) text = "";
             // An unsure utterance is dropped only when its text matches what the other side said.
-            if (decided && text.Length > 0)
+            if (suspect && text.Length > 0)
             {
                 if (_trace.IsEchoed(text, start, end, _o.Echo)) { _echoesSkipped++; text = ""; }
                 else _suspectsKept++;
@@ -466,9 +466,9 @@ public sealed class LiveRollingSession : IAsyncDisposable
                 }
                 // This runs even for empty text, dropped audio or echo, so the session still
                 // closes the sentence that the final names.
-                foreach (var output1 in track.Session.FinalResult(request, text))
+                foreach (var result in track.Session.FinalResult(request, text))
                 {
-                    if (output1 is not LiveCaptionOutput.Final received) continue;
+                    if (result is not LiveCaptionOutput.Final received) continue;
                     // Each final is split into timed sentences.
                     foreach (var sentence in SentenceTiming.Split(received.Text, start, end))
                     {
@@ -486,10 +486,10 @@ public sealed class LiveRollingSession : IAsyncDisposable
             }
             else if (text.Length > 0 && !_stopping)
             {
-                var (outputs, enabling) = track.Session.InterimResult(request, text);
-                foreach (var output1 in outputs)
+                var (outputs, cuts) = track.Session.InterimResult(request, text);
+                foreach (var result in outputs)
                 {
-                    if (output1 is not LiveCaptionOutput.Interim growing) continue;
+                    if (result is not LiveCaptionOutput.Interim growing) continue;
                     _interims++;
                     _interimLags.Add(now - track.HeardAt(request.End));
                     changes.Add(Show(track, growing.Text, growing.Settled, request.Sentence));
@@ -501,7 +501,7 @@ public sealed class LiveRollingSession : IAsyncDisposable
                 foreach (var other in _tracks.Values)
                     other.Session.InterimSeconds = LiveInterval.Adjusted(other.Session.InterimSeconds, load);
                 // Follow-up requests are queued after the interval is adjusted.
-                enqueued = Enqueue(track, enabling);
+                enqueued = Enqueue(track, cuts);
             }
         }
 

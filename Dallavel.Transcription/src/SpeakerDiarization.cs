@@ -232,11 +232,11 @@ public static class SpeakerVoices
     public static IReadOnlyList<(double Start, double End)> Pick(
         IReadOnlyList<SpeakerSegment> segments, int speaker)
     {
-        var loud = Alone(segments, speaker);
+        var solo = Alone(segments, speaker);
         // Prefers solo stretches of at least 2 s, and only if none exist accepts those of at least
         // 0.8 s.
-        var usable = loud.Where(p => p.End - p.Start >= 2).ToList();
-        if (usable.Count == 0) usable = loud.Where(p => p.End - p.Start >= ShortestSeconds).ToList();
+        var usable = solo.Where(p => p.End - p.Start >= PreferredSeconds).ToList();
+        if (usable.Count == 0) usable = solo.Where(p => p.End - p.Start >= ShortestSeconds).ToList();
         var stretches = new List<(double Start, double End)>();
         var total = 0.0;
         foreach (var (start, end) in usable.OrderByDescending(p => p.End - p.Start).ThenBy(p => p.Start))

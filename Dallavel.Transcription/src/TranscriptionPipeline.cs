@@ -9,12 +9,12 @@ namespace Dallavel.Transcription;
 /// </summary>
 public sealed class TranscriptionPipeline
 {
-    private readonly ISpeechTranscriber _whisper;
+    private readonly ISpeechTranscriber _transcriber;
     private readonly Action<string> _log;
 
-    public TranscriptionPipeline(ISpeechTranscriber whisper, Action<string>? log = null)
+    public TranscriptionPipeline(ISpeechTranscriber transcriber, Action<string>? log = null)
     {
-        _whisper = whisper;
+        _transcriber = transcriber;
         // A null log becomes a no-op, so callers never check it.
         _log = log ?? (_ => { });
     }
@@ -24,13 +24,13 @@ public sealed class TranscriptionPipeline
         string audioPath, byte[] pcm48kS16, int channels,
         Channel channel, DateTimeOffset recordingStartUtc, string? language = null)
     {
-        var segments = await _whisper.TranscribeAsync(pcm48kS16, channels, language);
+        var segments = await _transcriber.TranscribeAsync(pcm48kS16, channels, language);
         _log($"{channel}: {segments.Count} segments");
         return Commit(audioPath, new[]
         {
             new TrackTranscript(channel,
                 BuildEntries(segments, channel, recordingStartUtc, language), language),
-        }, _whisper.Source);
+        }, _transcriber.Source);
     }
 
     // Streams the track from the recording off ffmpeg's stdout rather
@@ -45,7 +45,7 @@ public sealed class TranscriptionPipeline
     {
         // Disposed when this method exits, including on cancellation or a failed decode.
         using var pcm = AudioDecoder.OpenPcm16kMonoFloat(audioPath, streamIndex);
-        var segments = await _whisper.TranscribeStreamAsync(
+        var segments = await _transcriber.TranscribeStreamAsync(
             pcm, language, progress, ct, translateToEnglish, options);
         var entries = BuildEntries(segments, channel, recordingStartUtc, language,
             translatedToEnglish: translateToEnglish);
@@ -59,10 +59,9 @@ public sealed class TranscriptionPipeline
         IProgress<TimeSpan>? progress = null, CancellationToken ct = default,
         bool translateToEnglish = false)
     {
-        var audio = audioPath;
         var track = await TranscribeTrackAsync(audioPath, streamIndex, channel,
             recordingStartUtc, language, progress, ct, translateToEnglish);
-        return Commit(audio, new[] { track }, _whisper.Source);
+        return Commit(audioPath, new[] { track }, _transcriber.Source);
     }
 
     // Whisper's segment timestamps are relative to the decoded track;

@@ -85,8 +85,8 @@ public sealed class ProcessLoopbackCapture : IAudioCaptureSource
         var fmt = WAVEFORMATEX.Pcm(Format.SampleRate, Format.BitsPerSample, Format.Channels);
         // The buffer duration is in 100 ns units: 200 × 10,000 = 2,000,000 units = 200 ms.
         client.Initialize(
-            0,                           // AUDCLNT_SHAREMODE_SHARED
-            0x00020000 | 0x00040000,     // LOOPBACK | EVENTCALLBACK
+            AUDCLNT_SHAREMODE_SHARED,
+            AUDCLNT_STREAMFLAGS_LOOPBACK | AUDCLNT_STREAMFLAGS_EVENTCALLBACK,
             200 * 10_000L,               // 200 ms
             0,
             ref fmt,
@@ -155,12 +155,12 @@ public sealed class ProcessLoopbackCapture : IAudioCaptureSource
                         // The OS may flag a buffer as silent. When it's silent we copy
                         // zeros — the underlying capture buffer may still contain
                         // stale content.
-                        if ((flags & /* AUDCLNT_BUFFERFLAGS_SILENT */ 0x2) != 0)
+                        if ((flags & AUDCLNT_BUFFERFLAGS_SILENT) != 0)
                             Array.Clear(scratch, 0, bytes);
                         else
                             Marshal.Copy(srcPtr, scratch, 0, bytes);
 
-                        bool discontinuity = (flags & /* AUDCLNT_BUFFERFLAGS_DATA_DISCONTINUITY */ 0x1) != 0;
+                        bool discontinuity = (flags & AUDCLNT_BUFFERFLAGS_DATA_DISCONTINUITY) != 0;
                         // The scratch buffer is reused, so a chunk's contents are valid only until
                         // the handler returns.
                         DataAvailable?.Invoke(new AudioChunk(
@@ -230,12 +230,13 @@ public sealed class ProcessLoopbackCapture : IAudioCaptureSource
         // 1. Build the activation parameters and wrap them in a PropVariantBlob.
         var activationParams = new AUDIOCLIENT_ACTIVATION_PARAMS
         {
-            ActivationType = 1,   // PROCESS_LOOPBACK
+            ActivationType = AUDCLNT_ACTIVATION_TYPE_PROCESS_LOOPBACK,
             ProcessLoopbackParams = new AUDIOCLIENT_PROCESS_LOOPBACK_PARAMS
             {
                 TargetProcessId = pid,
-                // 0 = INCLUDE_TARGET_PROCESS_TREE, 1 = EXCLUDE_TARGET_PROCESS_TREE.
-                ProcessLoopbackMode = includeTree ? 0 : 1,
+                ProcessLoopbackMode = includeTree
+                    ? PROCESS_LOOPBACK_MODE_INCLUDE_TARGET_PROCESS_TREE
+                    : PROCESS_LOOPBACK_MODE_EXCLUDE_TARGET_PROCESS_TREE,
             },
         };
 
@@ -249,7 +250,7 @@ public sealed class ProcessLoopbackCapture : IAudioCaptureSource
             Marshal.StructureToPtr(activationParams, structPtr, fDeleteOld: false);
             var blob = new PropVariantBlob
             {
-                vt = 0x41,                  // VT_BLOB
+                vt = VT_BLOB,
                 cbSize = (uint)structSize,
                 pBlobData = structPtr,
             };
@@ -261,7 +262,7 @@ public sealed class ProcessLoopbackCapture : IAudioCaptureSource
             var handler = new ActivationHandler();
             var iid = ProcessLoopbackInterop.IID_IAudioClient;
             ProcessLoopbackInterop.ActivateAudioInterfaceAsync(
-                "VAD\\Process_Loopback",
+                VIRTUAL_AUDIO_DEVICE_PROCESS_LOOPBACK,
                 ref iid,
                 pvBlobPtr,
                 handler,

@@ -108,17 +108,17 @@ public sealed class PcmConverter
 
     private void ReadFrame(byte[] input, int frame, out float l, out float r)
     {
-        int cap = frame * _channels * _bytesPerSample;
+        int offset = frame * _channels * _bytesPerSample;
         if (_channels <= 2)
         {
-            l = ReadSample(input, cap);
-            r = _channels == 2 ? ReadSample(input, cap + _bytesPerSample) : l;
+            l = ReadSample(input, offset);
+            r = _channels == 2 ? ReadSample(input, offset + _bytesPerSample) : l;
         }
         else
         {
             // 多于两声道（如 5.1 / 7.1 USB 设备）时全部平均成单声道。
             float sum = 0;
-            for (int c = 0; c < _channels; c++) sum += ReadSample(input, cap + c * _bytesPerSample);
+            for (int c = 0; c < _channels; c++) sum += ReadSample(input, offset + c * _bytesPerSample);
             // For example, six channels are summed and divided by 6, and the result goes to both L
             // and R.
             l = r = sum / _channels;
@@ -144,9 +144,9 @@ public sealed class PcmConverter
     private void WriteFrame(int frame, float l, float r)
     {
         short sl = ClampToS16(l), sr = ClampToS16(r);
-        int cap = frame * 4;
-        _scratch[cap] = (byte)sl; _scratch[cap + 1] = (byte)(sl >> 8);
-        _scratch[cap + 2] = (byte)sr; _scratch[cap + 3] = (byte)(sr >> 8);
+        int offset = frame * 4;
+        _scratch[offset] = (byte)sl; _scratch[offset + 1] = (byte)(sl >> 8);
+        _scratch[offset + 2] = (byte)sr; _scratch[offset + 3] = (byte)(sr >> 8);
     }
 
     private static short ClampToS16(float v) =>

@@ -546,8 +546,8 @@ public sealed class Recorder : IDisposable
         var mic = _mic;
         _mic = null;
         if (mic == null) return;
-        if (_coordinator is { } deadCoordinator)
-            mic.DataAvailable -= deadCoordinator.AppendMic;
+        if (_coordinator is { } coordinator)
+            mic.DataAvailable -= coordinator.AppendMic;
         mic.Stopped -= OnMicStopped;
         try { mic.Dispose(); } catch { }
     }

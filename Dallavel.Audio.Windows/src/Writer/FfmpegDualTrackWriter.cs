@@ -21,7 +21,7 @@ public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe, bool in
     private NamedPipeServerStream? _micPipe;
     // Blocks written before ffmpeg has opened a pipe wait here (at most 10 s of audio).
     private readonly MemoryStream _sysPending = new(), _micPending = new();
-    private const int MaxPendingBytes = 48000 * 4 * 10;
+    private const int MaxPendingBytes = 48000 * BytesPerFrame * 10;
     // 统一口径为“已送给 ffmpeg 的 PCM 时间轴”。
     private long _systemFrames;
     private long _micFrames;
@@ -43,20 +43,20 @@ public sealed class FfmpegDualTrackWriter(string path, string ffmpegExe, bool in
         {
             if (_proc != null) return;
 
-            string sp = _pipeBase + "_sys";
-            string mp = _pipeBase + "_mic";
+            string sysPipeName = _pipeBase + "_sys";
+            string micPipeName = _pipeBase + "_mic";
             // Each pipe allows only one instance, and ffmpeg opens it as the client. The 1 MiB out
             // buffer absorbs short encoder stalls.
             // A track that is not recorded gets neither a pipe nor an input, as in MfDualTrackWriter.
-            _sysPipe = !includeSystem ? null : new NamedPipeServerStream(sp, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
-            _micPipe = !includeMic ? null : new NamedPipeServerStream(mp, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
+            _sysPipe = !includeSystem ? null : new NamedPipeServerStream(sysPipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
+            _micPipe = !includeMic ? null : new NamedPipeServerStream(micPipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, inBufferSize: 0, outBufferSize: 1 << 20);
 
             // Input order fixes track order: the system pipe is input 0 and becomes the first
             // track, and mic becomes the second.
             string args = string.Join(" ",
                 "-hide_banner -loglevel error -y",
-                includeSystem ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(sp) : "",
-                includeMic ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(mp) : "",
+                includeSystem ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(sysPipeName) : "",
+                includeMic ? "-f s16le -ar 48000 -ac 2 -i " + PipeAddress(micPipeName) : "",
                 includeSystem && includeMic ? "-map 0:a -map 1:a" : "-map 0:a",
                 "-c:a aac -b:a 128k",
                 "-movflags empty_moov+frag_keyframe -frag_duration 10000000 -flush_packets 1",
