@@ -8,7 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Dallavel.App.ViewModels;
 
-/// <summary>Cloud AI connection settings plus connection testing (spec §5.1–5.6).</summary>
+/// <summary>Cloud AI connection settings plus connection testing.</summary>
 public partial class CloudConfigViewModel : ObservableObject
 {
     public IReadOnlyList<string> ProviderNames =>
@@ -22,7 +22,7 @@ public partial class CloudConfigViewModel : ObservableObject
 
     /// <summary>Facts about what the app really does right now (selected provider/format/model/key, what
     /// transcription will use, and whether the model is on disk). Computed, not observed properties,
-    /// so the panel can never show a value the rest of the app isn't using. Spec §5.7.</summary>
+    /// so the panel can never show a value the rest of the app isn't using.</summary>
     public IReadOnlyList<CloudInUseLine> InUse { get; private set; } = Array.Empty<CloudInUseLine>();
 
     private void RefreshInUse()
@@ -145,7 +145,7 @@ public partial class CloudConfigViewModel : ObservableObject
         if (value is >= 0 and < 3 && !_loading) AuthStyle = AuthStyles[value];
     }
 
-    /// <summary>Bedrock credential form (spec §5.3): an API key, or an IAM pair. Visibility is
+    /// <summary>Bedrock credential form: an API key, or an IAM pair. Visibility is
     /// bound to the selected style.</summary>
     [ObservableProperty] private int _bedrockAuthIndex;   // 0 = API key, 1 = IAM
     [ObservableProperty] private int _bedrockApiIndex;
@@ -153,8 +153,8 @@ public partial class CloudConfigViewModel : ObservableObject
     // The two credential fields compose into the single account:secret string the store takes.
     [ObservableProperty] private string _bedrockAccessKeyInput = "", _bedrockSecretKeyInput = "";
 
-    /// <summary>The placeholder shown in place of a saved key. Secrets aren't readable back
-    /// (spec §10.4), so this says "a key is saved" — never the key itself.</summary>
+    /// <summary>The placeholder shown in place of a saved key. Secrets aren't readable back,
+    /// so this says "a key is saved" — never the key itself.</summary>
     public const string SavedKeyMask = "••••••••••••";
 
     // Whether a key is already saved in this account. Tracked, rather than read off the textbox,
@@ -277,7 +277,7 @@ public partial class CloudConfigViewModel : ObservableObject
     }
 
     /// <summary>Reloads from the store: discards unsaved edits and clears the inputs
-    /// (secrets are written-only — never read back into the UI, spec §10.4).</summary>
+    /// (secrets are written-only — never read back into the UI).</summary>
     public void Load()
     {
         var settings = _store.Load();
@@ -327,12 +327,12 @@ public partial class CloudConfigViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanConfigure))] private void Save() => TrySave();
 
     /// <summary>Saves without surfacing Windows protected-store errors as UI crashes. When this panel
-    /// is embedded in Step 1, the caller supplies an atomic settings transaction covering other fields.</summary>
+    /// is embedded in Settings, the caller supplies an atomic settings transaction covering other fields.</summary>
     public bool TrySave(AppSettings? settings = null, Action<AppSettings>? persist = null)
     {
         // TestConnection sets Testing and then calls SaveCore directly. Going through here would
         // make it refuse.
-        if (Testing) return false; // a test has this form frozen (spec §10.6)
+        if (Testing) return false; // a test has this form frozen
         try { SaveCore(settings, persist); return true; }
         catch (Exception ex) { StatusText = SaveError(ex); return false; }
     }
@@ -346,14 +346,14 @@ public partial class CloudConfigViewModel : ObservableObject
     private void SaveCore(AppSettings? settings = null, Action<AppSettings>? persist = null)
     {
         // The credential is composed from two boxes the first time, so validate them here and
-        // nowhere else — Save, Test and the step's Continue path all call this.
+        // nowhere else — Save, Test and the Settings save all call this.
         if (KindIndex == (int)ProviderKind.Bedrock && (string.IsNullOrWhiteSpace(BedrockModel) ||
                 !System.Text.RegularExpressions.Regex.IsMatch(BedrockRegion.Trim(), @"^[a-z]{2}(?:-[a-z]+)+-\d+$")))
             throw new ArgumentException(LocalizationService.T(
                 "请填写有效的 Bedrock 区域和模型 ID。", "Enter a valid Bedrock region and model ID."));
 
         // A protocol URL may carry an API secret in userinfo or leak it via a query/fragment. Require
-        // HTTPS, except the literal localhost exemption for local services (spec §4.6.1).
+        // HTTPS, except the literal localhost exemption for local services.
         if (KindIndex is (int)ProviderKind.Compatible or (int)ProviderKind.Ollama)
         {
             var raw = KindIndex == (int)ProviderKind.Compatible ? OpenAiBaseUrl : OllamaEndpoint;
@@ -510,7 +510,7 @@ public partial class CloudConfigViewModel : ObservableObject
         if (OpenAiKeyInput.Trim().Length > 0) _keys[_currentLabel] = OpenAiKeyInput.Trim();
     }
 
-    /// <summary>Tests the connection. The form freezes while testing (spec §10.6); the
+    /// <summary>Tests the connection. The form freezes while testing; the
     /// result status is persisted because it changes the recording-card summary.</summary>
     [RelayCommand(CanExecute = nameof(CanConfigure))]
     private async Task TestConnection()
@@ -552,7 +552,7 @@ public partial class CloudConfigViewModel : ObservableObject
         ProviderStatus.Saved => LocalizationService.T("已保存，未测试", "Saved, not tested"),
         ProviderStatus.Connected => LocalizationService.T("测试成功 ✓", "Connection succeeded"),
         ProviderStatus.Failed => LocalizationService.T("上次测试失败", "Last test failed"),
-        // Conflicts with local-only mode, so it names what to change (spec §4.3.1).
+        // Conflicts with local-only mode, so it names what to change.
         ProviderStatus.BlockedByLocalOnly => LocalizationService.T(
             "本地模式中暂停（设置→隐私）", "Paused in local-only mode (Settings → Privacy)"),
         _ => "",

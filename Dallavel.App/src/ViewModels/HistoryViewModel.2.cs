@@ -281,8 +281,8 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
         {
             // Only the first 64 visible recording rows are probed. Sorting by duration (index 2)
             // needs every item's length, so all items are probed in that case.
-            var ffprobe = SidebarRows.Where(r => r.Recording != null).Select(r => r.Recording!).Take(64).ToArray();
-            var missing = SortIndex == 2 ? _allItems.ToArray() : ffprobe;
+            var visible = SidebarRows.Where(r => r.Recording != null).Select(r => r.Recording!).Take(64).ToArray();
+            var missing = SortIndex == 2 ? _allItems.ToArray() : visible;
             foreach (var item in missing)
             {
                 cts.Token.ThrowIfCancellationRequested();

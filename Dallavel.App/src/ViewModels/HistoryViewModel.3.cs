@@ -354,9 +354,8 @@ public partial class HistoryViewModel
     /// <summary>Whether a queue job is in an active processing phase.</summary>
     private static bool IsWorking(PostProcessJob? job)
     {
-        var phase = job?.Phase;
         // Pending and waiting phases are not working, so no elapsed timer runs for them.
-        return phase is JobPhase.Decode or JobPhase.Remote or JobPhase.Mic or JobPhase.Merge
+        return job?.Phase is JobPhase.Decode or JobPhase.Remote or JobPhase.Mic or JobPhase.Merge
             or JobPhase.Analyze;
     }
 
@@ -449,10 +448,10 @@ public partial class HistoryViewModel
 
     private bool ConfirmNotesOverwrite(bool local)
     {
-        var edited = Selected is null ? null : TranscriptStore.LoadDoc(Selected.AudioPath);
-        var manual = local ? edited?.LocalSummaryEditedAt is not null
-            : edited?.CloudSummaryEditedAt is not null;
-        var notes = local ? edited?.LocalSummary : edited?.CloudSummary;
+        var doc = Selected is null ? null : TranscriptStore.LoadDoc(Selected.AudioPath);
+        var manual = local ? doc?.LocalSummaryEditedAt is not null
+            : doc?.CloudSummaryEditedAt is not null;
+        var notes = local ? doc?.LocalSummary : doc?.CloudSummary;
         // Proceed without asking when the notes were never edited by hand, are empty, or the
         // warning was already shown. Proceeding always disarms the flag.
         if (!manual || string.IsNullOrWhiteSpace(notes) || _confirmedNotesOverwrite)

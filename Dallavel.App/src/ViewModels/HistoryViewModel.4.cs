@@ -345,8 +345,8 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
             }
 
             var original = _allItems.First(i => SamePath(i.AudioPath, audioPath));
-            var moved = SamePath(Selected?.AudioPath, audioPath);
-            if (moved)
+            var isSelected = SamePath(Selected?.AudioPath, audioPath);
+            if (isSelected)
             {
                 // Edits to the open recording are saved before its file moves; if the save fails,
                 // the move is abandoned. Playback is paused before the audio file is moved.
@@ -378,7 +378,7 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
                     File.GetLastWriteTimeUtc(targetPath), original.DurationSeconds);
             ExpandTo(relocated);
             PersistExpandedFolders();
-            if (moved) Selected = relocated;
+            if (isSelected) Selected = relocated;
             // The list is updated in place so the row stays put until the disk watcher catches up;
             // Poke then asks the library to rescan.
             ApplyLocalChange(_allItems.Select(i => ReferenceEquals(i, original) ? relocated : i));

@@ -402,7 +402,7 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
                               .Select(FolderPath.CleanName).Where(level => level.Length > 0).ToList();
         // From 1 to 3 levels is accepted. The exception message is what the move shows to the
         // user.
-        if (levels.Count == 0 || levels.Count > 3)
+        if (levels.Count == 0 || levels.Count > FolderPath.MaxDepth)
             throw new InvalidOperationException(LocalizationService.T("请输入有效的项目名称（最多三层）", "Enter a usable project name (three levels at most)"));
         return FolderPath.Join(levels);
     }

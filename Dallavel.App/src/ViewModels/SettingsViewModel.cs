@@ -45,7 +45,7 @@ public partial class SettingsViewModel : ObservableObject
             // Recounted on every read. OnCustomVocabularyChanged raises this property, so the
             // count follows typing.
             var entries = Dallavel.Core.Logic.VocabularyList.Parse(CustomVocabulary).Count;
-            var limit = 100;
+            var limit = Dallavel.Core.Logic.VocabularyList.Limit;
             return Platform.LocalizationService.T(
                 $"交给千问本地模型参考，实时字幕和录后转写共用；Whisper 不使用。已识别 {entries} 个词（最多 {limit} 个，每个不超过 40 个字符）。",
                 $"Given to the local Qwen model as a hint, for live captions and for transcription after the recording; Whisper does not use it. {entries} terms recognized (up to {limit}, 40 characters each).");
@@ -74,7 +74,7 @@ public partial class SettingsViewModel : ObservableObject
     public string StoreSettingsHint => Platform.LocalizationService.T(
         "商店版的更新和开机启动由 Microsoft Store / Windows 设置管理。",
         "Microsoft Store / Windows Settings manages updates and login startup for this edition.");
-    // ★1.6.1 — how well the running hardware fits each local model, stated as fact.
+    // How well the running hardware fits each local model, stated as fact.
     public string LocalAiCheckLabel => Platform.LocalizationService.T("检测 Ollama 服务与模型", "Check Ollama and model");
     public string ModelRecommendation
     {
@@ -94,7 +94,7 @@ public partial class SettingsViewModel : ObservableObject
                 $"For the best accuracy, Qwen3-ASR 1.7B: better on names, at about 60% of the speed and 4 GB of memory. With less than 8 GB of memory use Whisper Base / Small. {gpu}Only Whisper models can translate into English. Models are verified before first use.");
         }
     }
-    // ★1.6.2 — GPU acceleration, and why the CPU model is what is running.
+    // GPU acceleration, and why the CPU model is what is running.
     public string GpuLabel => Platform.LocalizationService.T("GPU 加速", "GPU acceleration");
     public IReadOnlyList<string> GpuChoices =>
         [Platform.LocalizationService.T("自动", "Automatic"),
@@ -244,12 +244,12 @@ public partial class SettingsViewModel : ObservableObject
     partial void OnGpuModeIndexChanged(int value) => OnPropertyChanged(nameof(GpuStatus));
     [ObservableProperty] private bool _useAec;
     [ObservableProperty] private bool _echoDedup;
-    // ★1.6.0 — transcribe locally again after the recording ends.
+    // Transcribe locally again after the recording ends.
     [ObservableProperty] private bool _autoTranscribe;
     [ObservableProperty] private int _whisperModelIndex;
     [ObservableProperty] private bool _whisperMirrorCn;
     [ObservableProperty] private bool _localOnlyMode;
-    // ★1.7.0 — the recording mark on the tray icon.
+    // The recording mark on the tray icon.
     [ObservableProperty] private bool _trayRecordingBadge;
     public string ModelsFolderLabel => Platform.LocalizationService.T("模型存放路径", "Models folder");
     public string RevealModelsFolderLabel => Platform.LocalizationService.T("在文件资源管理器中显示", "Show in File Explorer");
@@ -481,7 +481,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _hotkeyOpenChat = "";
     [ObservableProperty] private string _hotkeyOpenHud = "";
     [ObservableProperty] private string _localAiStatus = "";
-    // ★1.7.1 — diagnostics, local only. The log is only written to disk when the user
+    // Diagnostics, local only. The log is only written to disk when the user
     // chooses to export it.
     [ObservableProperty] private string _logText = "";
     [ObservableProperty] private int _logLevelIndex = 2;
@@ -526,14 +526,14 @@ public partial class SettingsViewModel : ObservableObject
         {
             Models.FirstOrDefault(m => m.Name == info.Name)?.Apply(info);
         }
-        RefreshModels172();
+        RefreshAutoTranscribe();
     }
 
     public ObservableCollection<ModelRow> Models { get; } = [];
     public IReadOnlyList<string> ModelChoices { get; } = ModelNames.Select(WhisperModelManager.DisplayNameOf).ToArray();
     private WhisperModelManager? _models;
     /// <summary>
-    /// Looks at the models folder on every read; RefreshModels172 raises it after model changes.
+    /// Looks at the models folder on every read; RefreshAutoTranscribe raises it after model changes.
     /// </summary>
     public bool CanAutoTranscribe => AutoRetranscriber.ModelsOnDisk(ModelsFolder).Count > 0;
     public string AutoTranscribeHint => CanAutoTranscribe
@@ -544,16 +544,16 @@ public partial class SettingsViewModel : ObservableObject
     private bool _autoTranscribeShown;
     private bool _mirrorShown;
 
-    private void LoadModels172(AppSettings s)
+    private void LoadModelToggles(AppSettings s)
     {
         AutoTranscribe = _autoTranscribeShown = AutoRetranscriber.IsEnabled(s, ModelsFolder);
         WhisperMirrorCn = _mirrorShown = s.MirrorFirst;
-        RefreshModels172();
+        RefreshAutoTranscribe();
     }
 
     /// <summary>Writes the toggles into the validated object, marking each choice unless it
     /// is unchanged: an untouched toggle must not erase a decision made elsewhere.</summary>
-    private void SaveModels172(AppSettings s)
+    private void SaveModelToggles(AppSettings s)
     {
         // The Chosen flags are only ever set here, never cleared; a toggle equal to its loaded
         // value leaves them as they were. The baselines then move to the current values, so a
@@ -564,7 +564,7 @@ public partial class SettingsViewModel : ObservableObject
         _mirrorShown = WhisperMirrorCn;
     }
 
-    private void RefreshModels172()
+    private void RefreshAutoTranscribe()
     {
         OnPropertyChanged(nameof(CanAutoTranscribe));
         OnPropertyChanged(nameof(AutoTranscribeHint));
@@ -707,8 +707,8 @@ public partial class SettingsViewModel : ObservableObject
         RecordingLocked = _isRecording();
         // Must run last in Load. It overwrites AutoTranscribe and WhisperMirrorCn set above with
         // AutoRetranscriber.IsEnabled and MirrorFirst, and records those values as the baseline
-        // SaveModels172 compares against.
-        LoadModels172(s);
+        // SaveModelToggles compares against.
+        LoadModelToggles(s);
         // Clears any status, including a microphone list error set by RefreshMicrophones above.
         SaveStatus = null;
     }
@@ -763,7 +763,7 @@ public partial class SettingsViewModel : ObservableObject
         s.WhisperModel = ModelNames[Math.Clamp(WhisperModelIndex, 0, ModelNames.Length - 1)];
         s.GpuAcceleration = GpuModes[Math.Clamp(GpuModeIndex, 0, GpuModes.Length - 1)];
         s.WhisperMirrorCn = WhisperMirrorCn;
-        SaveModels172(s);
+        SaveModelToggles(s);
         s.LocalOnlyMode = LocalOnlyMode;
         s.TrayRecordingBadge = TrayRecordingBadge;
         s.PanelStyle = PanelStyles.StorageValue(PanelStyles.All[Math.Clamp(PanelStyleIndex, 0, PanelStyles.All.Count - 1)]);
@@ -884,10 +884,7 @@ public partial class SettingsViewModel : ObservableObject
                 return;
             }
         }
-        // Copied to a local before invoking, so a handler removed in between cannot leave a null
-        // invocation.
-        var saved = Saved;
-        saved?.Invoke();
+        Saved?.Invoke();
     }
 
     /// <summary>NAudio's active capture endpoints, listed again on each refresh; the
