@@ -526,8 +526,7 @@ public class App : Avalonia.Application
         if (_popover == null) return;
         // Anchored at the bottom-right of the primary screen's working area; with no primary
         // screen the popover goes to (0, 0).
-        var wa = _popover.Screens.Primary?.WorkingArea.BottomRight ?? new PixelPoint(0, 0);
-        _popover.ToggleAt(wa);
+        _popover.ToggleAt(_popover.Screens.Primary?.WorkingArea.BottomRight ?? new PixelPoint(0, 0));
     }
 
     void ShowHistory()

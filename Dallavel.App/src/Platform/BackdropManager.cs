@@ -85,8 +85,8 @@ static class BackdropManager
         Log?.Invoke($"{w.GetType().Name}: mode={_mode} actual={actual} glass={glass}");
 
         var tint = w.ActualThemeVariant == ThemeVariant.Dark
-            ? Color.Parse("#1F1F26")   // paw-surface (dark)
-            : Color.Parse("#F6F7FB");  // paw-surface (light)
+            ? Color.Parse("#1F1F26")   // PawBackgroundBrush (dark)
+            : Color.Parse("#F6F7FB");  // PawBackgroundBrush (light)
         // Opaque unless glass is composited, so plain transparency never exposes the wallpaper;
         // dark glass at 222 gives #DE1F1F26.
         var alpha = glass ? e.GlassOpacity : (byte)255;

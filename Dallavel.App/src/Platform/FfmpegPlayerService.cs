@@ -116,8 +116,7 @@ public sealed class FfmpegPlayerService : IDisposable
         lock (_gate)
         {
             var playing = _clock.IsRunning;
-            var at = Position;
-            Halt(at);
+            Halt(Position);
             change();
             if (playing) Start();
         }

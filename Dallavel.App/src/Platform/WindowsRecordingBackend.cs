@@ -511,12 +511,12 @@ public sealed class WindowsRecordingBackend : IRecordingBackend, IDisposable
         }
     }
 
-    private void StartRollingCaptions(Recorder recorder, AppSettings settings, int generation, string live, string model, double offset)
+    private void StartRollingCaptions(Recorder recorder, AppSettings settings, int generation, string model, string live, double offset)
     {
         // Rolling recognition needs the GPU: a transcriber that lands on the CPU is
         // released and reported as a failure.
         Task<ISpeechTranscriber> Create()
-            => SpeechEngines.CreateAsync(live, model, _log, true);
+            => SpeechEngines.CreateAsync(model, live, _log, true);
 
         var session = new LiveRollingSession(async () =>
         {
@@ -526,7 +526,7 @@ public sealed class WindowsRecordingBackend : IRecordingBackend, IDisposable
             if (transcriber.Device != "CPU")
                 return transcriber;
 
-            ((IDisposable)transcriber).Dispose();
+            transcriber.Dispose();
             throw new InvalidOperationException("the GPU could not be used");
         }, new LiveRollingOptions
         {

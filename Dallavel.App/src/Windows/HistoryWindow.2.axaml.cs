@@ -77,7 +77,7 @@ public partial class HistoryWindow : Window
         {
             return;
         }
-        var tag = (item as Control)?.Tag as string;
+        var tag = item.Tag as string;
         if (tag == "chat")
         {
             // Chat is offered on every folder row, including non-project ones, so it is handled
@@ -182,10 +182,10 @@ public partial class HistoryWindow : Window
             Stroke = Brushes.Gray, StrokeThickness = 1.2
         }));
         colors.Items.Add(new Separator());
-        // Each swatch passes its order as the value. The "Default" entry passes null.
-        foreach (var (order, zh, en, hex) in ProjectColors)
+        // Each swatch passes its colour id as the value. The "Default" entry passes null.
+        foreach (var (id, zh, en, hex) in ProjectColors)
         {
-            colors.Items.Add(ColorOption(LocalizationService.T(zh, en), order,
+            colors.Items.Add(ColorOption(LocalizationService.T(zh, en), id,
                 new Ellipse
                 {
                     Width = 12, Height = 12,
@@ -204,10 +204,10 @@ public partial class HistoryWindow : Window
 
         menu.Items.Add(MenuEntry(LocalizationService.T("AI 对话（此项目）", "AI chat (this project)"), "chat"));
         menu.Items.Add(new Separator());
-        var depth = row.ProjectPath;
+        var projectPath = row.ProjectPath;
         // The row's path decides whether the project may have children. At the depth limit, a
         // disabled note replaces "New sub-project" and "Archive by month".
-        if (depth != null && FolderPath.CanHaveChildren(depth))
+        if (projectPath != null && FolderPath.CanHaveChildren(projectPath))
         {
             menu.Items.Add(MenuEntry(LocalizationService.T("新建子项目…", "New sub-project…"), "sub"));
             menu.Items.Add(MenuEntry(LocalizationService.T("按月份归档…", "Archive by month…"), "archive"));

@@ -20,10 +20,10 @@ namespace Dallavel.App.Windows;
 
 public partial class HistoryWindow : Window
 {
-    private static void np(HistoryWindow a)
+    private static void PopulateTrampoline(HistoryWindow window)
     {
-        if (ne != null) { ne(a); return; }
-        no(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), a);
+        if (PopulateOverride != null) { PopulateOverride(window); return; }
+        Populate(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), window);
     }
 
     // Finds the row by identity and scrolls the sidebar until its container is realized and in view.
@@ -34,12 +34,12 @@ public partial class HistoryWindow : Window
         Dispatcher.UIThread.Post(() =>
         {
             if (DataContext is not HistoryViewModel vm || this.FindControl<ListBox>("SidebarList") is not { Scroll: ScrollViewer sv } list) return;
-            int model = vm.SidebarRows.IndexOf(row); if (model < 0) return;
+            int index = vm.SidebarRows.IndexOf(row); if (index < 0) return;
             if (list.ContainerFromItem(row) is { } c)
             {
                 // Scroll only when the row is not fully inside the viewport.
-                double t = c.TranslatePoint(default, sv)?.Y ?? -1;
-                if (t < 0 || t + c.Bounds.Height > sv.Viewport.Height) list.ScrollIntoView(row);
+                double top = c.TranslatePoint(default, sv)?.Y ?? -1;
+                if (top < 0 || top + c.Bounds.Height > sv.Viewport.Height) list.ScrollIntoView(row);
                 return;
             }
             // The default of 2 allows three passes in total.
@@ -50,8 +50,8 @@ public partial class HistoryWindow : Window
             // 300, target 40 gives 400 + 25.5 × 30 = 1165. With nothing realized, it falls back to
             // the row's proportional position in the extent.
             double target = realized.Count > 0 && sv.Viewport.Height > 0
-                ? sv.Offset.Y + (model - (realized.Min() + realized.Max()) / 2.0) * (sv.Viewport.Height / Math.Max(1, realized.Count))
-                : sv.Extent.Height * model / Math.Max(1, vm.SidebarRows.Count) - sv.Viewport.Height / 2;
+                ? sv.Offset.Y + (index - (realized.Min() + realized.Max()) / 2.0) * (sv.Viewport.Height / Math.Max(1, realized.Count))
+                : sv.Extent.Height * index / Math.Max(1, vm.SidebarRows.Count) - sv.Viewport.Height / 2;
             sv.Offset = sv.Offset.WithY(Math.Clamp(target, 0, Math.Max(0, sv.Extent.Height - sv.Viewport.Height)));
             RevealSidebarRow(row, attempts - 1);
         });

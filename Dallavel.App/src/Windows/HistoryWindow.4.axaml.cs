@@ -24,7 +24,7 @@ public partial class HistoryWindow : AvaloniaWindow
 
     /// <summary>
     /// The order here is the order of the style list, and the selected position is stored through
-    /// RegenerateStyleIndex, so reordering or inserting keys changes which style a saved index
+    /// RewriteIndex, so reordering or inserting keys changes which style a saved index
     /// picks.
     /// </summary>
     private static readonly string[] RegenerateStyleKeys =
@@ -148,7 +148,7 @@ public partial class HistoryWindow : AvaloniaWindow
         notesBody.Children.Add(notesEditor);
 
         var saveNotes = new Button { HorizontalAlignment = HorizontalAlignment.Right };
-        // This reuses the summary's save text and SaveCommand, so saving notes runs the same
+        // This reuses the summary's save text and SaveEditsCommand, so saving notes runs the same
         // command as saving summaries.
         BindResource(saveNotes, ContentControl.ContentProperty, "loc_991bb7cfe5a8");
         BindTo(saveNotes, Button.CommandProperty, "SaveEditsCommand");
@@ -211,7 +211,7 @@ public partial class HistoryWindow : AvaloniaWindow
         var view = new MarkdownView();
         BindTo(view, MarkdownView.MarkdownProperty, summaryPath);
         BindTo(view, MarkdownView.HideChaptersProperty, hideChaptersPath);
-        // Both summary cards follow the single IsEditingSummary flag, so they switch between view
+        // Both summary cards follow the single EditSummary flag, so they switch between view
         // and editor together.
         BindTo(view, Visual.IsVisibleProperty, "!EditSummary");
         view.CitationClicked += CitationClicked;
@@ -231,8 +231,8 @@ public partial class HistoryWindow : AvaloniaWindow
     }
 
     /// <summary>
-    /// Each card gets its own flyout, but both flyouts bind the same RegenerateStyleIndex and
-    /// RegenerateInstructions, so a style or instruction chosen for the cloud summary also applies
+    /// Each card gets its own flyout, but both flyouts bind the same RewriteIndex and
+    /// RewriteInstruction, so a style or instruction chosen for the cloud summary also applies
     /// to the local one.
     /// </summary>
     private static Button BuildRegenerateButton(string source)
@@ -265,7 +265,7 @@ public partial class HistoryWindow : AvaloniaWindow
         panel.Children.Add(instructions);
 
         // The source string, "cloud" or "local", is the only thing that tells the shared
-        // RegenerateCommand which summary to rebuild.
+        // RewriteCommand which summary to rebuild.
         var run = new Button { CommandParameter = source };
         BindResource(run, ContentControl.ContentProperty, "loc_2aa25f90c812");
         run.Classes.Add("paw-primary");

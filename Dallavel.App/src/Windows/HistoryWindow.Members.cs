@@ -187,7 +187,7 @@ public partial class HistoryWindow : Window
         return item;
     }
 
-    // What the compiled view's loader would provide; np() in HistoryWindow.3.axaml.cs loads the view through them.
-    private static Action<HistoryWindow>? ne;
-    private static void no(IServiceProvider? services, HistoryWindow window) => AvaloniaXamlLoader.Load(services, window);
+    // What the compiled view's loader would provide; PopulateTrampoline() in HistoryWindow.3.axaml.cs loads the view through them.
+    private static Action<HistoryWindow>? PopulateOverride;
+    private static void Populate(IServiceProvider? services, HistoryWindow window) => AvaloniaXamlLoader.Load(services, window);
 }

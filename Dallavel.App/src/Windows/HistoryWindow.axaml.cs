@@ -435,9 +435,8 @@ public partial class HistoryWindow : Window
         this.FindControl<ListBox>("RecordingDocument")?.ScrollIntoView(vm.DocumentRows[0]);
         Dispatcher.UIThread.Post(() =>
         {
-            var target = this.GetVisualDescendants().OfType<Control>()
-                .FirstOrDefault(c => c.Name == name);
-            target?.BringIntoView();
+            this.GetVisualDescendants().OfType<Control>()
+                .FirstOrDefault(c => c.Name == name)?.BringIntoView();
         }, DispatcherPriority.Loaded);
     }
 

@@ -74,10 +74,10 @@ public partial class MeetingHud : Window
     {
         // Avalonia 11 window position uses physical pixels. Primary screen's
         // WorkingArea is in physical pixels; Width/Height are in DIPs.
-        var screens = Screens.Primary;
-        if (screens == null) return;
-        var wa = screens.WorkingArea;
-        double scale = screens.Scaling;
+        var screen = Screens.Primary;
+        if (screen == null) return;
+        var wa = screen.WorkingArea;
+        double scale = screen.Scaling;
         int physW = (int)(Width * scale);
         int physMargin = (int)(12 * scale);
         // E.g. at scaling 1.5, 340 DIPs become 510 px and the margin 18 px, so the left edge is
