@@ -54,7 +54,7 @@ public class RecordingJobTests
         var done = new TaskCompletionSource<PostProcessJob>();
         using var queue = PostProcessQueue.ForJobs(async (job, report, ct) =>
         {
-            using var engine = (ISpeechTranscriber)await SpeechEngines.CreateAsync("qwen3-asr-0.6b", gguf);
+            using var engine = await SpeechEngines.CreateAsync("qwen3-asr-0.6b", gguf);
             var pipeline = new TranscriptionPipeline(engine);
             var start = RecordingSessionService.StartTimeOf(job.AudioPath);
             TrackTranscript[] tracks = [await pipeline.TranscribeTrackAsync(job.AudioPath, 0, Channel.System, start, ct: ct),

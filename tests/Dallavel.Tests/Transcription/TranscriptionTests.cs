@@ -22,7 +22,7 @@ public class TranscriptionTests
         var model = Path.Combine(Path.GetDirectoryName(wav)!, "Qwen3-ASR-0.6B-Q8_0.gguf");
         File.WriteAllBytes(model, [0]);
         var start = new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.Zero);
-        using var engine = (ISpeechTranscriber)await SpeechEngines.CreateAsync("qwen3-asr-0.6b", model, allowGpu: false);
+        using var engine = await SpeechEngines.CreateAsync("qwen3-asr-0.6b", model, allowGpu: false);
 
         var track = await new TranscriptionPipeline(engine).TranscribeTrackAsync(wav, 0, Channel.System, start);
         TranscriptionPipeline.Commit(wav, [track], engine.Source);
@@ -43,7 +43,7 @@ public class TranscriptionTests
         Directory.CreateDirectory(Path.Combine(folder, "tokenizer"));
         foreach (var file in new[] { "conv_frontend.onnx", "encoder.int8.onnx", "decoder.int8.onnx" })
             File.WriteAllBytes(Path.Combine(folder, file), []);
-        using var engine = (ISpeechTranscriber)await SpeechEngines.CreateAsync("qwen3-asr-0.6b", folder, allowGpu: false);
+        using var engine = await SpeechEngines.CreateAsync("qwen3-asr-0.6b", folder, allowGpu: false);
 
         var track = await new TranscriptionPipeline(engine).TranscribeTrackAsync(wav, 0, Channel.System, DateTimeOffset.UnixEpoch);
 
