@@ -187,7 +187,7 @@ public partial class HistoryWindow : Window
         return item;
     }
 
-    // What the compiled view's loader would provide; PopulateTrampoline() in HistoryWindow.3.axaml.cs loads the view through them.
+    // What the compiled view's loader would provide; PopulateTrampoline() in HistoryWindow.SidebarReveal.cs loads the view through them.
     private static Action<HistoryWindow>? PopulateOverride;
     private static void Populate(IServiceProvider? services, HistoryWindow window) => AvaloniaXamlLoader.Load(services, window);
 }
