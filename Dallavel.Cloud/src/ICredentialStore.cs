@@ -5,7 +5,7 @@ namespace Dallavel.Cloud;
 /// <summary>Local API-key storage.</summary>
 public interface ICredentialStore
 {
-    /// <summary>Returns the saved secret, or null if none is saved.</summary>
+    /// <summary>Returns the saved secret, or an empty string if none is saved.</summary>
     string? Get(string name);
     /// <summary>Replaces or creates the saved secret.</summary>
     void Set(string name, string secret);

@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace Dallavel.Transcription;
 
-/// <summary>What <see cref="LiveTranscriber"/> does in a rolling session, counted up.</summary>
+/// <summary>What <see cref="LiveRollingSession"/> does in a rolling session, counted up.</summary>
 public sealed record LiveRollingStats
 {
     /// <summary>Sentences ended at a pause.</summary>
