@@ -3,7 +3,7 @@
 // calls. No neural models run: speech runs are found by energy, each run gets a spectral
 // embedding, and runs are clustered by cosine distance against the threshold. Everything is
 // computed from the samples handed in; the model paths are only carried along.
-// It now also stands in for the offline recognizer that runs Qwen3-ASR on the CPU: loading
+// It also stands in for the offline recognizer that runs Qwen3-ASR on the CPU: loading
 // fails, as the real loader does, when a model file named in the config is missing, and it
 // recognizes no words: like stubs/transcribe-cpp, the text describes the voiced spans of the
 // samples (their times and pitch).
