@@ -254,11 +254,12 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
         FolderFilter = AllKey;   // the cited clip may be filed anywhere
         SearchText = "";
         Selected = Items.FirstOrDefault(i => i.AudioPath == item.AudioPath);
-        // A two-part offset after a recording name is minutes:seconds.
+        // A two-part offset after a recording name is minutes:seconds; after a date it is a clock time.
         var stamp = parts.Groups[2].Value;
-        if (stamp.Count(c => c == ':') == 1 && !DateTime.TryParse(name, out _)) stamp = "0:" + stamp;
+        var dated = DateTime.TryParse(name, out var timestamp);
+        if (!dated && stamp.Count(c => c == ':') == 1) stamp = "0:" + stamp;
         if (!TimeSpan.TryParse(stamp, out var offset)) return;
-        if (DateTime.TryParse(name, out var timestamp))
+        if (dated)
         {
             offset = new DateTimeOffset(timestamp.Date.Add(offset),
                 TimeZoneInfo.Local.GetUtcOffset(timestamp.Date.Add(offset))) - _selectedStart;
