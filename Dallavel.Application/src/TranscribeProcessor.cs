@@ -119,7 +119,9 @@ public sealed class TranscribeProcessor : IDisposable
         // The cache key pairs the file with the device, e.g. "path|gpu". A change in either forces
         // a reload, while repeated jobs on the same pair reuse the loaded engine.
         var wantedDevice = modelFile + "|" + (SpeechEngines.WouldUseGpu(model, modelFile) ? "gpu" : "cpu");
-        // Only loading is serialized; transcription below runs after the gate is released.
+        string? note = null;
+        // Loading and transcription are serialized, so no run replaces or disposes the engine
+        // while another run still transcribes with it.
         await _modelGate.WaitAsync(ct);
         try
         {
@@ -138,29 +140,27 @@ public sealed class TranscribeProcessor : IDisposable
                 _whisper = await SpeechEngines.CreateAsync(model, modelFile, _log, true);
                 _loadedModel = wantedDevice;
             }
+            // After a CPU fallback _loadedModel stays null, so the next run reloads and tries the
+            // wanted device again.
+            await GpuFallback.RunAsync(
+                _whisper!,
+                async engine => note = await Transcribe(engine, audioPath, automatic, report, ct),
+                () =>
+                {
+                    // The failed engine is already disposed — drop it so the next
+                    // transcription cannot dispose it again or mistake it for an
+                    // already-loaded model.
+                    _whisper = null;
+                    _loadedModel = null;
+                    return SpeechEngines.CreateAsync(model, modelFile, _log, false);
+                },
+                cpu => _whisper = cpu,
+                _log);
         }
         finally
         {
             _modelGate.Release();
         }
-
-        string? note = null;
-        // After a CPU fallback _loadedModel stays null, so the next run reloads and tries the
-        // wanted device again.
-        await GpuFallback.RunAsync(
-            _whisper!,
-            async engine => note = await Transcribe(engine, audioPath, automatic, report, ct),
-            () =>
-            {
-                // The failed engine is already disposed — drop it so the next
-                // transcription cannot dispose it again or mistake it for an
-                // already-loaded model.
-                _whisper = null;
-                _loadedModel = null;
-                return SpeechEngines.CreateAsync(model, modelFile, _log, false);
-            },
-            cpu => _whisper = cpu,
-            _log);
 
         if (_analyze is not null)
         {
