@@ -373,10 +373,10 @@ public partial class HistoryViewModel : ObservableObject, IDisposable, ITranscri
     private async Task ArchiveByMonth(string? c)
     {
         // The argument is either a month from this list or one of the commands "_pick", "_export",
-        // "_clean" or "_split". With no recent months every command returns here, import and
-        // export included.
+        // "_clean" or "_split". With no recent months every command but import and export returns
+        // here.
         var months = _catalog.RecentMonths(LibraryPath.Of(Selected));
-        if(months.Count==0){ JobStatus = Localization.T("No archives.","没有归档。"); return; }
+        if(months.Count==0 && c is not ("_pick" or "_export")){ JobStatus = Localization.T("No archives.","没有归档。"); return; }
         if(c=="_pick"){ var p = await _platform.PickCatalogAsync(); if(!string.IsNullOrEmpty(p)){ SaveSelectionEdits(); StopPlayback(); _catalog.Install(p); Reload(); JobStatus = Localization.T("Catalog imported.","目录已导入。"); } return; }
         if(c=="_export"){
             var path = await _platform.SaveCatalogAsync("veldalio-local-catalog.json");
